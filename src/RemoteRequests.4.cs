@@ -1,0 +1,345 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Threading.Tasks;
+using System.Web;
+using App.Chat;
+using Newtonsoft.Json;
+
+/// <summary>
+/// 系统相关的接口
+/// </summary>
+public static partial class RemoteRequests
+{
+    /// <summary>
+    /// 獲取用戶信息
+    /// </summary>
+    public static async void LoadUserInfo(string token, object userContext, string keyword)
+    {
+        if (StringHelper.bfn(token) || userContext == null)
+        {
+            return;
+        }
+        Logger.amf(StringTable.ber(-239677169));
+        try
+        {
+            using (var wc = new ApiClient())
+            {
+                wc.Encoding = System.Text.Encoding.UTF8;
+                // The content type is set to this literal value, not a media type; every request
+                // in this class sends the same header set.
+                wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
+                wc.Headers.Add("Authorization", token);
+                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.eog().Version + "/Android/" + AppContext.eog().jsr()?.jir + "/MC0";
+                string result = await wc.cho(StringTable.ber(-239676471) + HttpUtility.UrlEncode(keyword) + StringTable.ber(-239677162)).ConfigureAwait(true);
+                if (StringHelper.bfn(result))
+                {
+                    EventBus.eip(AppEvent.UserInfoFailed, Tuple.Create("Tip", StringTable.ber(-239679783), userContext));
+                    return;
+                }
+                Logger.amf("获取用户信息GetUserInfo Result: " + result);
+                UserInfoResponse4 ri = JsonConvert.DeserializeObject<UserInfoResponse4>(result);
+                // Code 2000 is success and publishes ri.joj.jae together with the caller's
+                // context; any other code goes to dhv first.
+                if (ri.joi == 2000)
+                {
+                    EventBus.eip(AppEvent.UserProfileBgSuccess, Tuple.Create(userContext, ri.joj.jae));
+                }
+                else if (!dhv(ri.joi))
+                {
+                    if (StringHelper.bfn(ri.Msg))
+                    {
+                        EventBus.eip(AppEvent.UserInfoFailed, Tuple.Create("Tip", StringTable.ber(-239679897), userContext));
+                    }
+                    else
+                    {
+                        EventBus.eip(AppEvent.UserInfoFailed, Tuple.Create("Tip", ri.Msg, userContext));
+                    }
+                }
+            }
+        }
+        catch (WebException e)
+        {
+            // A refused token is recognised only by matching this localized message text, so a
+            // server or system language whose message differs falls through to the plain logging
+            // below.
+            if (!string.IsNullOrEmpty(e.Message) && e.Message.IndexOf("远程服务器返回错误: (401) 未授权。") >= 0)
+            {
+                Logger.amf("未授权, 登出");
+                // Access refused ends in jrr() and a return, so no failure event is raised for
+                // this request.
+                jrr();
+                return;
+            }
+            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+        }
+        catch (Exception)
+        {
+        }
+        finally
+        {
+            Logger.amf("Finish Get User Info...");
+        }
+    }
+
+    /// <summary>
+    /// 登出
+    /// </summary>
+    public static async void Logout(string token, object context, bool isUserInitiated = false)
+    {
+        if (StringHelper.bfn(token) || context == null)
+        {
+            return;
+        }
+        // The user id and the jsn() collection are cleared before any network call, so local state
+        // is reset even if the logout request later fails.
+        AppContext.eog().UserId = string.Empty;
+        AppContext.eog().jsn().Clear();
+        string newToken = token;
+        // The device id is read here, while the context still holds it, for use in the user agent
+        // below.
+        string deviceId = AppContext.eog().jsr()?.jir;
+        // When the user did not start the logout, jso() runs and LogoutSuccess is raised at once,
+        // without waiting for the server.
+        if (!isUserInitiated)
+        {
+            AppContext.eog().jso();
+            EventBus.eip(AppEvent.LogoutSuccess, context);
+        }
+        Logger.amf(StringTable.ber(-239718827));
+        EventBus.eip(AppEvent.OpenLoadding, context);
+        try
+        {
+            using (var wc = new ApiClient())
+            {
+                wc.Encoding = System.Text.Encoding.UTF8;
+                wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
+                wc.Headers.Add("Authorization", newToken);
+                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.eog().Version + "/Android/" + deviceId + "/MC0";
+                string result = await wc.chi("https://api.mercury.example/user/logout", StringTable.ber(-239680719), string.Empty).ConfigureAwait(true);
+                // For a logout the user did not start, the server reply is ignored; the success
+                // event has already been raised above.
+                if (!isUserInitiated)
+                {
+                    return;
+                }
+                if (StringHelper.bfn(result))
+                {
+                    EventBus.eip(AppEvent.LogoutFailed, Tuple.Create(StringTable.ber(-239674586), StringTable.ber(-239679783)));
+                    return;
+                }
+                LogoutResponse li = JsonConvert.DeserializeObject<LogoutResponse>(result);
+                // Only code 2000 counts as success; jso() and LogoutSuccess then run only after
+                // the server confirms.
+                if (li.jkt == 2000)
+                {
+                    AppContext.eog().jso();
+                    EventBus.eip(AppEvent.LogoutSuccess, context);
+                }
+                else if (!dhv(li.jkt))
+                {
+                    if (StringHelper.bfn(li.Msg))
+                    {
+                        EventBus.eip(AppEvent.LogoutFailed, Tuple.Create(StringTable.ber(-239718870), StringTable.ber(-239679897)));
+                    }
+                    else
+                    {
+                        EventBus.eip(AppEvent.LogoutFailed, Tuple.Create(StringTable.ber(-239718870), li.Msg));
+                    }
+                }
+            }
+        }
+        catch (WebException e)
+        {
+            if (!string.IsNullOrEmpty(e.Message) && e.Message.IndexOf("远程服务器返回错误: (401) 未授权。") >= 0)
+            {
+                Logger.amf("未授权, 登出");
+                jrr();
+                return;
+            }
+            EventBus.eip(AppEvent.LogoutFailed, Tuple.Create(StringTable.ber(-239674586), e.Message));
+            Logger.amf("退出登录异常：" + e.Message + "\nStackTrace: " + e.StackTrace);
+        }
+        catch (Exception e)
+        {
+            EventBus.eip(AppEvent.LogoutFailed, Tuple.Create(StringTable.ber(-239674586), e.Message));
+            Logger.amf("退出登录异常：" + e.Message + "\nStackTrace: " + e.StackTrace);
+        }
+        finally
+        {
+            Logger.amf("退出登录完成....");
+            // CloseLoadding is raised in finally so the OpenLoadding raised above is always
+            // matched, including on the early returns and on exceptions.
+            EventBus.eip(AppEvent.CloseLoadding, context);
+        }
+    }
+
+    /// <summary>
+    /// 更改聊天室
+    /// </summary>
+    public static async void UpdateChatroomName(string token, string chatroomId, string chatroomName, object context)
+    {
+        if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(chatroomId) || string.IsNullOrEmpty(chatroomName) || context == null)
+        {
+            return;
+        }
+        Logger.amf("进入聊天室请求：正在进入...");
+        EventBus.eip(AppEvent.OpenLoadding, context);
+        try
+        {
+            using (var wc = new ApiClient())
+            {
+                wc.Encoding = System.Text.Encoding.UTF8;
+                wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
+                wc.Headers.Add("Authorization", token);
+                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.eog().Version + "/Android/" + AppContext.eog().jsr()?.jir + "/MC0";
+                string result = await wc.chi("https://api.mercury.example/chat_room/" + chatroomId + "/room_change", StringTable.ber(-239718892), JsonConvert.SerializeObject(new NamedRequest() { Name = chatroomName })).ConfigureAwait(true);
+                // Only a null reply stops here; an empty reply still raises RequestUpdateChatroom,
+                // and the reply body is not parsed for a status code.
+                if (result == null)
+                {
+                    return;
+                }
+                Logger.amf("进入聊天室Result: " + result);
+                // The room id is boxed as object so the event carries the id rather than the
+                // response.
+                EventBus.eip(AppEvent.RequestUpdateChatroom, chatroomId as object);
+            }
+        }
+        catch (WebException e)
+        {
+            if (!string.IsNullOrEmpty(e.Message) && e.Message.IndexOf("远程服务器返回错误: (401) 未授权。") >= 0)
+            {
+                Logger.amf("未授权, 登出");
+                jrr();
+                return;
+            }
+            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+        }
+        catch (Exception e)
+        {
+            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+        }
+        finally
+        {
+            Logger.amf("Finish Request Update Chatroom...");
+            // Paired with the OpenLoadding raised before the request, including when a 401
+            // triggers jrr().
+            EventBus.eip(AppEvent.CloseLoadding, context);
+        }
+    }
+
+    /// <summary>
+    /// 获取请求更新聊天室
+    /// </summary>
+    public static async Task RequestSpaceChildRooms(string token, PostPayload payload, object context)
+    {
+        if (StringHelper.bfn(token) || payload == null || context == null)
+        {
+            return;
+        }
+        Logger.amf("神的指引：正在加载...");
+        try
+        {
+            using (var wc = new ApiClient())
+            {
+                wc.Encoding = System.Text.Encoding.UTF8;
+                wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
+                wc.Headers.Add("Authorization", token);
+                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.eog().Version + "/Android/" + AppContext.eog().jsr()?.jir + "/MC0";
+                string result = await wc.chi("https://api.mercury.example/chatrooms/space_child_room_v2", StringTable.ber(-239718892), JsonConvert.SerializeObject(payload)).ConfigureAwait(true);
+                // Both null and empty replies are treated as no result.
+                if (StringHelper.bfn(result))
+                {
+                    return;
+                }
+                Logger.amf("神的指引：" + result);
+            }
+        }
+        catch (WebException e)
+        {
+            if (!string.IsNullOrEmpty(e.Message) && e.Message.IndexOf("远程服务器返回错误: (401) 未授权。") >= 0)
+            {
+                Logger.amf("未授权, 登出");
+                jrr();
+                return;
+            }
+            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+        }
+        catch (Exception e)
+        {
+            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+        }
+        finally
+        {
+            Logger.amf(StringTable.ber(-239720156));
+        }
+    }
+
+    /// <summary>
+    /// 請求更新聊天室更多
+    /// </summary>
+    public static async void LoadChatroomMore(string token, string chatroomId, object context)
+    {
+        if (StringHelper.bfn(token) || StringHelper.bfn(chatroomId) || context == null)
+        {
+            return;
+        }
+        Logger.amf("Loading Check Update Chatroom More：Loading...");
+        try
+        {
+            using (var wc = new ApiClient())
+            {
+                wc.Encoding = System.Text.Encoding.UTF8;
+                wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
+                wc.Headers.Add("Authorization", token);
+                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.eog().Version + "/Android/" + AppContext.eog().jsr()?.jir + "/MC0";
+                // The result is logged before the empty check, so an empty reply still leaves a
+                // log line.
+                string result = await wc.cho("https://api.mercury.example/chat_room/" + chatroomId + StringTable.ber(-239720835)).ConfigureAwait(true);
+                Logger.amf("Check Update Chatroom>More：" + result);
+                if (StringHelper.bfn(result))
+                {
+                    return;
+                }
+                ChatroomResponse response = JsonConvert.DeserializeObject<ChatroomResponse>(result);
+                if (response.jgn == 2000)
+                {
+                    EventBus.eip(AppEvent.UpdateChatroomMore, response.jgo as object);
+                }
+                else
+                {
+                    // Failure codes are handed to dhv only; its return value is ignored and no
+                    // failure event is raised.
+                    dhv(response.jgn);
+                }
+            }
+        }
+        catch (WebException e)
+        {
+            if (!string.IsNullOrEmpty(e.Message) && e.Message.IndexOf("远程服务器返回错误: (401) 未授权。") >= 0)
+            {
+                Logger.amf("未授权, 登出");
+                jrr();
+                return;
+            }
+            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+        }
+        catch (Exception e)
+        {
+            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+        }
+        finally
+        {
+            Logger.amf("Finish Check Update Chatroom More...");
+        }
+    }
+
+    /// <summary>
+    /// Holds a shared, static string map; the field starts as null until assigned elsewhere.
+    /// </summary>
+    internal sealed class SharedStringCache
+    {
+        public static Dictionary<string, string> Entries;
+    }
+}

@@ -1,0 +1,364 @@
+using App.Chat;
+using Newtonsoft.Json;
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web;
+
+
+public static partial class RemoteRequests {
+    /// <summary>
+    /// Downloads one profile background image into the local profile image folder, fixes its
+    /// orientation from the EXIF value, saves it as JPEG and then raises a ProfileBg notification
+    /// with the local path. Async void: callers cannot await it, and every outcome is reported only
+    /// through the log and that notification.
+    /// </summary>
+    public static async void ProfileImageSaver(string sessionToken, string imageName, object contextTag, int imageIndex, int? exifOrientation) {
+        if (StringHelper.IsBlank(sessionToken) || StringHelper.IsBlank(imageName))
+            return;
+        // The configured substring is stripped from the name before it becomes a file name, while
+        // the unstripped name is still what goes into the request URL and the notification.
+        string fileName = imageName.Replace(StringTable.Get(-239689499), string.Empty);
+        string imageFolder = AppContext.Current().GetProfileImageFolder();
+        string localPath = Path.Combine(imageFolder, fileName);
+        // Refuses any name that, once combined and normalised, would resolve outside the image
+        // folder, such as one with ".." segments or a rooted path.
+        if (!IsInsideFolder(imageFolder, localPath))
+            return;
+        // A non-empty file already on disk counts as the cache hit: no request is made and the
+        // notification is raised straight away. A zero-length file is treated as absent and
+        // downloaded again.
+        if (File.Exists(localPath) && new FileInfo(localPath).Length > 0L) {
+            AnalyticsTracker.Track(NotificationKind.ProfileBg, Tuple.Create<object, string, int, string>(contextTag, imageName, imageIndex, localPath));
+            return;
+        }
+        Logger.Write(StringTable.Get(-239675639));
+        try {
+            using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), sessionToken);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + AppContext.Current().GetCurrentUser()?.Account + StringTable.Get(-239679704);
+                byte[] downloadBytes = await client.DownloadBytesAsync(StringTable.Get(-239675535) + HttpUtility.UrlEncode(imageName)).ConfigureAwait(true);
+                if (downloadBytes == null || downloadBytes.Count() <= 0)
+                    return;
+                try {
+                    using (MemoryStream stream = new MemoryStream(downloadBytes))
+                    using (Image originalImage = Image.FromStream(stream)) {
+                        // EXIF orientation values 2 to 8 map to the RotateFlip that brings the
+                        // picture upright; 1, null or any other value leaves the pixels as they
+                        // are. For example, 6 means the camera was turned a quarter, so
+                        // Rotate90FlipNone is applied.
+                        switch (exifOrientation) {
+                            case 2:
+                                originalImage.RotateFlip(RotateFlipType.RotateNoneFlipX);
+                                break;
+                            case 3:
+                                originalImage.RotateFlip(RotateFlipType.Rotate180FlipNone);
+                                break;
+                            case 4:
+                                originalImage.RotateFlip(RotateFlipType.Rotate180FlipX);
+                                break;
+                            case 5:
+                                originalImage.RotateFlip(RotateFlipType.Rotate90FlipX);
+                                break;
+                            case 6:
+                                originalImage.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                                break;
+                            case 7:
+                                originalImage.RotateFlip(RotateFlipType.Rotate270FlipX);
+                                break;
+                            case 8:
+                                originalImage.RotateFlip(RotateFlipType.Rotate270FlipNone);
+                                break;
+                        }
+                        // The file is always written as JPEG, whatever format the server sent, and
+                        // it overwrites any empty file left from an earlier attempt.
+                        originalImage.Save(localPath, ImageFormat.Jpeg);
+                    }
+                }
+                catch (Exception) {
+                }
+                // This notification is raised even when decoding or saving failed in the inner
+                // catch above, so the receiver may get a path to a file that is missing or empty.
+                AnalyticsTracker.Track(NotificationKind.ProfileBg, Tuple.Create<object, string, int, string>(contextTag, imageName, imageIndex, localPath));
+            }
+        }
+        catch (WebException ex) {
+            // A WebException whose message contains the configured marker text is treated as lost
+            // connectivity: it starts the connection check instead of logging the stack. Every
+            // request method below repeats this same pattern.
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
+                Logger.Write(StringTable.Get(-239679946));
+                StartConnectionCheck();
+                return;
+            }
+            Logger.Write(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
+        }
+        catch (Exception ex1) {
+            Logger.Write(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
+        }
+        finally {
+            Logger.Write(StringTable.Get(-239675632));
+        }
+    }
+
+    /// <summary>
+    /// True only when path, made absolute, lies under folder. A trailing separator is appended to
+    /// the base first so that a sibling like "images2" does not pass as being inside "images". An
+    /// empty or null folder means the current directory. The comparison ignores case.
+    /// </summary>
+    private static bool IsInsideFolder(string folder, string path) {
+        string basePath = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
+        if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            basePath += Path.DirectorySeparatorChar;
+        string fullPath = Path.GetFullPath(path);
+        return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Reports whether the session token is still accepted: true only when the server answers with
+    /// result code 2000. A blank token, an empty reply or any exception, including malformed JSON,
+    /// yields false.
+    /// </summary>
+    public static async Task<bool> CheckResultCode(string sessionToken) {
+        if (string.IsNullOrEmpty(sessionToken))
+            return false;
+        try {
+            using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), sessionToken);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + AppContext.Current().GetCurrentUser()?.Account + StringTable.Get(-239679704);
+                string returnStr = await client.GetStringAsync(StringTable.Get(-239676266)).ConfigureAwait(true);
+                if (StringHelper.IsBlank(returnStr))
+                    return false;
+                return JsonConvert.DeserializeObject<ResultCodeResponse>(returnStr).ResultCode == 2000L;
+            }
+        }
+        catch (Exception) {
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Loads another user's phone details and publishes them with loadingOwner so the requesting
+    /// view can match the reply. Non-2000 codes go to HandleErrorCode. Exceptions other than
+    /// WebException are swallowed without logging.
+    /// </summary>
+    public static async void FetchUserPhoneInfo(string sessionToken, object loadingOwner, string userAccount) {
+        if (StringHelper.IsBlank(sessionToken) || loadingOwner == null)
+            return;
+        Logger.Write(StringTable.Get(-239677082));
+        try {
+            using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), sessionToken);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + AppContext.Current().GetCurrentUser()?.Account + StringTable.Get(-239679704);
+                // The account is URL-encoded because it is placed inside the query path.
+                string returnStr = await client.GetStringAsync(StringTable.Get(-239676471) + HttpUtility.UrlEncode(userAccount) + StringTable.Get(-239677111)).ConfigureAwait(true);
+                if (StringHelper.IsBlank(returnStr))
+                    return;
+                Logger.Write(StringTable.Get(-239677092) + returnStr);
+                UserInfoResponse2 response = JsonConvert.DeserializeObject<UserInfoResponse2>(returnStr);
+                if (response.ResultCode == 2000L) {
+                    EventBus.Publish(AppEvent.UserPhoneInfoSuccess, Tuple.Create<UserInfo, object>(response.User, loadingOwner));
+                }
+                else {
+                    HandleErrorCode(response.ResultCode);
+                }
+            }
+        }
+        catch (WebException ex) {
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
+                Logger.Write(StringTable.Get(-239679946));
+                StartConnectionCheck();
+                return;
+            }
+            Logger.Write(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
+        }
+        catch (Exception) {
+        }
+        finally {
+            Logger.Write(StringTable.Get(-239677148));
+        }
+    }
+
+    /// <summary>
+    /// Signs in, stores the credentials and session, then runs the four follow-up loads in order.
+    /// LoginSuccess is published only if all four succeed; the first failure publishes LoginFailed
+    /// and stops. The loading indicator opened here is closed in finally on every path after
+    /// validation.
+    /// </summary>
+    public static async void LoginAsync(string userId, string password, object loadingOwner) {
+        if (StringHelper.IsBlank(userId) || StringHelper.IsBlank(password) || loadingOwner == null) {
+            EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239680503)));
+            return;
+        }
+        Logger.Write(StringTable.Get(-239718772));
+        EventBus.Publish(AppEvent.OpenLoadding, loadingOwner);
+        try {
+            using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                // No token exists yet, so the user agent carries the typed userId rather than the
+                // current user's account.
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + userId + StringTable.Get(-239679704);
+                Logger.Write(StringTable.Get(-239680281) + userId);
+                string returnStr = await client.PostAsync(StringTable.Get(-239680270), JsonConvert.SerializeObject(new LoginRequest(userId, password))).ConfigureAwait(true);
+                if (StringHelper.IsBlank(returnStr)) {
+                    Logger.Write(StringTable.Get(-239718782) + userId);
+                    EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239679783)));
+                    return;
+                }
+                Logger.Write(StringTable.Get(-239680396));
+                LoginResponse loginResult = JsonConvert.DeserializeObject<LoginResponse>(returnStr);
+                if (loginResult.ResultCode == 2000L) {
+                    AppContext.Current().UserId = userId;
+                    // The secure password is cleared before being refilled, so a previous user's
+                    // characters never remain appended.
+                    AppContext.Current().GetSecurePassword().Clear();
+                    if (password.Length > 0) {
+                        foreach (char c in password.ToCharArray()) {
+                            AppContext.Current().GetSecurePassword().AppendChar(c);
+                        }
+                    }
+                    // The session must be set before the follow-up steps, because each step reads
+                    // the token back from the context rather than from loginResult.
+                    AppContext.Current().SetSession(loginResult.Data.Token, userId);
+                    Logger.Write(StringTable.Get(-239718786) + userId);
+                    if (!await AfterLoginStep1Async(AppContext.Current().GetSessionToken())) {
+                        EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239680503)));
+                        return;
+                    }
+                    if (!await AfterLoginStep2Async(AppContext.Current().GetSessionToken())) {
+                        EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239680503)));
+                        return;
+                    }
+                    if (!await AfterLoginStep3Async(AppContext.Current().GetSessionToken())) {
+                        EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239680503)));
+                        return;
+                    }
+                    if (!await AfterLoginStep4Async(AppContext.Current().GetSessionToken())) {
+                        EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239680503)));
+                        return;
+                    }
+                    EventBus.Publish(AppEvent.LoginSuccess, Tuple.Create<LoginResponse, string>(loginResult, password));
+                }
+                else {
+                    // Any non-2000 result drops an existing session, so a failed retry leaves the
+                    // user signed out.
+                    AppContext.Current().ClearSession();
+                    // The server's own message is shown when it has one; otherwise a fixed text is
+                    // used.
+                    if (StringHelper.IsBlank(loginResult.Msg)) {
+                        Logger.Write(StringTable.Get(-239718782) + userId + StringTable.Get(-239680554));
+                        EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239679897)));
+                    }
+                    else {
+                        Logger.Write(StringTable.Get(-239718782) + userId + StringTable.Get(-239687391) + loginResult.Msg);
+                        EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), loginResult.Msg));
+                    }
+                }
+            }
+        }
+        catch (WebException ex) {
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
+                Logger.Write(StringTable.Get(-239679946));
+                StartConnectionCheck();
+                return;
+            }
+            // Other network errors use a different title from the remaining failure paths.
+            EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239674586), ex.Message));
+            Logger.Write(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
+        }
+        catch (Exception ex1) {
+            EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), ex1.Message));
+            Logger.Write(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
+        }
+        finally {
+            Logger.Write(StringTable.Get(-239680663));
+            EventBus.Publish(AppEvent.CloseLoadding, loadingOwner);
+        }
+    }
+
+    /// <summary>
+    /// Asks the server to cancel request requestId on targetId, sending the id wrapped in an
+    /// Envelope through the configured HTTP method. Any non-empty reply counts as success; the body
+    /// is not parsed.
+    /// </summary>
+    public static async void CancelRemoteRequest(string sessionToken, string targetId, string requestId, object loadingOwner) {
+        if (string.IsNullOrEmpty(sessionToken) || string.IsNullOrEmpty(targetId) || string.IsNullOrEmpty(requestId) || loadingOwner == null)
+            return;
+        Logger.Write(StringTable.Get(-239719382));
+        EventBus.Publish(AppEvent.OpenLoadding, loadingOwner);
+        try {
+            using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), sessionToken);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + AppContext.Current().GetCurrentUser()?.Account + StringTable.Get(-239679704);
+                string body = JsonConvert.SerializeObject(new Envelope<string>(requestId));
+                string returnStr = await client.SendAsync(StringTable.Get(-239719246) + HttpUtility.UrlEncode(targetId), StringTable.Get(-239681523), body).ConfigureAwait(true);
+                if (string.IsNullOrEmpty(returnStr)) {
+                    EventBus.Publish(AppEvent.RemoteRequestCancelFailed, Tuple.Create<string, string>(StringTable.Get(-239718648), StringTable.Get(-239718631)));
+                    return;
+                }
+                Logger.Write(StringTable.Get(-239719410) + returnStr);
+                EventBus.Publish(AppEvent.RemoteRequestCancelSuccess, null);
+            }
+        }
+        catch (WebException ex) {
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
+                Logger.Write(StringTable.Get(-239679946));
+                StartConnectionCheck();
+                return;
+            }
+            Logger.Write(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
+        }
+        catch (Exception ex1) {
+            Logger.Write(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
+        }
+        finally {
+            Logger.Write(StringTable.Get(-239719405));
+            EventBus.Publish(AppEvent.CloseLoadding, loadingOwner);
+        }
+    }
+
+    /// <summary>
+    /// Sends the enabled flag for targetName. Unlike the other calls, targetName is put into the
+    /// URL without URL encoding. Only a null reply skips the log line, so an empty reply is still
+    /// logged.
+    /// </summary>
+    public static async void SendPreferenceUpdate(string sessionToken, string targetName, object loadingOwner, bool enabled) {
+        if (string.IsNullOrEmpty(sessionToken) || string.IsNullOrEmpty(targetName) || loadingOwner == null)
+            return;
+        Logger.Write(StringTable.Get(-239719957));
+        try {
+            using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), sessionToken);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + AppContext.Current().GetCurrentUser()?.Account + StringTable.Get(-239679704);
+                string returnStr = await client.SendAsync(StringTable.Get(-239719987) + targetName + StringTable.Get(-239720049), StringTable.Get(-239718892), JsonConvert.SerializeObject(new PreferenceRequest { Enabled = enabled })).ConfigureAwait(true);
+                if (returnStr == null)
+                    return;
+                Logger.Write(StringTable.Get(-239720063) + returnStr);
+            }
+        }
+        catch (WebException ex) {
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
+                Logger.Write(StringTable.Get(-239679946));
+                StartConnectionCheck();
+                return;
+            }
+            Logger.Write(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
+        }
+        catch (Exception ex1) {
+            Logger.Write(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
+        }
+        finally {
+            Logger.Write(StringTable.Get(-239720088));
+        }
+    }
+}
