@@ -17,28 +17,28 @@ using Point = System.Drawing.Point;
 
 public static partial class RemoteRequests
 {
-    private static async Task<bool> QueryTState(string Token)
+    public static async Task<bool> QueryTState(string Token)
     {
         if (string.IsNullOrEmpty(Token))
             return false;
-        Logger.amf("QueryTStateRequest");
+        Logger.Debug("QueryTStateRequest");
         try
         {
             using (var client = new ApiClient())
             {
                 client.Encoding = Encoding.UTF8;
-                client.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                client.Headers.Add(StringTable.ber(-239679628), Token);
-                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.eog().Version + ";" + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), Token);
+                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.GetInstance().Version + ";" + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
 
-                var s = await client.cho(StringTable.ber(-239674231));
+                var s = await client.DownloadStringTaskAsync(StringTable.Get(-239674231));
                 if (s == null)
                     return false;
-                Logger.amf("QueryTStateRequest" + s);
+                Logger.Debug("QueryTStateRequest" + s);
                 var r = JsonConvert.DeserializeObject<ProfileResponse>(s);
                 if (r.jgl == 2000)
                 {
-                    AppContext.eog().eog(r.jgm.jlb);
+                    AppContext.GetInstance().eog(r.jgm.jlb);
                     return true;
                 }
                 else
@@ -51,7 +51,7 @@ public static partial class RemoteRequests
         catch (Exception ex) { }
         finally
         {
-            Logger.amf("DownloadUserGloryRequest");
+            Logger.Debug("DownloadUserGloryRequest");
         }
         return false;
     }
@@ -61,12 +61,12 @@ public static partial class RemoteRequests
     /// reported through AnalyticsTracker or the log. The cache is keyed by the URL with "/headue/"
     /// removed, so two URLs that differ only in that segment share one file.
     /// </summary>
-    private static async void DownloadHead(string Token, string ImageUrl, object Owner, int Index, bool ShowLoading, ExifInfo ExifInfo)
+    public static async void DownloadHead(string Token, string ImageUrl, object Owner, int Index, bool ShowLoading, ExifInfo ExifInfo)
     {
-        if (StringHelper.bfn(Token) || StringHelper.bfn(ImageUrl))
+        if (StringHelper.IsNullOrEmpty(Token) || StringHelper.IsNullOrEmpty(ImageUrl))
             return;
         var fileName = ImageUrl.Replace("/headue/", string.Empty);
-        var headFolder = AppContext.eog().eok();
+        var headFolder = AppContext.GetInstance().eok();
         var filePath = Path.Combine(headFolder, fileName);
         // The file name comes from the server URL; a name holding ".." or a rooted path would
         // resolve outside the head folder, so such requests are dropped without a download.
@@ -74,9 +74,9 @@ public static partial class RemoteRequests
             return;
         // A name already in the in-memory set is reused without the age check; only a non-empty
         // file on disk counts, so a zero-byte file left by a failed save is fetched again.
-        if (AppContext.eog().jsu().Contains(fileName) && File.Exists(filePath) && new FileInfo(filePath).Length > 0)
+        if (AppContext.GetInstance().jsu().Contains(fileName) && File.Exists(filePath) && new FileInfo(filePath).Length > 0)
         {
-            AnalyticsTracker.caq(NotificationKind.Profile, Tuple.Create(Owner, ImageUrl, Index, filePath));
+            AnalyticsTracker.Track(NotificationKind.Profile, Tuple.Create(Owner, ImageUrl, Index, filePath));
             return;
         }
         if (File.Exists(filePath) && new FileInfo(filePath).Length > 0)
@@ -89,26 +89,26 @@ public static partial class RemoteRequests
             {
                 // Registering the name here lets later calls in this session take the faster path
                 // above and skip the age check.
-                if (!AppContext.eog().jsu().Contains(fileName))
-                    AppContext.eog().jsu().Add(fileName);
-                AnalyticsTracker.caq(NotificationKind.Profile, Tuple.Create(Owner, ImageUrl, Index, filePath));
+                if (!AppContext.GetInstance().jsu().Contains(fileName))
+                    AppContext.GetInstance().jsu().Add(fileName);
+                AnalyticsTracker.Track(NotificationKind.Profile, Tuple.Create(Owner, ImageUrl, Index, filePath));
                 return;
             }
         }
-        Logger.amf("DownloadHeadRequest");
+        Logger.Debug("DownloadHeadRequest");
         // No CloseLoadding is raised anywhere in this method, so a loading indicator opened here
         // is left to the receiver of the Profile notification or to the caller.
         if (ShowLoading)
-            EventBus.eip(AppEvent.OpenLoadding, Owner);
+            EventBus.Publish(AppEvent.OpenLoadding, Owner);
         try
         {
             using (var client = new ApiClient())
             {
                 client.Encoding = Encoding.UTF8;
-                client.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                client.Headers.Add(StringTable.ber(-239679628), Token);
-                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.eog().Version + ";" + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
-                var result = await client.cht(StringTable.ber(-239675535) + HttpUtility.UrlEncode(ImageUrl));
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), Token);
+                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.GetInstance().Version + ";" + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
+                var result = await client.DownloadDataTaskAsync(StringTable.Get(-239675535) + HttpUtility.UrlEncode(ImageUrl));
                 if (result != null && result.Count() > 0)
                 {
                     try
@@ -158,9 +158,9 @@ public static partial class RemoteRequests
                         }
                     }
                     catch (Exception ex) { }
-                    if (!AppContext.eog().jsu().Contains(fileName))
-                        AppContext.eog().jsu().Add(fileName);
-                    AnalyticsTracker.caq(NotificationKind.Profile, Tuple.Create(Owner, ImageUrl, Index, filePath));
+                    if (!AppContext.GetInstance().jsu().Contains(fileName))
+                        AppContext.GetInstance().jsu().Add(fileName);
+                    AnalyticsTracker.Track(NotificationKind.Profile, Tuple.Create(Owner, ImageUrl, Index, filePath));
                 }
             }
         }
@@ -170,16 +170,16 @@ public static partial class RemoteRequests
             // reading the status code.
             if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf("401") >= 0)
             {
-                Logger.amf("Authorization failed-471");
-                jrr();
+                Logger.Debug("Authorization failed-471");
+                BroadcastLogout();
                 return;
             }
-            Logger.amf(ex.Message + "," + ex.StackTrace);
+            Logger.Debug(ex.Message + "," + ex.StackTrace);
         }
-        catch (Exception ex) { Logger.amf(ex.Message + "," + ex.StackTrace); }
+        catch (Exception ex) { Logger.Debug(ex.Message + "," + ex.StackTrace); }
         finally
         {
-            Logger.amf("DownloadHeadRequest");
+            Logger.Debug("DownloadHeadRequest");
         }
     }
 
@@ -210,51 +210,51 @@ public static partial class RemoteRequests
     /// the update is applied locally and success is raised without a network call. Otherwise the
     /// profile is fetched and the update is merged into the response.
     /// </summary>
-    private static async void MeInfoRequest(ProfileUpdate UserUpdate, object Context, string Token)
+    public static async void MeInfoRequest(ProfileUpdate UserUpdate, object Context, string Token)
     {
         try
         {
-            if (AppContext.eog().jsr() != null)
-                if (AppContext.eog().jsr().jjq.HasValue && UserUpdate != null)
-                    if (AppContext.eog().jsr()?.jix != null && !string.IsNullOrEmpty(UserUpdate.Code) && !string.IsNullOrEmpty(UserUpdate.Color))
+            if (AppContext.GetInstance().GetLoginUser() != null)
+                if (AppContext.GetInstance().GetLoginUser().jjq.HasValue && UserUpdate != null)
+                    if (AppContext.GetInstance().GetLoginUser()?.jix != null && !string.IsNullOrEmpty(UserUpdate.Code) && !string.IsNullOrEmpty(UserUpdate.Color))
                     {
-                        AppContext.eog().jsr().jix.Code = UserUpdate.Code;
-                        AppContext.eog().jsr().jix.Color = UserUpdate.Color;
-                        AppContext.eog().jsr().jix.Name = UserUpdate.Name;
-                        AppContext.eog().jsr().jix.jff = UserUpdate.jff;
-                        Logger.amh("CodeColor:::::::::::" + AppContext.eog().jsr().jix.Code);
+                        AppContext.GetInstance().GetLoginUser().jix.Code = UserUpdate.Code;
+                        AppContext.GetInstance().GetLoginUser().jix.Color = UserUpdate.Color;
+                        AppContext.GetInstance().GetLoginUser().jix.Name = UserUpdate.Name;
+                        AppContext.GetInstance().GetLoginUser().jix.jff = UserUpdate.jff;
+                        Logger.amh("CodeColor:::::::::::" + AppContext.GetInstance().GetLoginUser().jix.Code);
                         // A synthetic 2000 response wraps the cached profile, so subscribers
                         // cannot tell it apart from a server reply.
-                        var r = new ResultCodeResponse { Code = "2000", jez = 2000, Msg = string.Empty, jfa = AppContext.eog().jsr() };
-                        EventBus.eip(AppEvent.MeInfoSuccess, r);
-                        EventBus.eip(AppEvent.UserInfoSuccess, Tuple.Create(r, Context));
+                        var r = new ResultCodeResponse { Code = "2000", CodeNumber = 2000, Msg = string.Empty, jfa = AppContext.GetInstance().GetLoginUser() };
+                        EventBus.Publish(AppEvent.MeInfoSuccess, r);
+                        EventBus.Publish(AppEvent.UserInfoSuccess, Tuple.Create(r, Context));
                         return;
                     }
         }
         catch (Exception ex) { }
         // Context is checked only here, so the local path above can raise UserInfoSuccess with a
         // null Context.
-        if (StringHelper.bfn(Token) || Context == null)
+        if (StringHelper.IsNullOrEmpty(Token) || Context == null)
             return;
-        Logger.amf("MeInfoRequest");
+        Logger.Debug("MeInfoRequest");
         try
         {
             using (var client = new ApiClient())
             {
                 client.Encoding = Encoding.UTF8;
-                client.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                client.Headers.Add(StringTable.ber(-239679628), Token);
-                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.eog().Version + ";" + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
-                var s = await client.cho(StringTable.ber(-239676266));
-                if (StringHelper.bfn(s))
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), Token);
+                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.GetInstance().Version + ";" + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
+                var s = await client.DownloadStringTaskAsync(StringTable.Get(-239676266));
+                if (StringHelper.IsNullOrEmpty(s))
                 {
-                    EventBus.eip(AppEvent.LoginFailed, Tuple.Create(StringTable.ber(-239674586), StringTable.ber(-239676323)));
+                    EventBus.Publish(AppEvent.LoginFailed, Tuple.Create(StringTable.Get(-239674586), StringTable.Get(-239676323)));
                     return;
                 }
-                Logger.amf("MeInfoRequest" + s);
+                Logger.Debug("MeInfoRequest" + s);
                 Logger.amh("MeInfoRequest" + s);
                 var r = JsonConvert.DeserializeObject<ResultCodeResponse>(s);
-                if (r.jez == 2000)
+                if (r.CodeNumber == 2000)
                 {
                     if (UserUpdate != null)
                     {
@@ -269,19 +269,19 @@ public static partial class RemoteRequests
                             Logger.amh("CodeColor:::::::::::" + r.jfa.jix.Code);
                         }
                     }
-                    AppContext.eog().eog(r.jfa);
-                    EventBus.eip(AppEvent.MeInfoSuccess, r);
-                    EventBus.eip(AppEvent.UserInfoSuccess, Tuple.Create(r, Context));
+                    AppContext.GetInstance().eog(r.jfa);
+                    EventBus.Publish(AppEvent.MeInfoSuccess, r);
+                    EventBus.Publish(AppEvent.UserInfoSuccess, Tuple.Create(r, Context));
                 }
                 else
                 {
-                    // Codes handled by dhv end the request silently, with no failure event.
-                    if (dhv(r.jez))
+                    // Codes that HandleErrorCode takes end the request silently, with no failure event.
+                    if (HandleErrorCode(r.CodeNumber))
                         return;
-                    if (StringHelper.bfn(r.Msg))
-                        EventBus.eip(AppEvent.MeInfoFailed, Tuple.Create(StringTable.ber(-239676405), StringTable.ber(-239679897)));
+                    if (StringHelper.IsNullOrEmpty(r.Msg))
+                        EventBus.Publish(AppEvent.MeInfoFailed, Tuple.Create(StringTable.Get(-239676405), StringTable.Get(-239679897)));
                     else
-                        EventBus.eip(AppEvent.MeInfoFailed, Tuple.Create(StringTable.ber(-239676405), r.Msg));
+                        EventBus.Publish(AppEvent.MeInfoFailed, Tuple.Create(StringTable.Get(-239676405), r.Msg));
                 }
             }
         }
@@ -289,21 +289,21 @@ public static partial class RemoteRequests
         {
             if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf("401") >= 0)
             {
-                Logger.amf("Authorization failed-471");
-                jrr();
+                Logger.Debug("Authorization failed-471");
+                BroadcastLogout();
                 return;
             }
-            EventBus.eip(AppEvent.LoginFailed, Tuple.Create(StringTable.ber(-239674586), ex.Message));
+            EventBus.Publish(AppEvent.LoginFailed, Tuple.Create(StringTable.Get(-239674586), ex.Message));
             Logger.amh(ex.Message + "," + ex.StackTrace);
         }
         catch (Exception ex) { Logger.amh(ex.Message + "," + ex.StackTrace); }
         finally
         {
-            Logger.amf("MeInfoRequest");
+            Logger.Debug("MeInfoRequest");
         }
     }
 
-    private static async Task<bool> GetUserStateOptions(string Token)
+    public static async Task<bool> GetUserStateOptions(string Token)
     {
         if (string.IsNullOrEmpty(Token))
             return false;
@@ -312,21 +312,21 @@ public static partial class RemoteRequests
             using (var client = new ApiClient())
             {
                 client.Encoding = Encoding.UTF8;
-                client.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                client.Headers.Add(StringTable.ber(-239679628), Token);
-                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.eog().Version + ";" + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
-                var s = await client.cho(StringTable.ber(-239676939));
-                if (StringHelper.bfn(s))
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), Token);
+                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.GetInstance().Version + ";" + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
+                var s = await client.DownloadStringTaskAsync(StringTable.Get(-239676939));
+                if (StringHelper.IsNullOrEmpty(s))
                     return false;
-                Logger.amf("GetUserStateOptionsRequest" + s);
+                Logger.Debug("GetUserStateOptionsRequest" + s);
                 var r = JsonConvert.DeserializeObject<UserStateResponse>(s);
                 // An empty or unparsable body, or a code other than 2000, returns false with no
                 // event and no log of the cause.
                 if (r != null && r.jhj == 2000)
                 {
                     // Stores the options list; jhk being null passes null through.
-                    AppContext.eog().eog(r.jhk?.jkf);
-                    EventBus.eip(AppEvent.UserStateOptions, AppContext.eog().jsw());
+                    AppContext.GetInstance().eog(r.jhk?.jkf);
+                    EventBus.Publish(AppEvent.UserStateOptions, AppContext.GetInstance().jsw());
                     return true;
                 }
                 else
@@ -340,49 +340,49 @@ public static partial class RemoteRequests
         return false;
     }
 
-    private static async void InviteChatroomRequest(string Token, string RoomId, MemberListResponse Request, object Owner)
+    public static async void InviteChatroomRequest(string Token, string RoomId, MemberListResponse Request, object Owner)
     {
         // Nothing is sent for an empty member list or missing Owner, and no loading indicator is
         // shown, so no CloseLoadding is owed.
-        if (StringHelper.bfn(Token) || StringHelper.bfn(RoomId) || Request == null || Request.Members == null || Request.Members.Count <= 0 || Owner == null)
+        if (StringHelper.IsNullOrEmpty(Token) || StringHelper.IsNullOrEmpty(RoomId) || Request == null || Request.Members == null || Request.Members.Count <= 0 || Owner == null)
             return;
-        Logger.amf("InviteChatroomRequest");
-        EventBus.eip(AppEvent.OpenLoadding, Owner);
+        Logger.Debug("InviteChatroomRequest");
+        EventBus.Publish(AppEvent.OpenLoadding, Owner);
         try
         {
             using (var client = new ApiClient())
             {
                 client.Encoding = Encoding.UTF8;
-                client.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                client.Headers.Add(StringTable.ber(-239679628), Token);
-                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.eog().Version + ";" + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), Token);
+                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.GetInstance().Version + ";" + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
                 // The member list is posted as JSON to the room's "/State" endpoint.
-                var s = await client.chi(StringTable.ber(-239681060) + RoomId + "/State", StringTable.ber(-239680719),
+                var s = await client.UploadStringTaskAsync(StringTable.Get(-239681060) + RoomId + "/State", StringTable.Get(-239680719),
                     Newtonsoft.Json.JsonConvert.SerializeObject(Request));
-                if (StringHelper.bfn(s))
+                if (StringHelper.IsNullOrEmpty(s))
                 {
-                    EventBus.eip(AppEvent.InviteChatroomFailed, Tuple.Create(StringTable.ber(-239718648), StringTable.ber(-239718631)));
+                    EventBus.Publish(AppEvent.InviteChatroomFailed, Tuple.Create(StringTable.Get(-239718648), StringTable.Get(-239718631)));
                     return;
                 }
-                Logger.amf("InviteChatroomRequest" + s);
+                Logger.Debug("InviteChatroomRequest" + s);
                 var r = JsonConvert.DeserializeObject<InviteResponse>(s);
                 // The non-null check on r used elsewhere is absent here; a body that deserializes
                 // to null throws and lands in the general catch, which logs it.
                 if (r.jhl == 2000)
                 {
-                    EventBus.eip(AppEvent.InviteChatroomSuccess, r.jhm);
-                    // On success the dhv overload is called with the returned jmc, the Owner and
+                    EventBus.Publish(AppEvent.InviteChatroomSuccess, r.jhm);
+                    // On success FetchChatroom is called with the returned room id, the Owner and
                     // two true flags.
-                    dhv(Token, r.jhm?.jmc, Owner, true, true);
+                    FetchChatroom(Token, r.jhm?.Tid, Owner, true, true);
                 }
                 else
                 {
-                    if (dhv(r.jhl))
+                    if (HandleErrorCode(r.jhl))
                         return;
-                    if (StringHelper.bfn(r.Msg))
-                        EventBus.eip(AppEvent.InviteChatroomFailed, Tuple.Create(StringTable.ber(-239718648), StringTable.ber(-239718708)));
+                    if (StringHelper.IsNullOrEmpty(r.Msg))
+                        EventBus.Publish(AppEvent.InviteChatroomFailed, Tuple.Create(StringTable.Get(-239718648), StringTable.Get(-239718708)));
                     else
-                        EventBus.eip(AppEvent.InviteChatroomFailed, Tuple.Create(StringTable.ber(-239718648), r.Msg));
+                        EventBus.Publish(AppEvent.InviteChatroomFailed, Tuple.Create(StringTable.Get(-239718648), r.Msg));
                     return;
                 }
             }
@@ -391,19 +391,19 @@ public static partial class RemoteRequests
         {
             if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf("401") >= 0)
             {
-                Logger.amf("Authorization failed-471");
-                jrr();
+                Logger.Debug("Authorization failed-471");
+                BroadcastLogout();
                 return;
             }
-            Logger.amf(ex.Message + "," + ex.StackTrace);
+            Logger.Debug(ex.Message + "," + ex.StackTrace);
         }
-        catch (Exception ex) { Logger.amf(ex.Message + "," + ex.StackTrace); }
+        catch (Exception ex) { Logger.Debug(ex.Message + "," + ex.StackTrace); }
         finally
         {
-            Logger.amf("InviteChatroomRequest");
+            Logger.Debug("InviteChatroomRequest");
             // Raised in finally so every path that opened the indicator closes it, including the
             // early returns and the 401 handling.
-            EventBus.eip(AppEvent.CloseLoadding, Owner);
+            EventBus.Publish(AppEvent.CloseLoadding, Owner);
         }
     }
 
@@ -411,29 +411,29 @@ public static partial class RemoteRequests
     /// Unlike the methods above this returns Task, so callers may await completion; outcomes still
     /// arrive as events carrying Owner.
     /// </summary>
-    private static async Task RemoteRequest(string Token, string Key, object Owner)
+    public static async Task RemoteRequest(string Token, string Key, object Owner)
     {
-        if (StringHelper.bfn(Token) || StringHelper.bfn(Key) || Owner == null)
+        if (StringHelper.IsNullOrEmpty(Token) || StringHelper.IsNullOrEmpty(Key) || Owner == null)
             return;
-        Logger.amf("StartRemoteRequest");
-        EventBus.eip(AppEvent.OpenLoadding, Owner);
+        Logger.Debug("StartRemoteRequest");
+        EventBus.Publish(AppEvent.OpenLoadding, Owner);
         try
         {
             using (var client = new ApiClient())
             {
                 client.Encoding = Encoding.UTF8;
-                client.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                client.Headers.Add(StringTable.ber(-239679628), Token);
-                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.eog().Version + ";" + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
+                client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                client.Headers.Add(StringTable.Get(-239679628), Token);
+                client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.GetInstance().Version + ";" + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
                 var body = JsonConvert.SerializeObject(new Payload<string>(Key));
                 // The key is sent twice, URL-encoded in the path and as the JSON payload body.
-                var s = await client.chi(StringTable.ber(-239719246) + HttpUtility.UrlEncode(Key), StringTable.ber(-239680719), body);
-                if (StringHelper.bfn(s))
+                var s = await client.UploadStringTaskAsync(StringTable.Get(-239719246) + HttpUtility.UrlEncode(Key), StringTable.Get(-239680719), body);
+                if (StringHelper.IsNullOrEmpty(s))
                 {
-                    EventBus.eip(AppEvent.RemoteRequestFailed, Tuple.Create(StringTable.ber(-239718648), StringTable.ber(-239718631), Owner));
+                    EventBus.Publish(AppEvent.RemoteRequestFailed, Tuple.Create(StringTable.Get(-239718648), StringTable.Get(-239718631), Owner));
                     return;
                 }
-                Logger.amf("StartRemoteRequest" + s);
+                Logger.Debug("StartRemoteRequest" + s);
                 var r = JsonConvert.DeserializeObject<RemoteResponse>(s);
                 if (r.jhz == 2000)
                 {
@@ -441,16 +441,16 @@ public static partial class RemoteRequests
                     {
                         // Dictionary.Add throws on a duplicate key; the catch keeps the first
                         // stored entry, and success is still raised with the new jee value.
-                        AppContext.eog().jta().Add(Key, new Tuple<string, bool>(r.jia?.jee, false));
+                        AppContext.GetInstance().jta().Add(Key, new Tuple<string, bool>(r.jia?.jee, false));
                     }
                     catch (Exception ex) { }
-                    EventBus.eip(AppEvent.RemoteRequestSuccess, Tuple.Create(Key, r.jia?.jee, Owner));
+                    EventBus.Publish(AppEvent.RemoteRequestSuccess, Tuple.Create(Key, r.jia?.jee, Owner));
                 }
                 else
                 {
                     // The server Msg is passed on even when empty, unlike the fallback text used
                     // elsewhere.
-                    EventBus.eip(AppEvent.RemoteRequestFailed, Tuple.Create(StringTable.ber(-239718648), r.Msg, Owner));
+                    EventBus.Publish(AppEvent.RemoteRequestFailed, Tuple.Create(StringTable.Get(-239718648), r.Msg, Owner));
                 }
             }
         }
@@ -458,18 +458,18 @@ public static partial class RemoteRequests
         {
             if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf("401") >= 0)
             {
-                Logger.amf("Authorization failed-471");
-                jrr();
+                Logger.Debug("Authorization failed-471");
+                BroadcastLogout();
                 return;
             }
-            Logger.amf(ex.Message + "," + ex.StackTrace);
+            Logger.Debug(ex.Message + "," + ex.StackTrace);
         }
-        catch (Exception ex) { Logger.amf(ex.Message + "," + ex.StackTrace); }
+        catch (Exception ex) { Logger.Debug(ex.Message + "," + ex.StackTrace); }
         finally
         {
             // Logs "EndRemoteRequest" where the other methods repeat the start text.
-            Logger.amf("EndRemoteRequest");
-            EventBus.eip(AppEvent.CloseLoadding, Owner);
+            Logger.Debug("EndRemoteRequest");
+            EventBus.Publish(AppEvent.CloseLoadding, Owner);
         }
     }
 }

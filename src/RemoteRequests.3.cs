@@ -5,10 +5,8 @@ using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Web;
-using AsyncCompatLib;
 using Newtonsoft.Json;
 using App.Chat;
-using ValteTec.Utils;
 
 public static partial class RemoteRequests {
     #region GetUserListBulk
@@ -17,7 +15,7 @@ public static partial class RemoteRequests {
         if (string.IsNullOrEmpty(lang) || string.IsNullOrEmpty(name) || key == null) {
             return;
         }
-        Logger.DebugLogger("GetUserListBulkAsync开始调用");
+        Logger.Debug("GetUserListBulkAsync开始调用");
         try {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
@@ -26,13 +24,13 @@ public static partial class RemoteRequests {
                 // The user agent is rebuilt for every request. When GetVersionInfo() returns null,
                 // the revision segment is empty. For example, version "1.2" gives
                 // "ValteTec_Win_1.2_R_B87_IOS".
-                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.Current.Version + "_R" + AppContext.Current.GetVersionInfo()?.Revision + "_B87_IOS";
+                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 var parameterString = JsonConvert.SerializeObject(new JsonPayload<string>(name));
                 string result = await webClient.UploadStringTaskAsync(UrlConst.QUERY_USER_LIST, "POST", parameterString);
                 // An empty response publishes nothing, so a subscriber waiting on this key gets
                 // neither event.
                 if (!string.IsNullOrEmpty(result)) {
-                    Logger.DebugLogger("响应信息GetUserListBulkAsync:" + result);
+                    Logger.Debug("响应信息GetUserListBulkAsync:" + result);
                     var responsePackage = JsonConvert.DeserializeObject<GetUserListBulkResponse>(result);
                     // Code 2000 is the only value treated as success. Every other code, including
                     // a missing one, publishes the failure event with the server message.
@@ -54,18 +52,18 @@ public static partial class RemoteRequests {
             // USER_TOKEN_EXPIRE, and that signs the user out. Any other web error is only logged,
             // and the caller gets no event.
             if (!string.IsNullOrEmpty(exception.Message) && exception.Message.IndexOf(UrlConst.USER_TOKEN_EXPIRE) >= 0) {
-                Logger.DebugLogger(UrlConst.USER_TOKEN_EXPIRE);
-                AssitantGoOut();
+                Logger.Debug(UrlConst.USER_TOKEN_EXPIRE);
+                BroadcastLogout();
             }
             else {
-                Logger.DebugLogger(exception.Message + "堆栈" + exception.StackTrace);
+                Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
             }
         }
         catch (Exception exception) {
-            Logger.DebugLogger(exception.Message + "堆栈" + exception.StackTrace);
+            Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
         }
         finally {
-            Logger.DebugLogger("GetUserListBulkAsync结束");
+            Logger.Debug("GetUserListBulkAsync结束");
         }
     }
     #endregion
@@ -79,13 +77,13 @@ public static partial class RemoteRequests {
         if (userNames == null || userNames.Count <= 0) {
             return;
         }
-        Logger.DebugLogger("GetUserInfoAsync开始调用");
+        Logger.Debug("GetUserInfoAsync开始调用");
         try {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
                 webClient.Headers.Add("AppToken", lang);
-                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.Current.Version + "_R" + AppContext.Current.GetVersionInfo()?.Revision + "_B87_IOS";
+                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 // All names are joined with commas and encoded as one query value. For example,
                 // ["a","b"] is sent as userList=a%2cb.
                 string result = await webClient.DownloadStringTaskAsync(UrlConst.QUERY_USER_INFO + "?userList=" + HttpUtility.UrlEncode(string.Join(",", userNames.ToArray())));
@@ -93,7 +91,7 @@ public static partial class RemoteRequests {
                     EventBus.Publish(AppEvent.UserInfoFailed, System.Tuple.Create(UrlConst.QUERY_USER_INFO, Constant.ERROR_NET_FAILED, key));
                     return;
                 }
-                Logger.DebugLogger("响应信息GetUserInfoAsync:" + result);
+                Logger.Debug("响应信息GetUserInfoAsync:" + result);
                 var info = JsonConvert.DeserializeObject<UserInfoResponse5>(result);
                 if (info.Code == 2000) {
                     if (info.Result?.UserStates != null && info.Result?.UserStates.Count > 0) {
@@ -105,8 +103,8 @@ public static partial class RemoteRequests {
                     }
                 }
                 else {
-                    // A failure whose code is null or zero ends silently, with no failure event.
-                    if (IsIntNullOrZero(info.Code)) {
+                    // A failure code that HandleErrorCode takes ends silently, with no failure event.
+                    if (HandleErrorCode(info.Code)) {
                         return;
                     }
                     // Without a server message, the fixed ERROR_GET_USER_LIST_FAILED text is shown
@@ -122,17 +120,17 @@ public static partial class RemoteRequests {
         }
         catch (WebException exception) {
             if (!string.IsNullOrEmpty(exception.Message) && exception.Message.IndexOf(UrlConst.USER_TOKEN_EXPIRE) >= 0) {
-                Logger.DebugLogger(UrlConst.USER_TOKEN_EXPIRE);
-                AssitantGoOut();
+                Logger.Debug(UrlConst.USER_TOKEN_EXPIRE);
+                BroadcastLogout();
             }
             else {
-                Logger.DebugLogger(exception.Message + "堆栈" + exception.StackTrace);
+                Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
             }
         }
         catch (Exception) {
         }
         finally {
-            Logger.DebugLogger("GetUserInfoAsync结束");
+            Logger.Debug("GetUserInfoAsync结束");
         }
     }
     #endregion
@@ -146,19 +144,19 @@ public static partial class RemoteRequests {
         if (StringHelper.IsNullOrEmpty(lang) || groupSet == null || key == null) {
             return;
         }
-        Logger.DebugLogger("ModifyGroupAsync开始调用");
+        Logger.Debug("ModifyGroupAsync开始调用");
         try {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
                 webClient.Headers.Add("AppToken", lang);
-                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.Current.Version + "_R" + AppContext.Current.GetVersionInfo()?.Revision + "_B87_IOS";
+                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 string result = await webClient.UploadStringTaskAsync(UrlConst.MODIFY_GROUP, "POST", JsonConvert.SerializeObject(groupSet));
                 if (StringHelper.IsNullOrEmpty(result)) {
                     EventBus.Publish(AppEvent.ModifyGroupFailed, System.Tuple.Create(Constant.ERROR_NET_FAILED, Constant.ERROR_GET_USER_LIST_FAILED));
                     return;
                 }
-                Logger.DebugLogger("响应信息ModifyGroupAsync:" + result);
+                Logger.Debug("响应信息ModifyGroupAsync:" + result);
                 var groupResponse = JsonConvert.DeserializeObject<ModifyGroupResponse>(result);
                 if (groupResponse.Code == 2000) {
                     // Code 2000 alone is not enough here. The result must also report IsSuccess,
@@ -188,7 +186,7 @@ public static partial class RemoteRequests {
                     }
                 }
                 else {
-                    if (IsIntNullOrZero(groupResponse.Code)) {
+                    if (HandleErrorCode(groupResponse.Code)) {
                         return;
                     }
                     if (StringHelper.IsNullOrEmpty(groupResponse.Msg)) {
@@ -202,18 +200,18 @@ public static partial class RemoteRequests {
         }
         catch (WebException exception) {
             if (!string.IsNullOrEmpty(exception.Message) && exception.Message.IndexOf(UrlConst.USER_TOKEN_EXPIRE) >= 0) {
-                Logger.DebugLogger(UrlConst.USER_TOKEN_EXPIRE);
-                AssitantGoOut();
+                Logger.Debug(UrlConst.USER_TOKEN_EXPIRE);
+                BroadcastLogout();
             }
             else {
-                Logger.DebugLogger(exception.Message + "堆栈" + exception.StackTrace);
+                Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
             }
         }
         catch (Exception exception) {
-            Logger.DebugLogger(exception.Message + "堆栈" + exception.StackTrace);
+            Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
         }
         finally {
-            Logger.DebugLogger("ModifyGroupAsync结束");
+            Logger.Debug("ModifyGroupAsync结束");
         }
     }
     #endregion
@@ -224,7 +222,7 @@ public static partial class RemoteRequests {
         if (StringHelper.IsNullOrEmpty(lang) || key == null) {
             return;
         }
-        Logger.DebugLogger("GetAutoResponseAsync开始调用");
+        Logger.Debug("GetAutoResponseAsync开始调用");
         // The loading indicator opens only after the argument checks pass. The finally block
         // closes it on every later path, including early returns and exceptions.
         EventBus.Publish(AppEvent.OpenLoadding, key);
@@ -233,7 +231,7 @@ public static partial class RemoteRequests {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
                 webClient.Headers.Add("AppToken", lang);
-                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.Current.Version + "_R" + AppContext.Current.GetVersionInfo()?.Revision + "_B87_IOS";
+                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 // The encoded message is appended directly to GET_AUTO_RESPONSE, so that constant
                 // must already end where the query value begins.
                 string result = await webClient.DownloadStringTaskAsync(UrlConst.GET_AUTO_RESPONSE + HttpUtility.UrlEncode(msg));
@@ -241,7 +239,7 @@ public static partial class RemoteRequests {
                     EventBus.Publish(AppEvent.SearchAutoBotFailed, System.Tuple.Create(Constant.SEARCH_AUTO_BOT_ERROR_RESULT_NULL, Constant.ERROR_NET_FAILED));
                     return;
                 }
-                Logger.DebugLogger(result);
+                Logger.Debug(result);
                 var responsPackage = JsonConvert.DeserializeObject<SearchAutoBotResponse>(result);
 
                 if (responsPackage.Code == 2000) {
@@ -249,7 +247,7 @@ public static partial class RemoteRequests {
                     EventBus.Publish(AppEvent.SearchAutoBotSuccess, System.Tuple.Create(key, responsPackage));
                 }
                 else {
-                    if (IsIntNullOrZero(responsPackage.Code)) {
+                    if (HandleErrorCode(responsPackage.Code)) {
                         return;
                     }
                     if (StringHelper.IsNullOrEmpty(responsPackage.Msg)) {
@@ -263,21 +261,21 @@ public static partial class RemoteRequests {
         }
         catch (WebException exception) {
             if (!string.IsNullOrEmpty(exception.Message) && exception.Message.IndexOf(UrlConst.USER_TOKEN_EXPIRE) >= 0) {
-                Logger.DebugLogger(UrlConst.USER_TOKEN_EXPIRE);
-                AssitantGoOut();
+                Logger.Debug(UrlConst.USER_TOKEN_EXPIRE);
+                BroadcastLogout();
             }
             else {
                 // Of all these calls, only this one also reports non-token web errors to the
                 // interface, because the loading view is waiting for an answer.
                 EventBus.Publish(AppEvent.SearchAutoBotFailed, System.Tuple.Create(Constant.ERROR_NET_FAILED, exception.Message));
-                Logger.DebugLogger(exception.Message + "堆栈" + exception.StackTrace);
+                Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
             }
         }
         catch (Exception exception) {
-            Logger.DebugLogger(exception.Message + "堆栈" + exception.StackTrace);
+            Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
         }
         finally {
-            Logger.DebugLogger("GetAutoResponseAsync结束");
+            Logger.Debug("GetAutoResponseAsync结束");
             EventBus.Publish(AppEvent.CloseLoadding, key);
         }
     }
@@ -294,13 +292,13 @@ public static partial class RemoteRequests {
         if (string.IsNullOrEmpty(lang) || key == null) {
             return;
         }
-        Logger.DebugLogger("OnResponsKLogIdAsync开始调用");
+        Logger.Debug("OnResponsKLogIdAsync开始调用");
         try {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
                 webClient.Headers.Add("AppToken", lang);
-                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.Current.Version + "_R" + AppContext.Current.GetVersionInfo()?.Revision + "_B87_IOS";
+                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 var parameterString = JsonConvert.SerializeObject(new FetchDetailRequest() {
                     KlogId = klogId
                 });
@@ -310,20 +308,20 @@ public static partial class RemoteRequests {
                     return;
                 }
                 var responsePackage = JsonConvert.DeserializeObject<FetchDetailResponse>(result);
-                // This returns early only when the code is not 2000 and is also null or zero.
+                // This returns early only when the code is not 2000 and HandleErrorCode takes it.
                 // Every other response, failures included, falls through and is logged.
-                if (responsePackage.Code != 2000 && IsIntNullOrZero(responsePackage.Code)) {
+                if (responsePackage.Code != 2000 && HandleErrorCode(responsePackage.Code)) {
                     return;
                 }
-                Logger.DebugLogger("响应信息OnResponsKLogIdAsync:" + result);
+                Logger.Debug("响应信息OnResponsKLogIdAsync:" + result);
                 // The response is written to both the general log and the id log.
                 Logger.LogIdDebug("响应信息OnResponsKLogIdAsync:" + result);
             }
         }
         catch (WebException exception) {
             if (!string.IsNullOrEmpty(exception.Message) && exception.Message.IndexOf(UrlConst.USER_TOKEN_EXPIRE) >= 0) {
-                Logger.DebugLogger(UrlConst.USER_TOKEN_EXPIRE);
-                AssitantGoOut();
+                Logger.Debug(UrlConst.USER_TOKEN_EXPIRE);
+                BroadcastLogout();
             }
             else {
                 Logger.LogIdDebug(exception.Message + "堆栈" + exception.StackTrace);
@@ -333,7 +331,7 @@ public static partial class RemoteRequests {
             Logger.LogIdDebug(exception.Message + "堆栈" + exception.StackTrace);
         }
         finally {
-            Logger.DebugLogger("OnResponsKLogIdAsync结束");
+            Logger.Debug("OnResponsKLogIdAsync结束");
         }
     }
 
@@ -348,18 +346,18 @@ public static partial class RemoteRequests {
         if (StringHelper.IsNullOrEmpty(lang) || StringHelper.IsNullOrEmpty(talkId) || key == null) {
             return;
         }
-        Logger.DebugLogger("FetchLastReadTalkAsync开始调用");
+        Logger.Debug("FetchLastReadTalkAsync开始调用");
         try {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
                 webClient.Headers.Add("AppToken", lang);
-                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.Current.Version + "_R" + AppContext.Current.GetVersionInfo()?.Revision + "_B87_IOS";
+                webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 // FETCH_LAST_READ_TALK_SUFFIX is appended after the talkId value, so it must begin
                 // a new query part.
                 var result = await webClient.DownloadStringTaskAsync(UrlConst.FETCH_LAST_READ_TALK + "?talkId=" + talkId + UrlConst.FETCH_LAST_READ_TALK_SUFFIX);
                 // The response is logged before the empty check, so empty replies are logged too.
-                Logger.DebugLogger("响应信息FetchLastReadTalkAsync:" + result);
+                Logger.Debug("响应信息FetchLastReadTalkAsync:" + result);
                 if (StringHelper.IsNullOrEmpty(result)) {
                     return;
                 }
@@ -372,18 +370,18 @@ public static partial class RemoteRequests {
         }
         catch (WebException exception) {
             if (!string.IsNullOrEmpty(exception.Message) && exception.Message.IndexOf(UrlConst.USER_TOKEN_EXPIRE) >= 0) {
-                Logger.DebugLogger(UrlConst.USER_TOKEN_EXPIRE);
-                AssitantGoOut();
+                Logger.Debug(UrlConst.USER_TOKEN_EXPIRE);
+                BroadcastLogout();
             }
             else {
-                Logger.DebugLogger(exception.Message + "堆栈" + exception.StackTrace);
+                Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
             }
         }
         catch (Exception exception) {
-            Logger.DebugLogger(exception.Message + "堆栈" + exception.StackTrace);
+            Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
         }
         finally {
-            Logger.DebugLogger("FetchLastReadTalkAsync结束");
+            Logger.Debug("FetchLastReadTalkAsync结束");
         }
     }
 
@@ -430,7 +428,7 @@ public static partial class RemoteRequests {
             catch (Exception exception) {
                 // Failures are only logged, so instance or method can be left null, or set while
                 // later checks failed. Users of these fields must check them first.
-                Logger.DebugLogger(exception.Message, exception.StackTrace);
+                Logger.Debug(exception.Message, exception.StackTrace);
             }
         }
     }

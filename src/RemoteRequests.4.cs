@@ -16,11 +16,11 @@ public static partial class RemoteRequests
     /// </summary>
     public static async void LoadUserInfo(string token, object userContext, string keyword)
     {
-        if (StringHelper.bfn(token) || userContext == null)
+        if (StringHelper.IsNullOrEmpty(token) || userContext == null)
         {
             return;
         }
-        Logger.amf(StringTable.ber(-239677169));
+        Logger.Debug(StringTable.Get(-239677169));
         try
         {
             using (var wc = new ApiClient())
@@ -30,30 +30,30 @@ public static partial class RemoteRequests
                 // in this class sends the same header set.
                 wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
                 wc.Headers.Add("Authorization", token);
-                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.eog().Version + "/Android/" + AppContext.eog().jsr()?.jir + "/MC0";
-                string result = await wc.cho(StringTable.ber(-239676471) + HttpUtility.UrlEncode(keyword) + StringTable.ber(-239677162)).ConfigureAwait(true);
-                if (StringHelper.bfn(result))
+                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.GetInstance().Version + "/Android/" + AppContext.GetInstance().GetLoginUser()?.PcId + "/MC0";
+                string result = await wc.DownloadStringTaskAsync(StringTable.Get(-239676471) + HttpUtility.UrlEncode(keyword) + StringTable.Get(-239677162)).ConfigureAwait(true);
+                if (StringHelper.IsNullOrEmpty(result))
                 {
-                    EventBus.eip(AppEvent.UserInfoFailed, Tuple.Create("Tip", StringTable.ber(-239679783), userContext));
+                    EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create("Tip", StringTable.Get(-239679783), userContext));
                     return;
                 }
-                Logger.amf("获取用户信息GetUserInfo Result: " + result);
+                Logger.Debug("获取用户信息GetUserInfo Result: " + result);
                 UserInfoResponse4 ri = JsonConvert.DeserializeObject<UserInfoResponse4>(result);
                 // Code 2000 is success and publishes ri.joj.jae together with the caller's
-                // context; any other code goes to dhv first.
+                // context; any other code goes to HandleErrorCode first.
                 if (ri.joi == 2000)
                 {
-                    EventBus.eip(AppEvent.UserProfileBgSuccess, Tuple.Create(userContext, ri.joj.jae));
+                    EventBus.Publish(AppEvent.UserProfileBgSuccess, Tuple.Create(userContext, ri.joj.jae));
                 }
-                else if (!dhv(ri.joi))
+                else if (!HandleErrorCode(ri.joi))
                 {
-                    if (StringHelper.bfn(ri.Msg))
+                    if (StringHelper.IsNullOrEmpty(ri.Msg))
                     {
-                        EventBus.eip(AppEvent.UserInfoFailed, Tuple.Create("Tip", StringTable.ber(-239679897), userContext));
+                        EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create("Tip", StringTable.Get(-239679897), userContext));
                     }
                     else
                     {
-                        EventBus.eip(AppEvent.UserInfoFailed, Tuple.Create("Tip", ri.Msg, userContext));
+                        EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create("Tip", ri.Msg, userContext));
                     }
                 }
             }
@@ -65,20 +65,20 @@ public static partial class RemoteRequests
             // below.
             if (!string.IsNullOrEmpty(e.Message) && e.Message.IndexOf("远程服务器返回错误: (401) 未授权。") >= 0)
             {
-                Logger.amf("未授权, 登出");
-                // Access refused ends in jrr() and a return, so no failure event is raised for
+                Logger.Debug("未授权, 登出");
+                // Access refused ends in BroadcastLogout() and a return, so no failure event is raised for
                 // this request.
-                jrr();
+                BroadcastLogout();
                 return;
             }
-            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+            Logger.Debug(e.Message + "\nStackTrace: " + e.StackTrace);
         }
         catch (Exception)
         {
         }
         finally
         {
-            Logger.amf("Finish Get User Info...");
+            Logger.Debug("Finish Get User Info...");
         }
     }
 
@@ -87,27 +87,27 @@ public static partial class RemoteRequests
     /// </summary>
     public static async void Logout(string token, object context, bool isUserInitiated = false)
     {
-        if (StringHelper.bfn(token) || context == null)
+        if (StringHelper.IsNullOrEmpty(token) || context == null)
         {
             return;
         }
         // The user id and the jsn() collection are cleared before any network call, so local state
         // is reset even if the logout request later fails.
-        AppContext.eog().UserId = string.Empty;
-        AppContext.eog().jsn().Clear();
+        AppContext.GetInstance().UserId = string.Empty;
+        AppContext.GetInstance().jsn().Clear();
         string newToken = token;
         // The device id is read here, while the context still holds it, for use in the user agent
         // below.
-        string deviceId = AppContext.eog().jsr()?.jir;
+        string deviceId = AppContext.GetInstance().GetLoginUser()?.PcId;
         // When the user did not start the logout, jso() runs and LogoutSuccess is raised at once,
         // without waiting for the server.
         if (!isUserInitiated)
         {
-            AppContext.eog().jso();
-            EventBus.eip(AppEvent.LogoutSuccess, context);
+            AppContext.GetInstance().Logout();
+            EventBus.Publish(AppEvent.LogoutSuccess, context);
         }
-        Logger.amf(StringTable.ber(-239718827));
-        EventBus.eip(AppEvent.OpenLoadding, context);
+        Logger.Debug(StringTable.Get(-239718827));
+        EventBus.Publish(AppEvent.OpenLoadding, context);
         try
         {
             using (var wc = new ApiClient())
@@ -115,17 +115,17 @@ public static partial class RemoteRequests
                 wc.Encoding = System.Text.Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
                 wc.Headers.Add("Authorization", newToken);
-                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.eog().Version + "/Android/" + deviceId + "/MC0";
-                string result = await wc.chi("https://api.mercury.example/user/logout", StringTable.ber(-239680719), string.Empty).ConfigureAwait(true);
+                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.GetInstance().Version + "/Android/" + deviceId + "/MC0";
+                string result = await wc.UploadStringTaskAsync("/user/logout", StringTable.Get(-239680719), string.Empty).ConfigureAwait(true);
                 // For a logout the user did not start, the server reply is ignored; the success
                 // event has already been raised above.
                 if (!isUserInitiated)
                 {
                     return;
                 }
-                if (StringHelper.bfn(result))
+                if (StringHelper.IsNullOrEmpty(result))
                 {
-                    EventBus.eip(AppEvent.LogoutFailed, Tuple.Create(StringTable.ber(-239674586), StringTable.ber(-239679783)));
+                    EventBus.Publish(AppEvent.LogoutFailed, Tuple.Create(StringTable.Get(-239674586), StringTable.Get(-239679783)));
                     return;
                 }
                 LogoutResponse li = JsonConvert.DeserializeObject<LogoutResponse>(result);
@@ -133,18 +133,18 @@ public static partial class RemoteRequests
                 // the server confirms.
                 if (li.jkt == 2000)
                 {
-                    AppContext.eog().jso();
-                    EventBus.eip(AppEvent.LogoutSuccess, context);
+                    AppContext.GetInstance().Logout();
+                    EventBus.Publish(AppEvent.LogoutSuccess, context);
                 }
-                else if (!dhv(li.jkt))
+                else if (!HandleErrorCode(li.jkt))
                 {
-                    if (StringHelper.bfn(li.Msg))
+                    if (StringHelper.IsNullOrEmpty(li.Msg))
                     {
-                        EventBus.eip(AppEvent.LogoutFailed, Tuple.Create(StringTable.ber(-239718870), StringTable.ber(-239679897)));
+                        EventBus.Publish(AppEvent.LogoutFailed, Tuple.Create(StringTable.Get(-239718870), StringTable.Get(-239679897)));
                     }
                     else
                     {
-                        EventBus.eip(AppEvent.LogoutFailed, Tuple.Create(StringTable.ber(-239718870), li.Msg));
+                        EventBus.Publish(AppEvent.LogoutFailed, Tuple.Create(StringTable.Get(-239718870), li.Msg));
                     }
                 }
             }
@@ -153,24 +153,24 @@ public static partial class RemoteRequests
         {
             if (!string.IsNullOrEmpty(e.Message) && e.Message.IndexOf("远程服务器返回错误: (401) 未授权。") >= 0)
             {
-                Logger.amf("未授权, 登出");
-                jrr();
+                Logger.Debug("未授权, 登出");
+                BroadcastLogout();
                 return;
             }
-            EventBus.eip(AppEvent.LogoutFailed, Tuple.Create(StringTable.ber(-239674586), e.Message));
-            Logger.amf("退出登录异常：" + e.Message + "\nStackTrace: " + e.StackTrace);
+            EventBus.Publish(AppEvent.LogoutFailed, Tuple.Create(StringTable.Get(-239674586), e.Message));
+            Logger.Debug("退出登录异常：" + e.Message + "\nStackTrace: " + e.StackTrace);
         }
         catch (Exception e)
         {
-            EventBus.eip(AppEvent.LogoutFailed, Tuple.Create(StringTable.ber(-239674586), e.Message));
-            Logger.amf("退出登录异常：" + e.Message + "\nStackTrace: " + e.StackTrace);
+            EventBus.Publish(AppEvent.LogoutFailed, Tuple.Create(StringTable.Get(-239674586), e.Message));
+            Logger.Debug("退出登录异常：" + e.Message + "\nStackTrace: " + e.StackTrace);
         }
         finally
         {
-            Logger.amf("退出登录完成....");
+            Logger.Debug("退出登录完成....");
             // CloseLoadding is raised in finally so the OpenLoadding raised above is always
             // matched, including on the early returns and on exceptions.
-            EventBus.eip(AppEvent.CloseLoadding, context);
+            EventBus.Publish(AppEvent.CloseLoadding, context);
         }
     }
 
@@ -183,8 +183,8 @@ public static partial class RemoteRequests
         {
             return;
         }
-        Logger.amf("进入聊天室请求：正在进入...");
-        EventBus.eip(AppEvent.OpenLoadding, context);
+        Logger.Debug("进入聊天室请求：正在进入...");
+        EventBus.Publish(AppEvent.OpenLoadding, context);
         try
         {
             using (var wc = new ApiClient())
@@ -192,40 +192,40 @@ public static partial class RemoteRequests
                 wc.Encoding = System.Text.Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
                 wc.Headers.Add("Authorization", token);
-                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.eog().Version + "/Android/" + AppContext.eog().jsr()?.jir + "/MC0";
-                string result = await wc.chi("https://api.mercury.example/chat_room/" + chatroomId + "/room_change", StringTable.ber(-239718892), JsonConvert.SerializeObject(new NamedRequest() { Name = chatroomName })).ConfigureAwait(true);
+                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.GetInstance().Version + "/Android/" + AppContext.GetInstance().GetLoginUser()?.PcId + "/MC0";
+                string result = await wc.UploadStringTaskAsync("/chat_room/" + chatroomId + "/room_change", StringTable.Get(-239718892), JsonConvert.SerializeObject(new NamedRequest() { Name = chatroomName })).ConfigureAwait(true);
                 // Only a null reply stops here; an empty reply still raises RequestUpdateChatroom,
                 // and the reply body is not parsed for a status code.
                 if (result == null)
                 {
                     return;
                 }
-                Logger.amf("进入聊天室Result: " + result);
+                Logger.Debug("进入聊天室Result: " + result);
                 // The room id is boxed as object so the event carries the id rather than the
                 // response.
-                EventBus.eip(AppEvent.RequestUpdateChatroom, chatroomId as object);
+                EventBus.Publish(AppEvent.RequestUpdateChatroom, chatroomId as object);
             }
         }
         catch (WebException e)
         {
             if (!string.IsNullOrEmpty(e.Message) && e.Message.IndexOf("远程服务器返回错误: (401) 未授权。") >= 0)
             {
-                Logger.amf("未授权, 登出");
-                jrr();
+                Logger.Debug("未授权, 登出");
+                BroadcastLogout();
                 return;
             }
-            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+            Logger.Debug(e.Message + "\nStackTrace: " + e.StackTrace);
         }
         catch (Exception e)
         {
-            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+            Logger.Debug(e.Message + "\nStackTrace: " + e.StackTrace);
         }
         finally
         {
-            Logger.amf("Finish Request Update Chatroom...");
+            Logger.Debug("Finish Request Update Chatroom...");
             // Paired with the OpenLoadding raised before the request, including when a 401
-            // triggers jrr().
-            EventBus.eip(AppEvent.CloseLoadding, context);
+            // triggers BroadcastLogout().
+            EventBus.Publish(AppEvent.CloseLoadding, context);
         }
     }
 
@@ -234,11 +234,11 @@ public static partial class RemoteRequests
     /// </summary>
     public static async Task RequestSpaceChildRooms(string token, PostPayload payload, object context)
     {
-        if (StringHelper.bfn(token) || payload == null || context == null)
+        if (StringHelper.IsNullOrEmpty(token) || payload == null || context == null)
         {
             return;
         }
-        Logger.amf("神的指引：正在加载...");
+        Logger.Debug("神的指引：正在加载...");
         try
         {
             using (var wc = new ApiClient())
@@ -246,33 +246,33 @@ public static partial class RemoteRequests
                 wc.Encoding = System.Text.Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
                 wc.Headers.Add("Authorization", token);
-                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.eog().Version + "/Android/" + AppContext.eog().jsr()?.jir + "/MC0";
-                string result = await wc.chi("https://api.mercury.example/chatrooms/space_child_room_v2", StringTable.ber(-239718892), JsonConvert.SerializeObject(payload)).ConfigureAwait(true);
+                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.GetInstance().Version + "/Android/" + AppContext.GetInstance().GetLoginUser()?.PcId + "/MC0";
+                string result = await wc.UploadStringTaskAsync("/chatrooms/space_child_room_v2", StringTable.Get(-239718892), JsonConvert.SerializeObject(payload)).ConfigureAwait(true);
                 // Both null and empty replies are treated as no result.
-                if (StringHelper.bfn(result))
+                if (StringHelper.IsNullOrEmpty(result))
                 {
                     return;
                 }
-                Logger.amf("神的指引：" + result);
+                Logger.Debug("神的指引：" + result);
             }
         }
         catch (WebException e)
         {
             if (!string.IsNullOrEmpty(e.Message) && e.Message.IndexOf("远程服务器返回错误: (401) 未授权。") >= 0)
             {
-                Logger.amf("未授权, 登出");
-                jrr();
+                Logger.Debug("未授权, 登出");
+                BroadcastLogout();
                 return;
             }
-            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+            Logger.Debug(e.Message + "\nStackTrace: " + e.StackTrace);
         }
         catch (Exception e)
         {
-            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+            Logger.Debug(e.Message + "\nStackTrace: " + e.StackTrace);
         }
         finally
         {
-            Logger.amf(StringTable.ber(-239720156));
+            Logger.Debug(StringTable.Get(-239720156));
         }
     }
 
@@ -281,11 +281,11 @@ public static partial class RemoteRequests
     /// </summary>
     public static async void LoadChatroomMore(string token, string chatroomId, object context)
     {
-        if (StringHelper.bfn(token) || StringHelper.bfn(chatroomId) || context == null)
+        if (StringHelper.IsNullOrEmpty(token) || StringHelper.IsNullOrEmpty(chatroomId) || context == null)
         {
             return;
         }
-        Logger.amf("Loading Check Update Chatroom More：Loading...");
+        Logger.Debug("Loading Check Update Chatroom More：Loading...");
         try
         {
             using (var wc = new ApiClient())
@@ -293,25 +293,25 @@ public static partial class RemoteRequests
                 wc.Encoding = System.Text.Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
                 wc.Headers.Add("Authorization", token);
-                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.eog().Version + "/Android/" + AppContext.eog().jsr()?.jir + "/MC0";
+                wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.GetInstance().Version + "/Android/" + AppContext.GetInstance().GetLoginUser()?.PcId + "/MC0";
                 // The result is logged before the empty check, so an empty reply still leaves a
                 // log line.
-                string result = await wc.cho("https://api.mercury.example/chat_room/" + chatroomId + StringTable.ber(-239720835)).ConfigureAwait(true);
-                Logger.amf("Check Update Chatroom>More：" + result);
-                if (StringHelper.bfn(result))
+                string result = await wc.DownloadStringTaskAsync("/chat_room/" + chatroomId + StringTable.Get(-239720835)).ConfigureAwait(true);
+                Logger.Debug("Check Update Chatroom>More：" + result);
+                if (StringHelper.IsNullOrEmpty(result))
                 {
                     return;
                 }
                 ChatroomResponse response = JsonConvert.DeserializeObject<ChatroomResponse>(result);
                 if (response.jgn == 2000)
                 {
-                    EventBus.eip(AppEvent.UpdateChatroomMore, response.jgo as object);
+                    EventBus.Publish(AppEvent.UpdateChatroomMore, response.jgo as object);
                 }
                 else
                 {
-                    // Failure codes are handed to dhv only; its return value is ignored and no
+                    // Failure codes are handed to HandleErrorCode only; its return value is ignored and no
                     // failure event is raised.
-                    dhv(response.jgn);
+                    HandleErrorCode(response.jgn);
                 }
             }
         }
@@ -319,19 +319,19 @@ public static partial class RemoteRequests
         {
             if (!string.IsNullOrEmpty(e.Message) && e.Message.IndexOf("远程服务器返回错误: (401) 未授权。") >= 0)
             {
-                Logger.amf("未授权, 登出");
-                jrr();
+                Logger.Debug("未授权, 登出");
+                BroadcastLogout();
                 return;
             }
-            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+            Logger.Debug(e.Message + "\nStackTrace: " + e.StackTrace);
         }
         catch (Exception e)
         {
-            Logger.amf(e.Message + "\nStackTrace: " + e.StackTrace);
+            Logger.Debug(e.Message + "\nStackTrace: " + e.StackTrace);
         }
         finally
         {
-            Logger.amf("Finish Check Update Chatroom More...");
+            Logger.Debug("Finish Check Update Chatroom More...");
         }
     }
 

@@ -141,7 +141,7 @@ public static partial class RemoteRequests
                 client.Headers.Add(Consts.Auth, Token);
                 client.Headers[HttpRequestHeader.UserAgent] = "wxditalk-client " + AppContext.GetInstance().Version + "(" + AppContext.GetInstance().GetLoginUser()?.PcId + ")";
 
-                string result = await client.UploadStringTaskAsync(Cfg.olSearchTalkWorkerInfoApi + "?talkId=" + TalkId + "&q=" + HttpUtility.UrlEncode(Keyword) + "&_v=2").ConfigureAwait(true);
+                string result = await client.DownloadStringTaskAsync(Cfg.olSearchTalkWorkerInfoApi + "?talkId=" + TalkId + "&q=" + HttpUtility.UrlEncode(Keyword) + "&_v=2").ConfigureAwait(true);
 
                 if (!StringHelper.IsNullOrEmpty(result))
                 {
@@ -161,7 +161,7 @@ public static partial class RemoteRequests
                             // Secret-key error codes produce no SearchTalkFailed event. They are
                             // left to the session-expiry handling so that the user does not also
                             // see a search error.
-                            if (IsSecretKeyError(report.CodeNumber))
+                            if (HandleErrorCode(report.CodeNumber))
                                 break;
 
                             if (StringHelper.IsNullOrEmpty(report.Msg))
@@ -286,7 +286,7 @@ public static partial class RemoteRequests
                 // "\"2020-01-02T03:04:05\"". The quotes are stripped so that only the ISO text is
                 // URL-encoded into startTime.
                 string dtTime = JsonConvert.ToString(Date.Value).Replace("\"", string.Empty);
-                string result = await client.UploadStringTaskAsync(Cfg.olReportTalkInfoApi + "?talkId=" + TalkId + "&startTime=" + HttpUtility.UrlEncode(dtTime)).ConfigureAwait(true);
+                string result = await client.DownloadStringTaskAsync(Cfg.olReportTalkInfoApi + "?talkId=" + TalkId + "&startTime=" + HttpUtility.UrlEncode(dtTime)).ConfigureAwait(true);
 
                 Logger.Debug("对话上报结果: " + result);
 
@@ -355,7 +355,7 @@ public static partial class RemoteRequests
                 client.Headers.Add(Consts.Auth, Path);
                 client.Headers[HttpRequestHeader.UserAgent] = "wxditalk-client " + AppContext.GetInstance().Version + "(" + AppContext.GetInstance().GetLoginUser()?.PcId + ")";
 
-                string result = await client.UploadStringTaskAsync(loginUrl).ConfigureAwait(true);
+                string result = await client.DownloadStringTaskAsync(loginUrl).ConfigureAwait(true);
 
                 if (StringHelper.IsNullOrEmpty(result))
                 {
@@ -395,7 +395,7 @@ public static partial class RemoteRequests
                         break;
                     default:
 
-                        if (IsSecretKeyError(rlt.CodeNumber))
+                        if (HandleErrorCode(rlt.CodeNumber))
                             break;
 
                         if (StringHelper.IsNullOrEmpty(rlt.Msg))
@@ -447,7 +447,7 @@ public static partial class RemoteRequests
 
                 String lodinurl = Cfg.olGetAllUserTagApi;
 
-                string result = await client.UploadStringTaskAsync(lodinurl).ConfigureAwait(true);
+                string result = await client.DownloadStringTaskAsync(lodinurl).ConfigureAwait(true);
 
                 if (StringHelper.IsNullOrEmpty(result))
                 {

@@ -17,7 +17,7 @@ public static partial class RemoteRequests
     public static async void GetEmoticonPolicies(string token, object obj, bool showLoading)
     {
         // Does nothing when there is no token or no window to report to.
-        if (StringHelper.IsEmpty(token) || obj == null) return;
+        if (StringHelper.IsNullOrEmpty(token) || obj == null) return;
         // The download is skipped only when a cached list exists and every image file is still on
         // disk. One missing file refetches all packs.
         if (AppContext.GetInstance().GetEmoticonPolicies().Count > 0)
@@ -39,12 +39,12 @@ public static partial class RemoteRequests
                 return;
             }
         }
-        Logger.Info("下载最新表情……………………");
+        Logger.Debug("下载最新表情……………………");
         // The loading prompt is opened only when asked for. The finally below closes it under the
         // same flag, on every path including early returns.
         if (showLoading)
         {
-            EventBus.Send(AppEvent.OpenLoadding, obj);
+            EventBus.Publish(AppEvent.OpenLoadding, obj);
         }
         try
         {
@@ -55,16 +55,16 @@ public static partial class RemoteRequests
                     client.Encoding = Encoding.UTF8;
                     client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                     client.Headers.Add("AuthToken", token);
-                    client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + (AppContext.GetInstance().GetUserInfo()?.jid) + StringTable.Get(-239679704);
+                    client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + (AppContext.GetInstance().GetLoginUser()?.PcId) + StringTable.Get(-239679704);
                     // ConfigureAwait(true) resumes on the caller's context, so the shared state
                     // and event bus calls after it run on the UI thread.
-                    string json = await client.GetStringAsync(StringTable.Get(-239674231)).ConfigureAwait(true);
-                    if (StringHelper.IsEmpty(json))
+                    string json = await client.DownloadStringTaskAsync(StringTable.Get(-239674231)).ConfigureAwait(true);
+                    if (StringHelper.IsNullOrEmpty(json))
                     {
-                        Logger.Info(StringTable.Get(-239675110));
+                        Logger.Debug(StringTable.Get(-239675110));
                         return;
                     }
-                    Logger.Info(json);
+                    Logger.Debug(json);
                     EmoticonPolicyResponse dEmoticonPolicies = JsonConvert.DeserializeObject<EmoticonPolicyResponse>(json);
                     // 2000 is the server's success code. Any other code is only logged here and is
                     // never reported to the window.
@@ -77,7 +77,7 @@ public static partial class RemoteRequests
                             || dEmoticonPolicies.data.Data == null
                             || dEmoticonPolicies.data.Version == null)
                         {
-                            Logger.Info("下载表情数据错误………………");
+                            Logger.Debug("下载表情数据错误………………");
                             return;
                         }
                         try
@@ -101,7 +101,7 @@ public static partial class RemoteRequests
                                 string FilePath = Path.Combine(path, name + version.Value);
                                 if (!IsInsideFolder(path, FilePath))
                                 {
-                                    Logger.Info("表情文件名无效：" + name);
+                                    Logger.Debug("表情文件名无效：" + name);
                                     continue;
                                 }
                                 try
@@ -138,13 +138,13 @@ public static partial class RemoteRequests
                     }
                     else
                     {
-                        if (StringHelper.IsEmpty(dEmoticonPolicies.Msg))
+                        if (StringHelper.IsNullOrEmpty(dEmoticonPolicies.Msg))
                         {
-                            Logger.Info(StringTable.Get(-239675322));
+                            Logger.Debug(StringTable.Get(-239675322));
                         }
                         else
                         {
-                            Logger.Info(StringTable.Get(-239675401) + dEmoticonPolicies.Msg);
+                            Logger.Debug(StringTable.Get(-239675401) + dEmoticonPolicies.Msg);
                         }
                     }
                 }
@@ -155,23 +155,23 @@ public static partial class RemoteRequests
                 // Any WebException whose message contains "(401)" sends the user back to login.
                 if (!string.IsNullOrEmpty(we.Message) && we.Message.IndexOf("(401)") >= 0)
                 {
-                    Logger.Info("(401)返回401跳转登录……");
-                    LoginReLogin();
+                    Logger.Debug("(401)返回401跳转登录……");
+                    BroadcastLogout();
                     return;
                 }
-                Logger.Info(we.Message + "\t\n" + we.StackTrace);
+                Logger.Debug(we.Message + "\t\n" + we.StackTrace);
             }
             catch (Exception e)
             {
-                Logger.Info(e.Message + "\t\n" + e.StackTrace);
+                Logger.Debug(e.Message + "\t\n" + e.StackTrace);
             }
         }
         finally
         {
-            Logger.Info("关闭等待提示……");
+            Logger.Debug("关闭等待提示……");
             if (showLoading)
             {
-                EventBus.Send(AppEvent.CloseLoadding, obj);
+                EventBus.Publish(AppEvent.CloseLoadding, obj);
             }
         }
     }
@@ -182,8 +182,8 @@ public static partial class RemoteRequests
     /// <param name="folderId">目录id，为空则加载根目录</param>
     public static async void GetFileListInfo(string token, string groupId, object obj, string folderId)
     {
-        if (StringHelper.IsEmpty(token) || StringHelper.IsEmpty(groupId) || obj == null) return;
-        Logger.Info(StringTable.Get(-239673971));
+        if (StringHelper.IsNullOrEmpty(token) || StringHelper.IsNullOrEmpty(groupId) || obj == null) return;
+        Logger.Debug(StringTable.Get(-239673971));
         try
         {
             using (ApiClient client = new ApiClient())
@@ -191,19 +191,19 @@ public static partial class RemoteRequests
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 client.Headers.Add("AuthToken", token);
-                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + (AppContext.GetInstance().GetUserInfo()?.jid) + StringTable.Get(-239679704);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + (AppContext.GetInstance().GetLoginUser()?.PcId) + StringTable.Get(-239679704);
                 string json = string.Empty;
                 // An empty folderId loads the root folder. A given one is URL-encoded into the
                 // query string.
                 if (string.IsNullOrEmpty(folderId))
                 {
-                    json = await client.GetStringAsync("/file/listCloudFolders/" + groupId + "/0").ConfigureAwait(true);
+                    json = await client.DownloadStringTaskAsync("/file/listCloudFolders/" + groupId + "/0").ConfigureAwait(true);
                 }
                 else
                 {
-                    json = await client.GetStringAsync("/file/listCloudFolders/" + groupId + "/0?folderId=" + HttpUtility.UrlEncode(folderId) + StringTable.Get(-239674044)).ConfigureAwait(true);
+                    json = await client.DownloadStringTaskAsync("/file/listCloudFolders/" + groupId + "/0?folderId=" + HttpUtility.UrlEncode(folderId) + StringTable.Get(-239674044)).ConfigureAwait(true);
                 }
-                Logger.Info("服务器返回加载目录结果：" + json);
+                Logger.Debug("服务器返回加载目录结果：" + json);
                 // An empty reply sends no event, so the window gets neither success nor failure.
                 if (string.IsNullOrEmpty(json)) return;
                 FileListResponse dListFileInfo = JsonConvert.DeserializeObject<FileListResponse>(json);
@@ -211,18 +211,18 @@ public static partial class RemoteRequests
                 {
                     // The list can be null when the server omits data, and listeners receive that
                     // null.
-                    EventBus.Send(AppEvent.FileListInfoSuccess, Tuple.Create<object, List<FileEntry>>(obj, dListFileInfo.data?.fxSaveCloudFolder));
+                    EventBus.Publish(AppEvent.FileListInfoSuccess, Tuple.Create<object, List<FileEntry>>(obj, dListFileInfo.data?.fxSaveCloudFolder));
                 }
                 else
                 {
                     if (string.IsNullOrEmpty(dListFileInfo.Msg))
                     {
                         // When the server gives no message, a fixed fallback text is sent instead.
-                        EventBus.Send(AppEvent.FileListInfoFailed, Tuple.Create<object, string>(obj, StringTable.Get(-239674054)));
+                        EventBus.Publish(AppEvent.FileListInfoFailed, Tuple.Create<object, string>(obj, StringTable.Get(-239674054)));
                     }
                     else
                     {
-                        EventBus.Send(AppEvent.FileListInfoFailed, Tuple.Create<object, string>(obj, dListFileInfo.Msg));
+                        EventBus.Publish(AppEvent.FileListInfoFailed, Tuple.Create<object, string>(obj, dListFileInfo.Msg));
                     }
                 }
             }
@@ -231,19 +231,19 @@ public static partial class RemoteRequests
         {
             if (!string.IsNullOrEmpty(we.Message) && we.Message.IndexOf("(401)") >= 0)
             {
-                Logger.Info("(401)返回401跳转登录……");
-                LoginReLogin();
+                Logger.Debug("(401)返回401跳转登录……");
+                BroadcastLogout();
                 return;
             }
-            Logger.Info(we.Message + "\t\n" + we.StackTrace);
+            Logger.Debug(we.Message + "\t\n" + we.StackTrace);
         }
         catch (Exception e)
         {
-            Logger.Info(e.Message + "\t\n" + e.StackTrace);
+            Logger.Debug(e.Message + "\t\n" + e.StackTrace);
         }
         finally
         {
-            Logger.Info("完成加载网络目录……");
+            Logger.Debug("完成加载网络目录……");
         }
     }
 
@@ -256,7 +256,7 @@ public static partial class RemoteRequests
     public static async void GetMsgAuthToken(string token, object obj, string userName)
     {
         if (string.IsNullOrEmpty(token) || obj == null) return;
-        Logger.Info(StringTable.Get(-239675920));
+        Logger.Debug(StringTable.Get(-239675920));
         try
         {
             using (ApiClient client = new ApiClient())
@@ -264,20 +264,20 @@ public static partial class RemoteRequests
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 client.Headers.Add("AuthToken", token);
-                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + (AppContext.GetInstance().GetUserInfo()?.jid) + StringTable.Get(-239679704);
-                string json = await client.PostAuthorizedAsync("/im/app/open/v1/get-msg-auth-token", StringTable.Get(-239680719), JsonConvert.SerializeObject(new StringPair<string, string>(AppContext.GetInstance().GetUserInfo()?.jid, userName)))
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + (AppContext.GetInstance().GetLoginUser()?.PcId) + StringTable.Get(-239679704);
+                string json = await client.UploadStringTaskAsync("/im/app/open/v1/get-msg-auth-token", StringTable.Get(-239680719), JsonConvert.SerializeObject(new StringPair<string, string>(AppContext.GetInstance().GetLoginUser()?.PcId, userName)))
                     .ConfigureAwait(true);
                 // Only null is rejected here. An empty reply deserializes to null, and the
                 // dereference then goes to the general catch.
                 if (json == null) return;
                 // Only the length is logged, keeping the token out of the log.
-                Logger.Info("播报密钥返回：" + json.Length);
+                Logger.Debug("播报密钥返回：" + json.Length);
                 MsgAuthTokenResponse dGetMsgAuthToken = JsonConvert.DeserializeObject<MsgAuthTokenResponse>(json);
                 if (dGetMsgAuthToken.ret == 2000)
                 {
                     // data is not null-checked. A success code without data throws and is logged
                     // by the general catch.
-                    EventBus.Send(AppEvent.GetMsgAuthTokenSuccess, Tuple.Create(dGetMsgAuthToken.data.tokenId, dGetMsgAuthToken.data.token));
+                    EventBus.Publish(AppEvent.GetMsgAuthTokenSuccess, Tuple.Create(dGetMsgAuthToken.data.tokenId, dGetMsgAuthToken.data.token));
                 }
             }
         }
@@ -285,19 +285,19 @@ public static partial class RemoteRequests
         {
             if (!string.IsNullOrEmpty(we.Message) && we.Message.IndexOf("(401)") >= 0)
             {
-                Logger.Info("(401)返回401跳转登录……");
-                LoginReLogin();
+                Logger.Debug("(401)返回401跳转登录……");
+                BroadcastLogout();
                 return;
             }
-            Logger.Info(we.Message + "\t\n" + we.StackTrace);
+            Logger.Debug(we.Message + "\t\n" + we.StackTrace);
         }
         catch (Exception e)
         {
-            Logger.Info(e.Message + "\t\n" + e.StackTrace);
+            Logger.Debug(e.Message + "\t\n" + e.StackTrace);
         }
         finally
         {
-            Logger.Info("完成网络链接播报密钥……");
+            Logger.Debug("完成网络链接播报密钥……");
         }
     }
 
@@ -307,15 +307,15 @@ public static partial class RemoteRequests
     /// <param name="token">登录令牌</param>
     /// <param name="obj">请求的窗体id</param>
     /// <param name="jids">需要获取的用户列表</param>
-    public static async void GetUserInfo(string token, object obj, IList<string> jids)
+    public static async void GetEmployeeInfo(string token, object obj, IList<string> jids)
     {
-        if (StringHelper.IsEmpty(token) || obj == null) return;
+        if (StringHelper.IsNullOrEmpty(token) || obj == null) return;
         // Nothing is requested for an empty or null list of ids.
         if (jids == null || jids.Count <= 0)
         {
             return;
         }
-        Logger.Info("开始获取用户信息");
+        Logger.Debug("开始获取用户信息");
         try
         {
             using (ApiClient client = new ApiClient())
@@ -323,15 +323,15 @@ public static partial class RemoteRequests
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 client.Headers.Add("AuthToken", token);
-                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + (AppContext.GetInstance().GetUserInfo()?.jid) + StringTable.Get(-239679704);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + (AppContext.GetInstance().GetLoginUser()?.PcId) + StringTable.Get(-239679704);
                 // All ids go into one request, joined and URL-encoded as a single query value.
-                string json = await client.GetStringAsync(StringTable.Get(-239676818) + HttpUtility.UrlEncode(string.Join(StringTable.Get(-239695981), jids.ToArray()))).ConfigureAwait(true);
-                if (StringHelper.IsEmpty(json))
+                string json = await client.DownloadStringTaskAsync(StringTable.Get(-239676818) + HttpUtility.UrlEncode(string.Join(StringTable.Get(-239695981), jids.ToArray()))).ConfigureAwait(true);
+                if (StringHelper.IsNullOrEmpty(json))
                 {
-                    EventBus.Send(AppEvent.UserInfoFailed, Tuple.Create(StringTable.Get(-239676405), StringTable.Get(-239679783), obj));
+                    EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create(StringTable.Get(-239676405), StringTable.Get(-239679783), obj));
                     return;
                 }
-                Logger.Info(StringTable.Get(-239676887) + json);
+                Logger.Debug(StringTable.Get(-239676887) + json);
                 UserInfoResponse dUserInfo = JsonConvert.DeserializeObject<UserInfoResponse>(json);
                 if (dUserInfo.ret == 2000)
                 {
@@ -343,25 +343,25 @@ public static partial class RemoteRequests
                             {
                                 // One presence event is sent per employee. Name and color are null
                                 // when the employee has no status.
-                                EventBus.Send(AppEvent.UpdatePcState, Tuple.Create(v.jid, v?.statuses?.Name, v?.statuses?.Color));
+                                EventBus.Publish(AppEvent.UpdatePcState, Tuple.Create(v.jid, v?.statuses?.Name, v?.statuses?.Color));
                             }
                         }
                     }
                 }
                 else
                 {
-                    // Codes that IsHandledError accepts end here without a failure event.
-                    if (IsHandledError(dUserInfo.ret))
+                    // Codes that HandleErrorCode takes end here without a failure event.
+                    if (HandleErrorCode(dUserInfo.ret))
                     {
                         return;
                     }
-                    if (StringHelper.IsEmpty(dUserInfo.Msg))
+                    if (StringHelper.IsNullOrEmpty(dUserInfo.Msg))
                     {
-                        EventBus.Send(AppEvent.UserInfoFailed, Tuple.Create(StringTable.Get(-239676405), StringTable.Get(-239679897), obj));
+                        EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create(StringTable.Get(-239676405), StringTable.Get(-239679897), obj));
                     }
                     else
                     {
-                        EventBus.Send(AppEvent.UserInfoFailed, Tuple.Create(StringTable.Get(-239676405), dUserInfo.Msg, obj));
+                        EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create(StringTable.Get(-239676405), dUserInfo.Msg, obj));
                     }
                 }
             }
@@ -370,18 +370,18 @@ public static partial class RemoteRequests
         {
             if (!string.IsNullOrEmpty(we.Message) && we.Message.IndexOf("(401)") >= 0)
             {
-                Logger.Info("(401)返回401跳转登录……");
-                LoginReLogin();
+                Logger.Debug("(401)返回401跳转登录……");
+                BroadcastLogout();
                 return;
             }
-            Logger.Info(we.Message + "\t\n" + we.StackTrace);
+            Logger.Debug(we.Message + "\t\n" + we.StackTrace);
         }
         catch (Exception)
         {
         }
         finally
         {
-            Logger.Info("完成网络链接好友数据……");
+            Logger.Debug("完成网络链接好友数据……");
         }
     }
 
@@ -393,10 +393,10 @@ public static partial class RemoteRequests
     /// <param name="createGroup">群聊信息</param>
     public static async void CreateGroup(string token, object obj, GroupRequest createGroup)
     {
-        if (StringHelper.IsEmpty(token) || obj == null) return;
-        Logger.Info(StringTable.Get(-239681414));
+        if (StringHelper.IsNullOrEmpty(token) || obj == null) return;
+        Logger.Debug(StringTable.Get(-239681414));
         // The loading prompt opens unconditionally, and the finally always closes it.
-        EventBus.Send(AppEvent.OpenLoadding, obj);
+        EventBus.Publish(AppEvent.OpenLoadding, obj);
         try
         {
             using (ApiClient client = new ApiClient())
@@ -404,40 +404,40 @@ public static partial class RemoteRequests
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 client.Headers.Add("AuthToken", token);
-                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + (AppContext.GetInstance().GetUserInfo()?.jid) + StringTable.Get(-239679704);
-                string json = await client.PostStringAsync(StringTable.Get(-239679684), JsonConvert.SerializeObject(createGroup)).ConfigureAwait(true);
-                if (StringHelper.IsEmpty(json))
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + (AppContext.GetInstance().GetLoginUser()?.PcId) + StringTable.Get(-239679704);
+                string json = await client.UploadStringTaskAsync(StringTable.Get(-239679684), JsonConvert.SerializeObject(createGroup)).ConfigureAwait(true);
+                if (StringHelper.IsNullOrEmpty(json))
                 {
-                    EventBus.Send(AppEvent.CreateGroupFailed, Tuple.Create(StringTable.Get(-239665804), StringTable.Get(-239679897)));
+                    EventBus.Publish(AppEvent.CreateGroupFailed, Tuple.Create(StringTable.Get(-239665804), StringTable.Get(-239679897)));
                     return;
                 }
-                Logger.Info("创建群聊返回信息：" + json);
+                Logger.Debug("创建群聊返回信息：" + json);
                 CreateGroupResponse2 rv = JsonConvert.DeserializeObject<CreateGroupResponse2>(json);
                 if (rv.ret == 2000)
                 {
                     // A success code still counts as failure unless data reports success.
                     if (rv.data == null || rv.data.success == false)
                     {
-                        EventBus.Send(AppEvent.CreateGroupFailed, Tuple.Create(StringTable.Get(-239665804), StringTable.Get(-239679897)));
+                        EventBus.Publish(AppEvent.CreateGroupFailed, Tuple.Create(StringTable.Get(-239665804), StringTable.Get(-239679897)));
                         return;
                     }
                     // On success the request object itself is echoed back, not server data.
-                    EventBus.Send(AppEvent.CreateGroupSuccess, Tuple.Create(createGroup, obj));
+                    EventBus.Publish(AppEvent.CreateGroupSuccess, Tuple.Create(createGroup, obj));
                 }
                 else
                 {
                     // As above, handled codes send no failure event.
-                    if (IsHandledError(rv.ret))
+                    if (HandleErrorCode(rv.ret))
                     {
                         return;
                     }
-                    if (StringHelper.IsEmpty(rv.Msg))
+                    if (StringHelper.IsNullOrEmpty(rv.Msg))
                     {
-                        EventBus.Send(AppEvent.CreateGroupFailed, Tuple.Create(StringTable.Get(-239665804), StringTable.Get(-239679897)));
+                        EventBus.Publish(AppEvent.CreateGroupFailed, Tuple.Create(StringTable.Get(-239665804), StringTable.Get(-239679897)));
                     }
                     else
                     {
-                        EventBus.Send(AppEvent.CreateGroupFailed, Tuple.Create(StringTable.Get(-239665804), rv.Msg));
+                        EventBus.Publish(AppEvent.CreateGroupFailed, Tuple.Create(StringTable.Get(-239665804), rv.Msg));
                     }
                 }
             }
@@ -446,38 +446,20 @@ public static partial class RemoteRequests
         {
             if (!string.IsNullOrEmpty(we.Message) && we.Message.IndexOf("(401)") >= 0)
             {
-                Logger.Info("(401)返回401跳转登录……");
-                LoginReLogin();
+                Logger.Debug("(401)返回401跳转登录……");
+                BroadcastLogout();
                 return;
             }
-            Logger.Info(we.Message + "\t\n" + we.StackTrace);
+            Logger.Debug(we.Message + "\t\n" + we.StackTrace);
         }
         catch (Exception e)
         {
-            Logger.Info(e.Message + "\t\n" + e.StackTrace);
+            Logger.Debug(e.Message + "\t\n" + e.StackTrace);
         }
         finally
         {
-            Logger.Info("关闭等待提示……");
-            EventBus.Send(AppEvent.CloseLoadding, obj);
+            Logger.Debug("关闭等待提示……");
+            EventBus.Publish(AppEvent.CloseLoadding, obj);
         }
-    }
-
-    /// <summary>
-    /// True only when filePath resolves to a location under baseFolder. The separator is appended
-    /// to the root first so that a sibling such as "C:\data2\x" does not pass as inside "C:\data".
-    /// An empty or null baseFolder means the current directory.
-    /// </summary>
-    private static bool IsInsideFolder(string baseFolder, string filePath)
-    {
-        // An empty base folder is treated as the current directory.
-        string root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder);
-        if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
-        {
-            root += Path.DirectorySeparatorChar;
-        }
-        string full = Path.GetFullPath(filePath);
-        // The comparison ignores case because Windows paths are case-insensitive.
-        return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -19,12 +19,12 @@ public static partial class RemoteRequests {
     /// through the log and that notification.
     /// </summary>
     public static async void ProfileImageSaver(string sessionToken, string imageName, object contextTag, int imageIndex, int? exifOrientation) {
-        if (StringHelper.IsBlank(sessionToken) || StringHelper.IsBlank(imageName))
+        if (StringHelper.IsNullOrEmpty(sessionToken) || StringHelper.IsNullOrEmpty(imageName))
             return;
         // The configured substring is stripped from the name before it becomes a file name, while
         // the unstripped name is still what goes into the request URL and the notification.
         string fileName = imageName.Replace(StringTable.Get(-239689499), string.Empty);
-        string imageFolder = AppContext.Current().GetProfileImageFolder();
+        string imageFolder = AppContext.GetInstance().GetProfileImageFolder();
         string localPath = Path.Combine(imageFolder, fileName);
         // Refuses any name that, once combined and normalised, would resolve outside the image
         // folder, such as one with ".." segments or a rooted path.
@@ -37,13 +37,13 @@ public static partial class RemoteRequests {
             AnalyticsTracker.Track(NotificationKind.ProfileBg, Tuple.Create<object, string, int, string>(contextTag, imageName, imageIndex, localPath));
             return;
         }
-        Logger.Write(StringTable.Get(-239675639));
+        Logger.Debug(StringTable.Get(-239675639));
         try {
             using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
                 client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
                 client.Headers.Add(StringTable.Get(-239679628), sessionToken);
-                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + AppContext.Current().GetCurrentUser()?.Account + StringTable.Get(-239679704);
-                byte[] downloadBytes = await client.DownloadBytesAsync(StringTable.Get(-239675535) + HttpUtility.UrlEncode(imageName)).ConfigureAwait(true);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
+                byte[] downloadBytes = await client.DownloadDataTaskAsync(StringTable.Get(-239675535) + HttpUtility.UrlEncode(imageName)).ConfigureAwait(true);
                 if (downloadBytes == null || downloadBytes.Count() <= 0)
                     return;
                 try {
@@ -93,31 +93,18 @@ public static partial class RemoteRequests {
             // connectivity: it starts the connection check instead of logging the stack. Every
             // request method below repeats this same pattern.
             if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
-                Logger.Write(StringTable.Get(-239679946));
-                StartConnectionCheck();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
-            Logger.Write(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception ex1) {
-            Logger.Write(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
+            Logger.Debug(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
         }
         finally {
-            Logger.Write(StringTable.Get(-239675632));
+            Logger.Debug(StringTable.Get(-239675632));
         }
-    }
-
-    /// <summary>
-    /// True only when path, made absolute, lies under folder. A trailing separator is appended to
-    /// the base first so that a sibling like "images2" does not pass as being inside "images". An
-    /// empty or null folder means the current directory. The comparison ignores case.
-    /// </summary>
-    private static bool IsInsideFolder(string folder, string path) {
-        string basePath = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
-        if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
-            basePath += Path.DirectorySeparatorChar;
-        string fullPath = Path.GetFullPath(path);
-        return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -132,11 +119,11 @@ public static partial class RemoteRequests {
             using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
                 client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
                 client.Headers.Add(StringTable.Get(-239679628), sessionToken);
-                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + AppContext.Current().GetCurrentUser()?.Account + StringTable.Get(-239679704);
-                string returnStr = await client.GetStringAsync(StringTable.Get(-239676266)).ConfigureAwait(true);
-                if (StringHelper.IsBlank(returnStr))
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
+                string returnStr = await client.DownloadStringTaskAsync(StringTable.Get(-239676266)).ConfigureAwait(true);
+                if (StringHelper.IsNullOrEmpty(returnStr))
                     return false;
-                return JsonConvert.DeserializeObject<ResultCodeResponse>(returnStr).ResultCode == 2000L;
+                return JsonConvert.DeserializeObject<ResultCodeResponse>(returnStr).CodeNumber == 2000L;
             }
         }
         catch (Exception) {
@@ -150,19 +137,19 @@ public static partial class RemoteRequests {
     /// WebException are swallowed without logging.
     /// </summary>
     public static async void FetchUserPhoneInfo(string sessionToken, object loadingOwner, string userAccount) {
-        if (StringHelper.IsBlank(sessionToken) || loadingOwner == null)
+        if (StringHelper.IsNullOrEmpty(sessionToken) || loadingOwner == null)
             return;
-        Logger.Write(StringTable.Get(-239677082));
+        Logger.Debug(StringTable.Get(-239677082));
         try {
             using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
                 client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
                 client.Headers.Add(StringTable.Get(-239679628), sessionToken);
-                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + AppContext.Current().GetCurrentUser()?.Account + StringTable.Get(-239679704);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
                 // The account is URL-encoded because it is placed inside the query path.
-                string returnStr = await client.GetStringAsync(StringTable.Get(-239676471) + HttpUtility.UrlEncode(userAccount) + StringTable.Get(-239677111)).ConfigureAwait(true);
-                if (StringHelper.IsBlank(returnStr))
+                string returnStr = await client.DownloadStringTaskAsync(StringTable.Get(-239676471) + HttpUtility.UrlEncode(userAccount) + StringTable.Get(-239677111)).ConfigureAwait(true);
+                if (StringHelper.IsNullOrEmpty(returnStr))
                     return;
-                Logger.Write(StringTable.Get(-239677092) + returnStr);
+                Logger.Debug(StringTable.Get(-239677092) + returnStr);
                 UserInfoResponse2 response = JsonConvert.DeserializeObject<UserInfoResponse2>(returnStr);
                 if (response.ResultCode == 2000L) {
                     EventBus.Publish(AppEvent.UserPhoneInfoSuccess, Tuple.Create<UserInfo, object>(response.User, loadingOwner));
@@ -174,16 +161,16 @@ public static partial class RemoteRequests {
         }
         catch (WebException ex) {
             if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
-                Logger.Write(StringTable.Get(-239679946));
-                StartConnectionCheck();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
-            Logger.Write(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception) {
         }
         finally {
-            Logger.Write(StringTable.Get(-239677148));
+            Logger.Debug(StringTable.Get(-239677148));
         }
     }
 
@@ -194,54 +181,54 @@ public static partial class RemoteRequests {
     /// validation.
     /// </summary>
     public static async void LoginAsync(string userId, string password, object loadingOwner) {
-        if (StringHelper.IsBlank(userId) || StringHelper.IsBlank(password) || loadingOwner == null) {
+        if (StringHelper.IsNullOrEmpty(userId) || StringHelper.IsNullOrEmpty(password) || loadingOwner == null) {
             EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239680503)));
             return;
         }
-        Logger.Write(StringTable.Get(-239718772));
+        Logger.Debug(StringTable.Get(-239718772));
         EventBus.Publish(AppEvent.OpenLoadding, loadingOwner);
         try {
             using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
                 client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
                 // No token exists yet, so the user agent carries the typed userId rather than the
                 // current user's account.
-                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + userId + StringTable.Get(-239679704);
-                Logger.Write(StringTable.Get(-239680281) + userId);
-                string returnStr = await client.PostAsync(StringTable.Get(-239680270), JsonConvert.SerializeObject(new LoginRequest(userId, password))).ConfigureAwait(true);
-                if (StringHelper.IsBlank(returnStr)) {
-                    Logger.Write(StringTable.Get(-239718782) + userId);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + userId + StringTable.Get(-239679704);
+                Logger.Debug(StringTable.Get(-239680281) + userId);
+                string returnStr = await client.UploadStringTaskAsync(StringTable.Get(-239680270), JsonConvert.SerializeObject(new LoginRequest(userId, password))).ConfigureAwait(true);
+                if (StringHelper.IsNullOrEmpty(returnStr)) {
+                    Logger.Debug(StringTable.Get(-239718782) + userId);
                     EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239679783)));
                     return;
                 }
-                Logger.Write(StringTable.Get(-239680396));
+                Logger.Debug(StringTable.Get(-239680396));
                 LoginResponse loginResult = JsonConvert.DeserializeObject<LoginResponse>(returnStr);
                 if (loginResult.ResultCode == 2000L) {
-                    AppContext.Current().UserId = userId;
+                    AppContext.GetInstance().UserId = userId;
                     // The secure password is cleared before being refilled, so a previous user's
                     // characters never remain appended.
-                    AppContext.Current().GetSecurePassword().Clear();
+                    AppContext.GetInstance().GetSecurePassword().Clear();
                     if (password.Length > 0) {
                         foreach (char c in password.ToCharArray()) {
-                            AppContext.Current().GetSecurePassword().AppendChar(c);
+                            AppContext.GetInstance().GetSecurePassword().AppendChar(c);
                         }
                     }
                     // The session must be set before the follow-up steps, because each step reads
                     // the token back from the context rather than from loginResult.
-                    AppContext.Current().SetSession(loginResult.Data.Token, userId);
-                    Logger.Write(StringTable.Get(-239718786) + userId);
-                    if (!await AfterLoginStep1Async(AppContext.Current().GetSessionToken())) {
+                    AppContext.GetInstance().SetSession(loginResult.Data.Token, userId);
+                    Logger.Debug(StringTable.Get(-239718786) + userId);
+                    if (!await CheckResultCode(AppContext.GetInstance().GetSessionToken())) {
                         EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239680503)));
                         return;
                     }
-                    if (!await AfterLoginStep2Async(AppContext.Current().GetSessionToken())) {
+                    if (!await QueryTState(AppContext.GetInstance().GetSessionToken())) {
                         EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239680503)));
                         return;
                     }
-                    if (!await AfterLoginStep3Async(AppContext.Current().GetSessionToken())) {
+                    if (!await GetUserStateOptions(AppContext.GetInstance().GetSessionToken())) {
                         EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239680503)));
                         return;
                     }
-                    if (!await AfterLoginStep4Async(AppContext.Current().GetSessionToken())) {
+                    if (!await ProbeChatroom(AppContext.GetInstance().GetSessionToken(), loadingOwner)) {
                         EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239680503)));
                         return;
                     }
@@ -250,15 +237,15 @@ public static partial class RemoteRequests {
                 else {
                     // Any non-2000 result drops an existing session, so a failed retry leaves the
                     // user signed out.
-                    AppContext.Current().ClearSession();
+                    AppContext.GetInstance().Logout();
                     // The server's own message is shown when it has one; otherwise a fixed text is
                     // used.
-                    if (StringHelper.IsBlank(loginResult.Msg)) {
-                        Logger.Write(StringTable.Get(-239718782) + userId + StringTable.Get(-239680554));
+                    if (StringHelper.IsNullOrEmpty(loginResult.Msg)) {
+                        Logger.Debug(StringTable.Get(-239718782) + userId + StringTable.Get(-239680554));
                         EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), StringTable.Get(-239679897)));
                     }
                     else {
-                        Logger.Write(StringTable.Get(-239718782) + userId + StringTable.Get(-239687391) + loginResult.Msg);
+                        Logger.Debug(StringTable.Get(-239718782) + userId + StringTable.Get(-239687391) + loginResult.Msg);
                         EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), loginResult.Msg));
                     }
                 }
@@ -266,20 +253,20 @@ public static partial class RemoteRequests {
         }
         catch (WebException ex) {
             if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
-                Logger.Write(StringTable.Get(-239679946));
-                StartConnectionCheck();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
             // Other network errors use a different title from the remaining failure paths.
             EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239674586), ex.Message));
-            Logger.Write(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception ex1) {
             EventBus.Publish(AppEvent.LoginFailed, Tuple.Create<string, string>(StringTable.Get(-239680452), ex1.Message));
-            Logger.Write(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
+            Logger.Debug(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
         }
         finally {
-            Logger.Write(StringTable.Get(-239680663));
+            Logger.Debug(StringTable.Get(-239680663));
             EventBus.Publish(AppEvent.CloseLoadding, loadingOwner);
         }
     }
@@ -292,36 +279,36 @@ public static partial class RemoteRequests {
     public static async void CancelRemoteRequest(string sessionToken, string targetId, string requestId, object loadingOwner) {
         if (string.IsNullOrEmpty(sessionToken) || string.IsNullOrEmpty(targetId) || string.IsNullOrEmpty(requestId) || loadingOwner == null)
             return;
-        Logger.Write(StringTable.Get(-239719382));
+        Logger.Debug(StringTable.Get(-239719382));
         EventBus.Publish(AppEvent.OpenLoadding, loadingOwner);
         try {
             using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
                 client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
                 client.Headers.Add(StringTable.Get(-239679628), sessionToken);
-                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + AppContext.Current().GetCurrentUser()?.Account + StringTable.Get(-239679704);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
                 string body = JsonConvert.SerializeObject(new Envelope<string>(requestId));
-                string returnStr = await client.SendAsync(StringTable.Get(-239719246) + HttpUtility.UrlEncode(targetId), StringTable.Get(-239681523), body).ConfigureAwait(true);
+                string returnStr = await client.UploadStringTaskAsync(StringTable.Get(-239719246) + HttpUtility.UrlEncode(targetId), StringTable.Get(-239681523), body).ConfigureAwait(true);
                 if (string.IsNullOrEmpty(returnStr)) {
                     EventBus.Publish(AppEvent.RemoteRequestCancelFailed, Tuple.Create<string, string>(StringTable.Get(-239718648), StringTable.Get(-239718631)));
                     return;
                 }
-                Logger.Write(StringTable.Get(-239719410) + returnStr);
+                Logger.Debug(StringTable.Get(-239719410) + returnStr);
                 EventBus.Publish(AppEvent.RemoteRequestCancelSuccess, null);
             }
         }
         catch (WebException ex) {
             if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
-                Logger.Write(StringTable.Get(-239679946));
-                StartConnectionCheck();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
-            Logger.Write(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception ex1) {
-            Logger.Write(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
+            Logger.Debug(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
         }
         finally {
-            Logger.Write(StringTable.Get(-239719405));
+            Logger.Debug(StringTable.Get(-239719405));
             EventBus.Publish(AppEvent.CloseLoadding, loadingOwner);
         }
     }
@@ -334,31 +321,31 @@ public static partial class RemoteRequests {
     public static async void SendPreferenceUpdate(string sessionToken, string targetName, object loadingOwner, bool enabled) {
         if (string.IsNullOrEmpty(sessionToken) || string.IsNullOrEmpty(targetName) || loadingOwner == null)
             return;
-        Logger.Write(StringTable.Get(-239719957));
+        Logger.Debug(StringTable.Get(-239719957));
         try {
             using (ApiClient client = new ApiClient { Encoding = Encoding.UTF8 }) {
                 client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
                 client.Headers.Add(StringTable.Get(-239679628), sessionToken);
-                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.Current().Version + StringTable.Get(-239679663) + AppContext.Current().GetCurrentUser()?.Account + StringTable.Get(-239679704);
-                string returnStr = await client.SendAsync(StringTable.Get(-239719987) + targetName + StringTable.Get(-239720049), StringTable.Get(-239718892), JsonConvert.SerializeObject(new PreferenceRequest { Enabled = enabled })).ConfigureAwait(true);
+                client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
+                string returnStr = await client.UploadStringTaskAsync(StringTable.Get(-239719987) + targetName + StringTable.Get(-239720049), StringTable.Get(-239718892), JsonConvert.SerializeObject(new PreferenceRequest { Enabled = enabled })).ConfigureAwait(true);
                 if (returnStr == null)
                     return;
-                Logger.Write(StringTable.Get(-239720063) + returnStr);
+                Logger.Debug(StringTable.Get(-239720063) + returnStr);
             }
         }
         catch (WebException ex) {
             if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
-                Logger.Write(StringTable.Get(-239679946));
-                StartConnectionCheck();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
-            Logger.Write(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception ex1) {
-            Logger.Write(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
+            Logger.Debug(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
         }
         finally {
-            Logger.Write(StringTable.Get(-239720088));
+            Logger.Debug(StringTable.Get(-239720088));
         }
     }
 }

@@ -19,30 +19,30 @@ public static partial class RemoteRequests
             return;
         }
 
-        Logger.amf(StringTable.ber(-239719129));
+        Logger.Debug(StringTable.Get(-239719129));
         // Opening the loading indicator after the argument check pairs it with the CloseLoadding
         // raised in the finally block, so every open is matched by a close even when the request
         // throws.
-        EventBus.eip(AppEvent.OpenLoadding, loadingTarget);
+        EventBus.Publish(AppEvent.OpenLoadding, loadingTarget);
 
         try
         {
             using (var wc = new ApiClient())
             {
                 wc.Encoding = Encoding.UTF8;
-                wc.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                wc.Headers.Add(StringTable.ber(-239679628), token);
-                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.ber(-239679674) + AppContext.eog().Version + StringTable.ber(-239679663) + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
+                wc.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                wc.Headers.Add(StringTable.Get(-239679628), token);
+                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
 
                 // The payload key depends on isCancel, so the same endpoint serves both directions
                 // of the request.
-                var body = JsonConvert.SerializeObject(new KeyValuePayload<string, string>(isCancel ? StringTable.ber(-239688715) : StringTable.ber(-239688746), content));
-                var res = await wc.chi(StringTable.ber(-239719118), StringTable.ber(-239718892), body).ConfigureAwait(true);
+                var body = JsonConvert.SerializeObject(new KeyValuePayload<string, string>(isCancel ? StringTable.Get(-239688715) : StringTable.Get(-239688746), content));
+                var res = await wc.UploadStringTaskAsync(StringTable.Get(-239719118), StringTable.Get(-239718892), body).ConfigureAwait(true);
                 // RemoteCancel is raised before the response is checked, so screens react even
                 // when the server returns an empty body.
                 if (!isCancel)
                 {
-                    EventBus.eip(AppEvent.RemoteCancel, content);
+                    EventBus.Publish(AppEvent.RemoteCancel, content);
                 }
 
                 if (string.IsNullOrEmpty(res))
@@ -50,30 +50,30 @@ public static partial class RemoteRequests
                     return;
                 }
 
-                Logger.amf(StringTable.ber(-239719182) + res);
+                Logger.Debug(StringTable.Get(-239719182) + res);
             }
         }
         catch (WebException ex)
         {
-            // A WebException whose message contains this marker is handed to jrr and not logged as
+            // A WebException whose message contains this marker is handed to BroadcastLogout and not logged as
             // an error; every request in this class treats that marker the same way.
-            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.ber(-239679940)) >= 0)
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0)
             {
-                Logger.amf(StringTable.ber(-239679946));
-                RemoteRequests.jrr();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
 
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception ex)
         {
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         finally
         {
-            Logger.amf(StringTable.ber(-239719202));
-            EventBus.eip(AppEvent.CloseLoadding, loadingTarget);
+            Logger.Debug(StringTable.Get(-239719202));
+            EventBus.Publish(AppEvent.CloseLoadding, loadingTarget);
         }
     }
 
@@ -84,35 +84,35 @@ public static partial class RemoteRequests
     /// </summary>
     public static async void PostTalkMessage(string token, string talkId, object listener, TalkRequest request, object callback)
     {
-        if (StringHelper.bfn(token) || StringHelper.bfn(talkId) || listener == null)
+        if (StringHelper.IsNullOrEmpty(token) || StringHelper.IsNullOrEmpty(talkId) || listener == null)
         {
             return;
         }
 
-        Logger.amf(StringTable.ber(-239719750));
+        Logger.Debug(StringTable.Get(-239719750));
 
         try
         {
             using (var wc = new ApiClient())
             {
                 wc.Encoding = Encoding.UTF8;
-                wc.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                wc.Headers.Add(StringTable.ber(-239679628), token);
-                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.ber(-239679674) + AppContext.eog().Version + StringTable.ber(-239679663) + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
+                wc.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                wc.Headers.Add(StringTable.Get(-239679628), token);
+                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
 
-                var res = await wc.chh(StringTable.ber(-239681060) + talkId + StringTable.ber(-239719803), JsonConvert.SerializeObject(request)).ConfigureAwait(true);
+                var res = await wc.UploadStringTaskAsync(StringTable.Get(-239681060) + talkId + StringTable.Get(-239719803), JsonConvert.SerializeObject(request)).ConfigureAwait(true);
                 // An empty response counts as a failure, but it is reported only when a callback
                 // was supplied.
-                if (StringHelper.bfn(res))
+                if (StringHelper.IsNullOrEmpty(res))
                 {
                     if (callback != null)
                     {
-                        Notifier.aky(TalkState.TalkFailed, Tuple.Create<string, object>(talkId, callback));
+                        AnalyticsTracker.Track(NotificationKind.TalkFailed, Tuple.Create<string, object>(talkId, callback));
                     }
                     return;
                 }
 
-                Logger.amf(StringTable.ber(-239680396) + res);
+                Logger.Debug(StringTable.Get(-239680396) + res);
                 TalkResponse model = JsonConvert.DeserializeObject<TalkResponse>(res);
                 // Code 2000 is success here; the returned jbd is copied onto the callback's Code
                 // before TalkSuccess is raised, so listeners see the updated value.
@@ -121,7 +121,7 @@ public static partial class RemoteRequests
                     if (model.jid?.jgq != null && callback != null)
                     {
                         (callback as l1l1I1IIlIiil).Code.jbd = model.jid.jgq.jbd;
-                        Notifier.aky(TalkState.TalkSuccess, Tuple.Create<string, object>(talkId, callback));
+                        AnalyticsTracker.Track(NotificationKind.TalkSuccess, Tuple.Create<string, object>(talkId, callback));
                     }
                     // A success whose body lacks jid.jgq, or that has no callback, returns
                     // silently with no notification.
@@ -133,41 +133,41 @@ public static partial class RemoteRequests
                 // failure notices for one message.
                 if (model != null && model.jic == 4305)
                 {
-                    Notifier.aky(TalkState.TalkFailed, Tuple.Create<string, string>(talkId, model.Msg));
+                    AnalyticsTracker.Track(NotificationKind.TalkFailed, Tuple.Create<string, string>(talkId, model.Msg));
                 }
 
                 if (callback != null)
                 {
-                    Notifier.aky(TalkState.TalkFailed, Tuple.Create<string, object>(talkId, callback));
+                    AnalyticsTracker.Track(NotificationKind.TalkFailed, Tuple.Create<string, object>(talkId, callback));
                 }
             }
         }
         catch (WebException ex)
         {
-            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.ber(-239679940)) >= 0)
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0)
             {
-                Logger.amf(StringTable.ber(-239679946));
-                RemoteRequests.jrr();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
 
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
             if (callback != null)
             {
-                Notifier.aky(TalkState.TalkFailed, Tuple.Create<string, object>(talkId, callback));
+                AnalyticsTracker.Track(NotificationKind.TalkFailed, Tuple.Create<string, object>(talkId, callback));
             }
         }
         catch (Exception ex)
         {
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
             if (callback != null)
             {
-                Notifier.aky(TalkState.TalkFailed, Tuple.Create<string, object>(talkId, callback));
+                AnalyticsTracker.Track(NotificationKind.TalkFailed, Tuple.Create<string, object>(talkId, callback));
             }
         }
         finally
         {
-            Logger.amf(StringTable.ber(-239719784));
+            Logger.Debug(StringTable.Get(-239719784));
         }
     }
 
@@ -177,49 +177,49 @@ public static partial class RemoteRequests
     /// </summary>
     public static async Task SendStateUpdate(string token, string newState, object listener)
     {
-        if (StringHelper.bfn(token) || StringHelper.bfn(newState) || listener == null)
+        if (StringHelper.IsNullOrEmpty(token) || StringHelper.IsNullOrEmpty(newState) || listener == null)
         {
             return;
         }
 
-        Logger.amf(StringTable.ber(-239720553));
+        Logger.Debug(StringTable.Get(-239720553));
 
         try
         {
             using (var wc = new ApiClient())
             {
                 wc.Encoding = Encoding.UTF8;
-                wc.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                wc.Headers.Add(StringTable.ber(-239679628), token);
-                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.ber(-239679674) + AppContext.eog().Version + StringTable.ber(-239679663) + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
+                wc.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                wc.Headers.Add(StringTable.Get(-239679628), token);
+                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
 
-                var res = await wc.chi(StringTable.ber(-239720606), StringTable.ber(-239718892), JsonConvert.SerializeObject(new UpdateTalkPayload() { State = newState })).ConfigureAwait(true);
-                if (StringHelper.bfn(res))
+                var res = await wc.UploadStringTaskAsync(StringTable.Get(-239720606), StringTable.Get(-239718892), JsonConvert.SerializeObject(new UpdateTalkPayload() { State = newState })).ConfigureAwait(true);
+                if (StringHelper.IsNullOrEmpty(res))
                 {
                     return;
                 }
 
-                Logger.amf(StringTable.ber(-239720665) + res);
+                Logger.Debug(StringTable.Get(-239720665) + res);
             }
         }
         catch (WebException ex)
         {
-            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.ber(-239679940)) >= 0)
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0)
             {
-                Logger.amf(StringTable.ber(-239679946));
-                RemoteRequests.jrr();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
 
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception ex)
         {
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         finally
         {
-            Logger.amf(StringTable.ber(-239720694));
+            Logger.Debug(StringTable.Get(-239720694));
         }
     }
 
@@ -229,57 +229,57 @@ public static partial class RemoteRequests
     /// </summary>
     public static async void FetchTalkDetails(string token, string talkId, object listener)
     {
-        if (StringHelper.bfn(token) || StringHelper.bfn(talkId) || listener == null)
+        if (StringHelper.IsNullOrEmpty(token) || StringHelper.IsNullOrEmpty(talkId) || listener == null)
         {
             return;
         }
 
-        Logger.amf(StringTable.ber(-239721143));
+        Logger.Debug(StringTable.Get(-239721143));
 
         try
         {
             using (var wc = new ApiClient())
             {
                 wc.Encoding = Encoding.UTF8;
-                wc.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                wc.Headers.Add(StringTable.ber(-239679628), token);
-                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.ber(-239679674) + AppContext.eog().Version + StringTable.ber(-239679663) + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
+                wc.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                wc.Headers.Add(StringTable.Get(-239679628), token);
+                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
 
                 // The request path is built by wrapping talkId between two fixed fragments.
-                var res = await wc.cho(StringTable.ber(-239681060) + talkId + StringTable.ber(-239721131)).ConfigureAwait(true);
-                Logger.amf(StringTable.ber(-239721028) + res);
-                if (StringHelper.bfn(res))
+                var res = await wc.DownloadStringTaskAsync(StringTable.Get(-239681060) + talkId + StringTable.Get(-239721131)).ConfigureAwait(true);
+                Logger.Debug(StringTable.Get(-239721028) + res);
+                if (StringHelper.IsNullOrEmpty(res))
                 {
                     return;
                 }
 
-                // If deserialization yields null, reading jkz throws and the general catch below
+                // If deserialization yields null, reading CodeNumber throws and the general catch below
                 // logs it.
                 EvalAutobotResponse model = JsonConvert.DeserializeObject<EvalAutobotResponse>(res);
-                if (model.jkz == 2000)
+                if (model.CodeNumber == 2000)
                 {
-                    EventBus.eip(AppEvent.UpdateTalk, Tuple.Create<TalkInfo, string>(model.jla, talkId));
+                    EventBus.Publish(AppEvent.UpdateTalk, Tuple.Create<TalkInfo, string>(model.NewTalkInfo, talkId));
                 }
             }
         }
         catch (WebException ex)
         {
-            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.ber(-239679940)) >= 0)
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0)
             {
-                Logger.amf(StringTable.ber(-239679946));
-                RemoteRequests.jrr();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
 
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception ex)
         {
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         finally
         {
-            Logger.amf(StringTable.ber(-239721183));
+            Logger.Debug(StringTable.Get(-239721183));
         }
     }
 
@@ -290,69 +290,69 @@ public static partial class RemoteRequests
     /// </summary>
     public static async Task<bool> ProbeChatroom(string roomId, object listener)
     {
-        Logger.amf(StringTable.ber(-239679973));
+        Logger.Debug(StringTable.Get(-239679973));
 
         try
         {
             using (var wc = new ApiClient())
             {
                 wc.Encoding = Encoding.UTF8;
-                wc.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                wc.Headers.Add(StringTable.ber(-239679628), roomId);
-                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.ber(-239679674) + AppContext.eog().Version + StringTable.ber(-239679663) + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
+                wc.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                wc.Headers.Add(StringTable.Get(-239679628), roomId);
+                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
 
-                var res = await wc.cho(StringTable.ber(-239680030)).ConfigureAwait(true);
-                if (StringHelper.bfn(res))
+                var res = await wc.DownloadStringTaskAsync(StringTable.Get(-239680030)).ConfigureAwait(true);
+                if (StringHelper.IsNullOrEmpty(res))
                 {
                     return false;
                 }
 
-                Logger.amf(res);
+                Logger.Debug(res);
                 ChatroomListResponse hlModel = JsonConvert.DeserializeObject<ChatroomListResponse>(res);
                 if (hlModel.jef == 2000)
                 {
                     // The list is stored in the application context before ChatroomList is raised,
                     // so handlers of that event can read the stored copy.
-                    AppContext.eog().eog(hlModel.jeg?.jib);
-                    EventBus.eip(AppEvent.ChatroomList, hlModel.jeg?.jib);
+                    AppContext.GetInstance().eog(hlModel.jeg?.jib);
+                    EventBus.Publish(AppEvent.ChatroomList, hlModel.jeg?.jib);
                     return true;
                 }
 
-                // Codes accepted by dhv end the call with false and no message event.
-                if (RemoteRequests.dhv(hlModel.jef))
+                // Codes taken by HandleErrorCode end the call with false and no message event.
+                if (HandleErrorCode(hlModel.jef))
                 {
                     return false;
                 }
 
                 // When the server gives no message text, a fixed fallback message is shown in its
                 // place.
-                if (StringHelper.bfn(hlModel.Msg))
+                if (StringHelper.IsNullOrEmpty(hlModel.Msg))
                 {
-                    EventBus.eip(AppEvent.Message, Tuple.Create<string, string, object>(StringTable.ber(-239680045), StringTable.ber(-239679897), listener));
+                    EventBus.Publish(AppEvent.Message, Tuple.Create<string, string, object>(StringTable.Get(-239680045), StringTable.Get(-239679897), listener));
                 }
                 else
                 {
-                    EventBus.eip(AppEvent.Message, Tuple.Create<string, string, object>(StringTable.ber(-239680045), hlModel.Msg, listener));
+                    EventBus.Publish(AppEvent.Message, Tuple.Create<string, string, object>(StringTable.Get(-239680045), hlModel.Msg, listener));
                 }
             }
         }
         catch (WebException ex)
         {
-            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.ber(-239679940)) >= 0)
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0)
             {
-                Logger.amf(StringTable.ber(-239679946));
-                RemoteRequests.jrr();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return true;
             }
 
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception)
         {
         }
         finally
         {
-            Logger.amf(StringTable.ber(-239680068));
+            Logger.Debug(StringTable.Get(-239680068));
         }
         return false;
     }
@@ -369,18 +369,18 @@ public static partial class RemoteRequests
             return;
         }
 
-        Logger.amf(StringTable.ber(-239680948));
+        Logger.Debug(StringTable.Get(-239680948));
 
         try
         {
             using (var wc = new ApiClient())
             {
                 wc.Encoding = Encoding.UTF8;
-                wc.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                wc.Headers.Add(StringTable.ber(-239679628), token);
-                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.ber(-239679674) + AppContext.eog().Version + StringTable.ber(-239679663) + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
+                wc.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                wc.Headers.Add(StringTable.Get(-239679628), token);
+                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
 
-                var res = await wc.chi(StringTable.ber(-239680930), StringTable.ber(-239680719), JsonConvert.SerializeObject(new CallPhonePayload<string, string>(number, status))).ConfigureAwait(true);
+                var res = await wc.UploadStringTaskAsync(StringTable.Get(-239680930), StringTable.Get(-239680719), JsonConvert.SerializeObject(new CallPhonePayload<string, string>(number, status))).ConfigureAwait(true);
                 // Only null is checked here, unlike the other requests that also treat an empty
                 // string as no response.
                 if (res == null)
@@ -395,36 +395,36 @@ public static partial class RemoteRequests
                     // CallPhoneFailed; a failure with no message is not reported.
                     if (!model.jeq.jbb && !string.IsNullOrEmpty(model.jeq.Message))
                     {
-                        EventBus.eip(AppEvent.CallPhoneFailed, Tuple.Create<string, object>(model.jeq.Message, listener));
+                        EventBus.Publish(AppEvent.CallPhoneFailed, Tuple.Create<string, object>(model.jeq.Message, listener));
                     }
                 }
-                else if (RemoteRequests.dhv(model.jep))
+                else if (HandleErrorCode(model.jep))
                 {
                     return;
                 }
 
-                Logger.amf(StringTable.ber(-239680993) + res);
+                Logger.Debug(StringTable.Get(-239680993) + res);
             }
         }
         catch (WebException ex)
         {
-            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.ber(-239679940)) >= 0)
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0)
             {
-                Logger.amf(StringTable.ber(-239679946));
-                RemoteRequests.jrr();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
 
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception ex)
         {
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         finally
         {
-            EventBus.eip(AppEvent.CallPhoneFinished, listener);
-            Logger.amf(StringTable.ber(-239681042));
+            EventBus.Publish(AppEvent.CallPhoneFinished, listener);
+            Logger.Debug(StringTable.Get(-239681042));
         }
     }
 
@@ -439,50 +439,50 @@ public static partial class RemoteRequests
             return;
         }
 
-        Logger.amf(StringTable.ber(-239673363));
+        Logger.Debug(StringTable.Get(-239673363));
 
         try
         {
             using (var wc = new ApiClient())
             {
                 wc.Encoding = Encoding.UTF8;
-                wc.Headers[HttpRequestHeader.ContentType] = StringTable.ber(-239679633);
-                wc.Headers.Add(StringTable.ber(-239679628), token);
-                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.ber(-239679674) + AppContext.eog().Version + StringTable.ber(-239679663) + AppContext.eog().jsr()?.jir + StringTable.ber(-239679704);
+                wc.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
+                wc.Headers.Add(StringTable.Get(-239679628), token);
+                wc.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
 
                 // The path wraps talkId between two fixed fragments, and the request uses the same
                 // second argument as the phone call request.
-                var res = await wc.chi(StringTable.ber(-239673351) + talkId + StringTable.ber(-239673437), StringTable.ber(-239680719), JsonConvert.SerializeObject(payload)).ConfigureAwait(true);
+                var res = await wc.UploadStringTaskAsync(StringTable.Get(-239673351) + talkId + StringTable.Get(-239673437), StringTable.Get(-239680719), JsonConvert.SerializeObject(payload)).ConfigureAwait(true);
                 if (res == null)
                 {
                     return;
                 }
 
-                Logger.amf(StringTable.ber(-239673457) + res);
-                EventBus.eip(AppEvent.EvalAutobotSuccess, result);
+                Logger.Debug(StringTable.Get(-239673457) + res);
+                EventBus.Publish(AppEvent.EvalAutobotSuccess, result);
             }
         }
         catch (WebException ex)
         {
-            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.ber(-239679940)) >= 0)
+            if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0)
             {
-                Logger.amf(StringTable.ber(-239679946));
-                RemoteRequests.jrr();
+                Logger.Debug(StringTable.Get(-239679946));
+                BroadcastLogout();
                 return;
             }
 
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         catch (Exception ex)
         {
-            Logger.amf(ex.Message + StringTable.ber(-239687146) + ex.StackTrace);
+            Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
         finally
         {
-            Logger.amf(StringTable.ber(-239673448));
+            Logger.Debug(StringTable.Get(-239673448));
             // CloseLoadding is raised for listener here, but this method never raises OpenLoadding
             // itself; whoever calls it is expected to have opened the indicator.
-            EventBus.eip(AppEvent.CloseLoadding, listener);
+            EventBus.Publish(AppEvent.CloseLoadding, listener);
         }
     }
 }

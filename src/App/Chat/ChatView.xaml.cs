@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
+using Stateless;
 using Application = System.Windows.Application;
 using Keyboard = System.Windows.Input.Keyboard;
 
@@ -193,7 +194,7 @@ namespace App.Chat
                 OnPropertyChanged("IsNotifyMute");
                 EventDispatcher.GetInstance().Enqueue(ProcTryMute, null);
 
-                EventBus.Send(AppEvent.ChatMute, Tuple.Create(Code, gwb));
+                EventBus.Publish(AppEvent.ChatMute, Tuple.Create(Code, gwb));
             }
         }
 
@@ -453,7 +454,7 @@ namespace App.Chat
                         break;
                     case AppEvent.ExitChatroom:
                         var chatid = message.GetBody() as string;
-                        if (StringHelper.IsEmpty(chatid)) return;
+                        if (StringHelper.IsNullOrEmpty(chatid)) return;
                         // Only the room whose Tid matches the exited chat id closes itself. Blank
                         // ids are ignored first.
                         if (gvv.Tid != chatid) return;
@@ -710,6 +711,34 @@ namespace App.Chat
         {
             get { return gwr; }
             set { gwr = value; OnPropertyChanged("CurrentUploadFileName"); }
+        }
+    }
+
+    /// <summary>
+    /// The chat room window. Its view model is the DataContext and stops listening to the event
+    /// bus when the window closes.
+    /// </summary>
+    public sealed partial class ChatView : Window
+    {
+        private readonly ChatRoomViewModel viewModel;
+
+        public ChatView(ChatRoomData room)
+        {
+            InitializeComponent();
+            viewModel = new ChatRoomViewModel(this, room);
+            DataContext = viewModel;
+            Loaded += OnLoaded;
+            Closed += OnClosed;
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            viewModel.BeginFetchChat();
+        }
+
+        private void OnClosed(object sender, EventArgs e)
+        {
+            viewModel.Close();
         }
     }
 }
