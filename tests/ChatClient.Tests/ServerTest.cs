@@ -23,6 +23,13 @@ namespace ChatClient.Tests
         private readonly List<CommandMessage> events = new List<CommandMessage>();
         private readonly List<Tuple<NotificationKind, object>> notices = new List<Tuple<NotificationKind, object>>();
 
+        static ServerTest()
+        {
+            // Under Mono, HttpUtility's first look-up of its encoder loads the web configuration,
+            // which then hides this program's settings file: the encoder is set beforehand.
+            System.Web.Util.HttpEncoder.Current = new System.Web.Util.HttpEncoder();
+        }
+
         protected ServerTest()
         {
             AppContext.GetInstance().Logout();
