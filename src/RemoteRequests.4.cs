@@ -99,7 +99,7 @@ public static partial class RemoteRequests
         // The device id is read here, while the context still holds it, for use in the user agent
         // below.
         string deviceId = AppContext.GetInstance().GetLoginUser()?.PcId;
-        // When the user did not start the logout, jso() runs and LogoutSuccess is raised at once,
+        // When the user did not start the logout, Logout() runs and LogoutSuccess is raised at once,
         // without waiting for the server.
         if (!isUserInitiated)
         {
@@ -129,7 +129,7 @@ public static partial class RemoteRequests
                     return;
                 }
                 LogoutResponse li = JsonConvert.DeserializeObject<LogoutResponse>(result);
-                // Only code 2000 counts as success; jso() and LogoutSuccess then run only after
+                // Only code 2000 counts as success; Logout() and LogoutSuccess then run only after
                 // the server confirms.
                 if (li.jkt == 2000)
                 {

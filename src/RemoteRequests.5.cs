@@ -150,7 +150,7 @@ public static partial class RemoteRequests
                     TalkSearchResponse report = JsonConvert.DeserializeObject<TalkSearchResponse>(result);
 
                     // Only code 2000 counts as success; every other code is reported as a failure
-                    // unless it is a secret-key error.
+                    // unless the session handling takes it.
                     switch (report.CodeNumber)
                     {
                         case 2000:
@@ -158,9 +158,8 @@ public static partial class RemoteRequests
                             break;
                         default:
 
-                            // Secret-key error codes produce no SearchTalkFailed event. They are
-                            // left to the session-expiry handling so that the user does not also
-                            // see a search error.
+                            // Codes that the session handling takes produce no SearchTalkFailed
+                            // event, so that the user does not also see a search error.
                             if (HandleErrorCode(report.CodeNumber))
                                 break;
 

@@ -89,9 +89,9 @@ public static partial class RemoteRequests {
             }
         }
         catch (WebException ex) {
-            // A WebException whose message contains the configured marker text is treated as lost
-            // connectivity: it starts the connection check instead of logging the stack. Every
-            // request method below repeats this same pattern.
+            // A WebException whose message contains the configured marker text is treated as a
+            // refused token: it signs the user out instead of logging the stack. Every request
+            // method below repeats this same pattern.
             if (!string.IsNullOrEmpty(ex.Message) && ex.Message.IndexOf(StringTable.Get(-239679940)) >= 0) {
                 Logger.Debug(StringTable.Get(-239679946));
                 BroadcastLogout();
