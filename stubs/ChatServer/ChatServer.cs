@@ -424,7 +424,6 @@ namespace ChatStub
             if (session == null)
                 return Fail(NotFound, "No such remote request");
             session.Ended = cancel != null;
-            session.Accepted = cancel == null;
             return Ok(null);
         }
 
@@ -569,7 +568,6 @@ namespace ChatStub
             public string Target;
             public string Answer;
             public bool Ended;
-            public bool Accepted;
         }
     }
 

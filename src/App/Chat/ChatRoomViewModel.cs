@@ -222,7 +222,7 @@ namespace App.Chat
         private void ProcFetchView()
         {
             StateMain = ChatRoomState.FetchView;
-            RemoteRequests.FetchTalkDetails(AppContext.GetInstance().GetSessionToken(), Code.Tid, this);
+            ProcDataRefesh();
         }
 
         private void ProcDataRefesh()
@@ -291,7 +291,7 @@ namespace App.Chat
 
         private void ProcExitProgramBefore()
         {
-            Close();
+            // Closing the window stops this view model listening to the event bus.
             gvg?.Close();
         }
 
@@ -343,7 +343,6 @@ namespace App.Chat
 
         private void ProcExitChatroom(string chatId)
         {
-            Close();
             gvg?.Close();
         }
 
