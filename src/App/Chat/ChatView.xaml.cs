@@ -179,6 +179,9 @@ namespace App.Chat
                     }
 
                 }
+                // Opening it asks for the room's members, which arrive as UpdateChatroomMore.
+                else
+                    RemoteRequests.LoadChatroomMore(AppContext.GetInstance().GetSessionToken(), Code.Tid, this);
             }
         }
 
@@ -729,6 +732,17 @@ namespace App.Chat
             DataContext = viewModel;
             Loaded += OnLoaded;
             Closed += OnClosed;
+            _titleBar.SearchTb.KeyDown += OnSearchKeyDown;
+        }
+
+        /// <summary>
+        /// Enter in the search box searches this room's talks; the results come back to this
+        /// window as SearchTalkSuccess. An empty box sends nothing, as SearchTalkInfo checks.
+        /// </summary>
+        private void OnSearchKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter)
+                RemoteRequests.SearchTalkInfo(AppContext.GetInstance().GetSessionToken(), _titleBar.SearchTb.Text, this, viewModel.Code.Tid);
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
