@@ -107,10 +107,11 @@ namespace App.Chat
                 // Title is synced again here so that a stored name or a placeholder reaches the
                 // binding, whichever branch ran.
                 Title = Name;
-                // IsNotifyMute is raised by hand because its backing field was set above without
-                // going through the setter.
+                // IsNotifyMute and IsFavorite are raised by hand because their backing fields were
+                // set above without going through the setters.
                 OnPropertyChanged("Code");
                 OnPropertyChanged("IsNotifyMute");
+                OnPropertyChanged("IsFavorite");
 
             }
         }
