@@ -96,8 +96,7 @@ public static partial class RemoteRequests
             }
         }
         Logger.Debug("DownloadHeadRequest");
-        // No CloseLoadding is raised anywhere in this method, so a loading indicator opened here
-        // is left to the receiver of the Profile notification or to the caller.
+        // A loading indicator opened here is closed in finally on every path.
         if (ShowLoading)
             EventBus.Publish(AppEvent.OpenLoadding, Owner);
         try
@@ -157,7 +156,12 @@ public static partial class RemoteRequests
                             }
                         }
                     }
-                    catch (Exception ex) { }
+                    catch (Exception ex)
+                    {
+                        // Bytes that are no image are not cached and raise no Profile notification.
+                        Logger.Debug(ex.Message + "," + ex.StackTrace);
+                        return;
+                    }
                     if (!AppContext.GetInstance().jsu().Contains(fileName))
                         AppContext.GetInstance().jsu().Add(fileName);
                     AnalyticsTracker.Track(NotificationKind.Profile, Tuple.Create(Owner, ImageUrl, Index, filePath));
@@ -180,6 +184,8 @@ public static partial class RemoteRequests
         finally
         {
             Logger.Debug("DownloadHeadRequest");
+            if (ShowLoading)
+                EventBus.Publish(AppEvent.CloseLoadding, Owner);
         }
     }
 

@@ -127,7 +127,9 @@ public static partial class RemoteRequests {
                 Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
             }
         }
-        catch (Exception) {
+        catch (Exception exception) {
+            Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
+            EventBus.Publish(AppEvent.UserInfoFailed, System.Tuple.Create(UrlConst.QUERY_USER_INFO, Constant.ERROR_GET_USER_LIST_FAILED, key));
         }
         finally {
             Logger.Debug("GetUserInfoAsync结束");

@@ -73,8 +73,10 @@ public static partial class RemoteRequests
             }
             Logger.Debug(e.Message + "\nStackTrace: " + e.StackTrace);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Logger.Debug(e.Message + "\nStackTrace: " + e.StackTrace);
+            EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create("Tip", StringTable.Get(-239679897), userContext));
         }
         finally
         {

@@ -417,8 +417,10 @@ public static partial class RemoteRequests
 
             Logger.Debug(wex.Message + Environment.NewLine + wex.StackTrace);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Logger.Debug(ex.Message + Environment.NewLine + ex.StackTrace);
+            EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create("获取用户信息失败!", "未知错误!", Context));
         }
         finally
         {

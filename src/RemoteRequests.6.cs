@@ -376,8 +376,10 @@ public static partial class RemoteRequests
             }
             Logger.Debug(we.Message + "\t\n" + we.StackTrace);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Logger.Debug(e.Message + "\t\n" + e.StackTrace);
+            EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create(StringTable.Get(-239676405), StringTable.Get(-239679897), obj));
         }
         finally
         {

@@ -81,10 +81,11 @@ public static partial class RemoteRequests {
                         originalImage.Save(localPath, ImageFormat.Jpeg);
                     }
                 }
-                catch (Exception) {
+                catch (Exception ex2) {
+                    // Bytes that are no image raise no notification with a path to a missing file.
+                    Logger.Debug(ex2.Message + StringTable.Get(-239687146) + ex2.StackTrace);
+                    return;
                 }
-                // This notification is raised even when decoding or saving failed in the inner
-                // catch above, so the receiver may get a path to a file that is missing or empty.
                 AnalyticsTracker.Track(NotificationKind.ProfileBg, Tuple.Create<object, string, int, string>(contextTag, imageName, imageIndex, localPath));
             }
         }
@@ -134,7 +135,7 @@ public static partial class RemoteRequests {
     /// <summary>
     /// Loads another user's phone details and publishes them with loadingOwner so the requesting
     /// view can match the reply. Non-2000 codes go to HandleErrorCode. Exceptions other than
-    /// WebException are swallowed without logging.
+    /// WebException are only logged.
     /// </summary>
     public static async void FetchUserPhoneInfo(string sessionToken, object loadingOwner, string userAccount) {
         if (StringHelper.IsNullOrEmpty(sessionToken) || loadingOwner == null)
@@ -167,7 +168,8 @@ public static partial class RemoteRequests {
             }
             Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
-        catch (Exception) {
+        catch (Exception ex1) {
+            Logger.Debug(ex1.Message + StringTable.Get(-239687146) + ex1.StackTrace);
         }
         finally {
             Logger.Debug(StringTable.Get(-239677148));
@@ -314,9 +316,8 @@ public static partial class RemoteRequests {
     }
 
     /// <summary>
-    /// Sends the enabled flag for targetName. Unlike the other calls, targetName is put into the
-    /// URL without URL encoding. Only a null reply skips the log line, so an empty reply is still
-    /// logged.
+    /// Sends the enabled flag for targetName, URL-encoded into the address like the other calls.
+    /// Only a null reply skips the log line, so an empty reply is still logged.
     /// </summary>
     public static async void SendPreferenceUpdate(string sessionToken, string targetName, object loadingOwner, bool enabled) {
         if (string.IsNullOrEmpty(sessionToken) || string.IsNullOrEmpty(targetName) || loadingOwner == null)
@@ -327,7 +328,7 @@ public static partial class RemoteRequests {
                 client.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
                 client.Headers.Add(StringTable.Get(-239679628), sessionToken);
                 client.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
-                string returnStr = await client.UploadStringTaskAsync(StringTable.Get(-239719987) + targetName + StringTable.Get(-239720049), StringTable.Get(-239718892), JsonConvert.SerializeObject(new PreferenceRequest { Enabled = enabled })).ConfigureAwait(true);
+                string returnStr = await client.UploadStringTaskAsync(StringTable.Get(-239719987) + HttpUtility.UrlEncode(targetName) + StringTable.Get(-239720049), StringTable.Get(-239718892), JsonConvert.SerializeObject(new PreferenceRequest { Enabled = enabled })).ConfigureAwait(true);
                 if (returnStr == null)
                     return;
                 Logger.Debug(StringTable.Get(-239720063) + returnStr);

@@ -347,8 +347,9 @@ public static partial class RemoteRequests
 
             Logger.Debug(ex.Message + StringTable.Get(-239687146) + ex.StackTrace);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Logger.Debug(e.Message + StringTable.Get(-239687146) + e.StackTrace);
         }
         finally
         {

@@ -90,7 +90,8 @@ namespace ChatStub
             {
                 var raw = context.Request.RawUrl;
                 var q = raw.IndexOf('?');
-                var path = Uri.UnescapeDataString(q < 0 ? raw : raw.Substring(0, q));
+                // The client URL-encodes the values it puts in an address, a space as '+'.
+                var path = HttpUtility.UrlDecode(q < 0 ? raw : raw.Substring(0, q));
                 // The client's relative hidden-id addresses arrive under the root.
                 if (path.StartsWith("/-"))
                     path = path.Substring(1);

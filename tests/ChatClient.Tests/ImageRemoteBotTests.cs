@@ -30,6 +30,10 @@ namespace ChatClient.Tests
                     Assert.Equal(2, image.Width);
                     Assert.Equal(4, image.Height);
                 }
+
+                // A loading indicator shown for a head the server does not have is closed again.
+                RemoteRequests.DownloadHead(token, "/headue/nobody.png", Owner, 0, true, null);
+                Assert.Same(Owner, WaitFor(AppEvent.CloseLoadding));
             }
             finally
             {

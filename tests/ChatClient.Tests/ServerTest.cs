@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
 using App.Chat;
 using ChatStub;
@@ -22,6 +24,7 @@ namespace ChatClient.Tests
         protected readonly object Owner = new object();
         private readonly List<CommandMessage> events = new List<CommandMessage>();
         private readonly List<Tuple<NotificationKind, object>> notices = new List<Tuple<NotificationKind, object>>();
+        private HttpListener plainServer;
 
         static ServerTest()
         {
@@ -45,6 +48,33 @@ namespace ChatClient.Tests
             EventBus.Unsubscribe(Record);
             AnalyticsTracker.Tracked -= Notice;
             Server.Dispose();
+            plainServer?.Close();
+        }
+
+        /// <summary>Stops the stub server and answers every request at its address with body.</summary>
+        protected void AnswerEveryRequestWith(string body)
+        {
+            Server.Dispose();
+            plainServer = new HttpListener();
+            plainServer.Prefixes.Add(ConfigurationManager.AppSettings["ServerAddress"]);
+            plainServer.Start();
+            var bytes = Encoding.UTF8.GetBytes(body);
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = plainServer.GetContext();
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                    // The listener was closed at the end of the test.
+                }
+            }) { IsBackground = true }.Start();
         }
 
         private void Record(CommandMessage message)

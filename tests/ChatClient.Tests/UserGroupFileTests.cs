@@ -26,6 +26,11 @@ namespace ChatClient.Tests
             Assert.All(Bodies(AppEvent.UserInfoSuccess), b => Assert.Same(Owner, Item2<object>(b)));
             Assert.Equal(new[] { "PC-KIM:Office", "PC-LEE:Home" }, Bodies(AppEvent.UpdatePcState).Cast<Tuple<string, string, string>>().Select(t => t.Item1 + ":" + t.Item2));
             Assert.Equal(new[] { "PC-KIM:Online", "PC-LEE:Away" }, UserStates(Bodies(AppEvent.UpdateUserState)).Select(t => t.Item1 + ":" + t.Item2));
+
+            // A reply that is not JSON ends in UserInfoFailed for the same caller.
+            AnswerEveryRequestWith("<html>busy</html>");
+            RemoteRequests.GetUserInfo(token, Owner, new[] { "PC-KIM" });
+            Assert.Same(Owner, ((Tuple<string, string, object>)WaitFor(AppEvent.UserInfoFailed)).Item3);
         }
 
         [Fact]
