@@ -343,7 +343,7 @@ public static partial class RemoteRequests
                             {
                                 // One presence event is sent per employee. Name and color are null
                                 // when the employee has no status.
-                                EventBus.Publish(AppEvent.UpdatePcState, Tuple.Create(v.jid, v?.statuses?.Name, v?.statuses?.Color));
+                                EventBus.Publish(AppEvent.UpdatePcState, Tuple.Create(v.Id, v?.statuses?.Name, v?.statuses?.Color));
                             }
                         }
                     }

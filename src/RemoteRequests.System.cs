@@ -39,13 +39,13 @@ public static partial class RemoteRequests
                 }
                 Logger.Debug("获取用户信息GetUserInfo Result: " + result);
                 UserInfoResponse4 ri = JsonConvert.DeserializeObject<UserInfoResponse4>(result);
-                // Code 2000 is success and publishes ri.joj.jae together with the caller's
+                // Code 2000 is success and publishes ri.Data.Background together with the caller's
                 // context; any other code goes to HandleErrorCode first.
-                if (ri.joi == 2000)
+                if (ri.Code == 2000)
                 {
-                    EventBus.Publish(AppEvent.UserProfileBgSuccess, Tuple.Create(userContext, ri.joj.jae));
+                    EventBus.Publish(AppEvent.UserProfileBgSuccess, Tuple.Create(userContext, ri.Data.Background));
                 }
-                else if (!HandleErrorCode(ri.joi))
+                else if (!HandleErrorCode(ri.Code))
                 {
                     if (StringHelper.IsNullOrEmpty(ri.Msg))
                     {
@@ -93,10 +93,10 @@ public static partial class RemoteRequests
         {
             return;
         }
-        // The user id and the jsn() collection are cleared before any network call, so local state
+        // The user id and the chat room list are cleared before any network call, so local state
         // is reset even if the logout request later fails.
         AppContext.GetInstance().UserId = string.Empty;
-        AppContext.GetInstance().jsn().Clear();
+        AppContext.GetInstance().GetChatRooms().Clear();
         string newToken = token;
         // The device id is read here, while the context still holds it, for use in the user agent
         // below.
@@ -133,12 +133,12 @@ public static partial class RemoteRequests
                 LogoutResponse li = JsonConvert.DeserializeObject<LogoutResponse>(result);
                 // Only code 2000 counts as success; Logout() and LogoutSuccess then run only after
                 // the server confirms.
-                if (li.jkt == 2000)
+                if (li.Code == 2000)
                 {
                     AppContext.GetInstance().Logout();
                     EventBus.Publish(AppEvent.LogoutSuccess, context);
                 }
-                else if (!HandleErrorCode(li.jkt))
+                else if (!HandleErrorCode(li.Code))
                 {
                     if (StringHelper.IsNullOrEmpty(li.Msg))
                     {
@@ -305,15 +305,15 @@ public static partial class RemoteRequests
                     return;
                 }
                 ChatroomResponse response = JsonConvert.DeserializeObject<ChatroomResponse>(result);
-                if (response.jgn == 2000)
+                if (response.Code == 2000)
                 {
-                    EventBus.Publish(AppEvent.UpdateChatroomMore, response.jgo as object);
+                    EventBus.Publish(AppEvent.UpdateChatroomMore, response.Data as object);
                 }
                 else
                 {
                     // Failure codes are handed to HandleErrorCode only; its return value is ignored and no
                     // failure event is raised.
-                    HandleErrorCode(response.jgn);
+                    HandleErrorCode(response.Code);
                 }
             }
         }

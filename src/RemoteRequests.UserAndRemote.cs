@@ -36,9 +36,9 @@ public static partial class RemoteRequests
                     return false;
                 Logger.Debug("QueryTStateRequest" + s);
                 var r = JsonConvert.DeserializeObject<ProfileResponse>(s);
-                if (r.jgl == 2000)
+                if (r.Code == 2000)
                 {
-                    AppContext.GetInstance().eog(r.jgm.jlb);
+                    AppContext.GetInstance().SetTalkState(r.Data.State);
                     return true;
                 }
                 else
@@ -66,7 +66,7 @@ public static partial class RemoteRequests
         if (StringHelper.IsNullOrEmpty(Token) || StringHelper.IsNullOrEmpty(ImageUrl))
             return;
         var fileName = ImageUrl.Replace("/headue/", string.Empty);
-        var headFolder = AppContext.GetInstance().eok();
+        var headFolder = AppContext.GetInstance().GetHeadFolder();
         var filePath = Path.Combine(headFolder, fileName);
         // The file name comes from the server URL; a name holding ".." or a rooted path would
         // resolve outside the head folder, so such requests are dropped without a download.
@@ -74,7 +74,7 @@ public static partial class RemoteRequests
             return;
         // A name already in the in-memory set is reused without the age check; only a non-empty
         // file on disk counts, so a zero-byte file left by a failed save is fetched again.
-        if (AppContext.GetInstance().jsu().Contains(fileName) && File.Exists(filePath) && new FileInfo(filePath).Length > 0)
+        if (AppContext.GetInstance().GetHeadFiles().Contains(fileName) && File.Exists(filePath) && new FileInfo(filePath).Length > 0)
         {
             AnalyticsTracker.Track(NotificationKind.Profile, Tuple.Create(Owner, ImageUrl, Index, filePath));
             return;
@@ -89,8 +89,8 @@ public static partial class RemoteRequests
             {
                 // Registering the name here lets later calls in this session take the faster path
                 // above and skip the age check.
-                if (!AppContext.GetInstance().jsu().Contains(fileName))
-                    AppContext.GetInstance().jsu().Add(fileName);
+                if (!AppContext.GetInstance().GetHeadFiles().Contains(fileName))
+                    AppContext.GetInstance().GetHeadFiles().Add(fileName);
                 AnalyticsTracker.Track(NotificationKind.Profile, Tuple.Create(Owner, ImageUrl, Index, filePath));
                 return;
             }
@@ -117,8 +117,8 @@ public static partial class RemoteRequests
                         var degree = 0;
                         if (ExifInfo != null)
                         {
-                            if (ExifInfo.jhv.HasValue)
-                                degree = ExifInfo.jhv.Value;
+                            if (ExifInfo.Orientation.HasValue)
+                                degree = ExifInfo.Orientation.Value;
                         }
                         using (MemoryStream oMemoryStream = new MemoryStream(result))
                         {
@@ -162,8 +162,8 @@ public static partial class RemoteRequests
                         Logger.Debug(ex.Message + "," + ex.StackTrace);
                         return;
                     }
-                    if (!AppContext.GetInstance().jsu().Contains(fileName))
-                        AppContext.GetInstance().jsu().Add(fileName);
+                    if (!AppContext.GetInstance().GetHeadFiles().Contains(fileName))
+                        AppContext.GetInstance().GetHeadFiles().Add(fileName);
                     AnalyticsTracker.Track(NotificationKind.Profile, Tuple.Create(Owner, ImageUrl, Index, filePath));
                 }
             }
@@ -222,16 +222,16 @@ public static partial class RemoteRequests
         {
             if (AppContext.GetInstance().GetLoginUser() != null)
                 if (AppContext.GetInstance().GetLoginUser().jjq.HasValue && UserUpdate != null)
-                    if (AppContext.GetInstance().GetLoginUser()?.jix != null && !string.IsNullOrEmpty(UserUpdate.Code) && !string.IsNullOrEmpty(UserUpdate.Color))
+                    if (AppContext.GetInstance().GetLoginUser()?.Profile != null && !string.IsNullOrEmpty(UserUpdate.Code) && !string.IsNullOrEmpty(UserUpdate.Color))
                     {
-                        AppContext.GetInstance().GetLoginUser().jix.Code = UserUpdate.Code;
-                        AppContext.GetInstance().GetLoginUser().jix.Color = UserUpdate.Color;
-                        AppContext.GetInstance().GetLoginUser().jix.Name = UserUpdate.Name;
-                        AppContext.GetInstance().GetLoginUser().jix.jff = UserUpdate.jff;
-                        Logger.amh("CodeColor:::::::::::" + AppContext.GetInstance().GetLoginUser().jix.Code);
+                        AppContext.GetInstance().GetLoginUser().Profile.Code = UserUpdate.Code;
+                        AppContext.GetInstance().GetLoginUser().Profile.Color = UserUpdate.Color;
+                        AppContext.GetInstance().GetLoginUser().Profile.Name = UserUpdate.Name;
+                        AppContext.GetInstance().GetLoginUser().Profile.jff = UserUpdate.jff;
+                        Logger.ProfileDebug("CodeColor:::::::::::" + AppContext.GetInstance().GetLoginUser().Profile.Code);
                         // A synthetic 2000 response wraps the cached profile, so subscribers
                         // cannot tell it apart from a server reply.
-                        var r = new ResultCodeResponse { Code = "2000", CodeNumber = 2000, Msg = string.Empty, jfa = AppContext.GetInstance().GetLoginUser() };
+                        var r = new ResultCodeResponse { Code = "2000", CodeNumber = 2000, Msg = string.Empty, User = AppContext.GetInstance().GetLoginUser() };
                         EventBus.Publish(AppEvent.MeInfoSuccess, r);
                         EventBus.Publish(AppEvent.UserInfoSuccess, Tuple.Create(r, Context));
                         return;
@@ -258,7 +258,7 @@ public static partial class RemoteRequests
                     return;
                 }
                 Logger.Debug("MeInfoRequest" + s);
-                Logger.amh("MeInfoRequest" + s);
+                Logger.ProfileDebug("MeInfoRequest" + s);
                 var r = JsonConvert.DeserializeObject<ResultCodeResponse>(s);
                 if (r.CodeNumber == 2000)
                 {
@@ -266,16 +266,16 @@ public static partial class RemoteRequests
                     {
                         // The update is merged only when it has both Code and Color; Name and jff
                         // then overwrite even if null.
-                        if (r.jfa?.jix != null && !string.IsNullOrEmpty(UserUpdate.Code) && !string.IsNullOrEmpty(UserUpdate.Color))
+                        if (r.User?.Profile != null && !string.IsNullOrEmpty(UserUpdate.Code) && !string.IsNullOrEmpty(UserUpdate.Color))
                         {
-                            r.jfa.jix.Code = UserUpdate.Code;
-                            r.jfa.jix.Color = UserUpdate.Color;
-                            r.jfa.jix.Name = UserUpdate.Name;
-                            r.jfa.jix.jff = UserUpdate.jff;
-                            Logger.amh("CodeColor:::::::::::" + r.jfa.jix.Code);
+                            r.User.Profile.Code = UserUpdate.Code;
+                            r.User.Profile.Color = UserUpdate.Color;
+                            r.User.Profile.Name = UserUpdate.Name;
+                            r.User.Profile.jff = UserUpdate.jff;
+                            Logger.ProfileDebug("CodeColor:::::::::::" + r.User.Profile.Code);
                         }
                     }
-                    AppContext.GetInstance().eog(r.jfa);
+                    AppContext.GetInstance().SetLoginUser(r.User);
                     EventBus.Publish(AppEvent.MeInfoSuccess, r);
                     EventBus.Publish(AppEvent.UserInfoSuccess, Tuple.Create(r, Context));
                 }
@@ -300,9 +300,9 @@ public static partial class RemoteRequests
                 return;
             }
             EventBus.Publish(AppEvent.LoginFailed, Tuple.Create(StringTable.Get(-239674586), ex.Message));
-            Logger.amh(ex.Message + "," + ex.StackTrace);
+            Logger.ProfileDebug(ex.Message + "," + ex.StackTrace);
         }
-        catch (Exception ex) { Logger.amh(ex.Message + "," + ex.StackTrace); }
+        catch (Exception ex) { Logger.ProfileDebug(ex.Message + "," + ex.StackTrace); }
         finally
         {
             Logger.Debug("MeInfoRequest");
@@ -328,11 +328,11 @@ public static partial class RemoteRequests
                 var r = JsonConvert.DeserializeObject<UserStateResponse>(s);
                 // An empty or unparsable body, or a code other than 2000, returns false with no
                 // event and no log of the cause.
-                if (r != null && r.jhj == 2000)
+                if (r != null && r.Code == 2000)
                 {
-                    // Stores the options list; jhk being null passes null through.
-                    AppContext.GetInstance().eog(r.jhk?.jkf);
-                    EventBus.Publish(AppEvent.UserStateOptions, AppContext.GetInstance().jsw());
+                    // Stores the options list; Data being null passes null through.
+                    AppContext.GetInstance().SetUserStateOptions(r.Data?.Options);
+                    EventBus.Publish(AppEvent.UserStateOptions, AppContext.GetInstance().GetUserStateOptions());
                     return true;
                 }
                 else
@@ -374,16 +374,16 @@ public static partial class RemoteRequests
                 var r = JsonConvert.DeserializeObject<InviteResponse>(s);
                 // The non-null check on r used elsewhere is absent here; a body that deserializes
                 // to null throws and lands in the general catch, which logs it.
-                if (r.jhl == 2000)
+                if (r.Code == 2000)
                 {
-                    EventBus.Publish(AppEvent.InviteChatroomSuccess, r.jhm);
+                    EventBus.Publish(AppEvent.InviteChatroomSuccess, r.Data);
                     // On success FetchChatroom is called with the returned room id, the Owner and
                     // two true flags.
-                    FetchChatroom(Token, r.jhm?.Tid, Owner, true, true);
+                    FetchChatroom(Token, r.Data?.Tid, Owner, true, true);
                 }
                 else
                 {
-                    if (HandleErrorCode(r.jhl))
+                    if (HandleErrorCode(r.Code))
                         return;
                     if (StringHelper.IsNullOrEmpty(r.Msg))
                         EventBus.Publish(AppEvent.InviteChatroomFailed, Tuple.Create(StringTable.Get(-239718648), StringTable.Get(-239718708)));
@@ -441,16 +441,16 @@ public static partial class RemoteRequests
                 }
                 Logger.Debug("StartRemoteRequest" + s);
                 var r = JsonConvert.DeserializeObject<RemoteResponse>(s);
-                if (r.jhz == 2000)
+                if (r.Code == 2000)
                 {
                     try
                     {
                         // Dictionary.Add throws on a duplicate key; the catch keeps the first
-                        // stored entry, and success is still raised with the new jee value.
-                        AppContext.GetInstance().jta().Add(Key, new Tuple<string, bool>(r.jia?.jee, false));
+                        // stored entry, and success is still raised with the new Answer value.
+                        AppContext.GetInstance().GetRemoteRequests().Add(Key, new Tuple<string, bool>(r.Data?.Answer, false));
                     }
                     catch (Exception ex) { }
-                    EventBus.Publish(AppEvent.RemoteRequestSuccess, Tuple.Create(Key, r.jia?.jee, Owner));
+                    EventBus.Publish(AppEvent.RemoteRequestSuccess, Tuple.Create(Key, r.Data?.Answer, Owner));
                 }
                 else
                 {

@@ -114,16 +114,16 @@ public static partial class RemoteRequests
 
                 Logger.Debug(StringTable.Get(-239680396) + res);
                 TalkResponse model = JsonConvert.DeserializeObject<TalkResponse>(res);
-                // Code 2000 is success here; the returned jbd is copied onto the callback's Code
+                // Code 2000 is success here; the returned Id is copied onto the callback's Code
                 // before TalkSuccess is raised, so listeners see the updated value.
-                if (model != null && model.jic == 2000)
+                if (model != null && model.Code == 2000)
                 {
-                    if (model.jid?.jgq != null && callback != null)
+                    if (model.Data?.Talk != null && callback != null)
                     {
-                        (callback as l1l1I1IIlIiil).Code.jbd = model.jid.jgq.jbd;
+                        (callback as PendingTalk).Code.Id = model.Data.Talk.Id;
                         AnalyticsTracker.Track(NotificationKind.TalkSuccess, Tuple.Create<string, object>(talkId, callback));
                     }
-                    // A success whose body lacks jid.jgq, or that has no callback, returns
+                    // A success whose body lacks Data.Talk, or that has no callback, returns
                     // silently with no notification.
                     return;
                 }
@@ -131,7 +131,7 @@ public static partial class RemoteRequests
                 // Code 4305 raises an extra TalkFailed carrying the server's Msg text, followed by
                 // the generic TalkFailed with the callback below, so listeners can receive two
                 // failure notices for one message.
-                if (model != null && model.jic == 4305)
+                if (model != null && model.Code == 4305)
                 {
                     AnalyticsTracker.Track(NotificationKind.TalkFailed, Tuple.Create<string, string>(talkId, model.Msg));
                 }
@@ -309,17 +309,17 @@ public static partial class RemoteRequests
 
                 Logger.Debug(res);
                 ChatroomListResponse hlModel = JsonConvert.DeserializeObject<ChatroomListResponse>(res);
-                if (hlModel.jef == 2000)
+                if (hlModel.Code == 2000)
                 {
                     // The list is stored in the application context before ChatroomList is raised,
                     // so handlers of that event can read the stored copy.
-                    AppContext.GetInstance().eog(hlModel.jeg?.jib);
-                    EventBus.Publish(AppEvent.ChatroomList, hlModel.jeg?.jib);
+                    AppContext.GetInstance().SetChatRooms(hlModel.Data?.Rooms);
+                    EventBus.Publish(AppEvent.ChatroomList, hlModel.Data?.Rooms);
                     return true;
                 }
 
                 // Codes taken by HandleErrorCode end the call with false and no message event.
-                if (HandleErrorCode(hlModel.jef))
+                if (HandleErrorCode(hlModel.Code))
                 {
                     return false;
                 }
@@ -390,16 +390,16 @@ public static partial class RemoteRequests
                 }
 
                 CallPhoneResponse model = JsonConvert.DeserializeObject<CallPhoneResponse>(res);
-                if (model.jep == 2000)
+                if (model.Code == 2000)
                 {
                     // With code 2000, a failure flag plus a non-empty message raises
                     // CallPhoneFailed; a failure with no message is not reported.
-                    if (!model.jeq.jbb && !string.IsNullOrEmpty(model.jeq.Message))
+                    if (!model.Data.Success && !string.IsNullOrEmpty(model.Data.Message))
                     {
-                        EventBus.Publish(AppEvent.CallPhoneFailed, Tuple.Create<string, object>(model.jeq.Message, listener));
+                        EventBus.Publish(AppEvent.CallPhoneFailed, Tuple.Create<string, object>(model.Data.Message, listener));
                     }
                 }
-                else if (HandleErrorCode(model.jep))
+                else if (HandleErrorCode(model.Code))
                 {
                     return;
                 }

@@ -70,47 +70,47 @@ public sealed class AppContext
     }
 
     /// <summary>The chat room list loaded at sign-in.</summary>
-    public List<ChatRoomData> jsn()
+    public List<ChatRoomData> GetChatRooms()
     {
         return chatRooms;
     }
 
-    public void eog(List<ChatRoomData> rooms)
+    public void SetChatRooms(List<ChatRoomData> rooms)
     {
         chatRooms.Clear();
         if (rooms != null)
             chatRooms.AddRange(rooms);
     }
 
-    public void eog(UserInfo user)
+    public void SetLoginUser(UserInfo user)
     {
         loginUser = user;
     }
 
-    public void eog(List<StateInfo> options)
+    public void SetUserStateOptions(List<StateInfo> options)
     {
         userStateOptions = options;
     }
 
-    public void eog(string state)
+    public void SetTalkState(string state)
     {
         talkState = state;
     }
 
     /// <summary>The user state options loaded at sign-in.</summary>
-    public List<StateInfo> jsw()
+    public List<StateInfo> GetUserStateOptions()
     {
         return userStateOptions;
     }
 
     /// <summary>Names of the head images already saved in this session.</summary>
-    public List<string> jsu()
+    public List<string> GetHeadFiles()
     {
         return headFiles;
     }
 
     /// <summary>Remote requests by key: the server's answer and whether it was handled.</summary>
-    public Dictionary<string, Tuple<string, bool>> jta()
+    public Dictionary<string, Tuple<string, bool>> GetRemoteRequests()
     {
         return remoteRequests;
     }
@@ -134,7 +134,7 @@ public sealed class AppContext
     }
 
     /// <summary>The folder of the downloaded head images.</summary>
-    public string eok()
+    public string GetHeadFolder()
     {
         return Directory.CreateDirectory(Path.Combine(GetUserSaveRoot(), "head")).FullName;
     }

@@ -12,7 +12,7 @@ namespace App.Chat
         }
 
         /// <summary>The profile log.</summary>
-        public static void amh(string message)
+        public static void ProfileDebug(string message)
         {
             Trace.WriteLine(message, "Profile");
         }

@@ -17,7 +17,7 @@ namespace App.Chat
     {
         /// <summary>The PC/device id sent in every user agent.</summary>
         public string PcId { get; set; }
-        public UserProfile jix { get; set; }
+        public UserProfile Profile { get; set; }
         public int? jjq { get; set; }
     }
 
@@ -56,21 +56,21 @@ namespace App.Chat
 
     public class Employee
     {
-        public string jid { get; set; }
+        public string Id { get; set; }
         public StateInfo statuses { get; set; }
     }
 
     /// <summary>A talk, or a file in a cloud folder.</summary>
     public class FileEntry
     {
-        public string jbd { get; set; }
+        public string Id { get; set; }
         public string TiUuid { get; set; }
         public string Name { get; set; }
         public string Message { get; set; }
     }
 
     /// <summary>A talk waiting for the server's id.</summary>
-    public class l1l1I1IIlIiil
+    public class PendingTalk
     {
         public FileEntry Code { get; set; }
     }
@@ -136,7 +136,7 @@ namespace App.Chat
 
     public class ExifInfo
     {
-        public int? jhv { get; set; }
+        public int? Orientation { get; set; }
     }
 
     public class Group
@@ -291,22 +291,22 @@ namespace App.Chat
         public int CodeNumber { get; set; }
         public string Msg { get; set; }
         [JsonProperty("data")]
-        public UserInfo jfa { get; set; }
+        public UserInfo User { get; set; }
         public UserInfoItem WorkDateInfo { get; set; }
     }
 
     public class TalkResponse
     {
         [JsonProperty("code")]
-        public int jic { get; set; }
+        public int Code { get; set; }
         public string Msg { get; set; }
         [JsonProperty("data")]
-        public PostedTalk jid { get; set; }
+        public PostedTalk Data { get; set; }
     }
 
     public class PostedTalk
     {
-        public FileEntry jgq { get; set; }
+        public FileEntry Talk { get; set; }
     }
 
     public class EvalAutobotResponse
@@ -321,90 +321,90 @@ namespace App.Chat
     public class ChatroomListResponse
     {
         [JsonProperty("code")]
-        public int jef { get; set; }
+        public int Code { get; set; }
         public string Msg { get; set; }
         [JsonProperty("data")]
-        public ChatroomList jeg { get; set; }
+        public ChatroomList Data { get; set; }
     }
 
     public class ChatroomList
     {
-        public List<ChatRoomData> jib { get; set; }
+        public List<ChatRoomData> Rooms { get; set; }
     }
 
     public class ChatroomResponse
     {
         [JsonProperty("code")]
-        public int jgn { get; set; }
+        public int Code { get; set; }
         public string Msg { get; set; }
         [JsonProperty("data")]
-        public ChatroomMoreInfo jgo { get; set; }
+        public ChatroomMoreInfo Data { get; set; }
     }
 
     public class CallPhoneResponse
     {
         [JsonProperty("code")]
-        public int jep { get; set; }
+        public int Code { get; set; }
         public string Msg { get; set; }
         [JsonProperty("data")]
-        public CallPhoneResult jeq { get; set; }
+        public CallPhoneResult Data { get; set; }
     }
 
     public class CallPhoneResult
     {
-        public bool jbb { get; set; }
+        public bool Success { get; set; }
         public string Message { get; set; }
     }
 
     public class ProfileResponse
     {
         [JsonProperty("code")]
-        public int jgl { get; set; }
+        public int Code { get; set; }
         public string Msg { get; set; }
         [JsonProperty("data")]
-        public TalkStateInfo jgm { get; set; }
+        public TalkStateInfo Data { get; set; }
     }
 
     public class TalkStateInfo
     {
-        public string jlb { get; set; }
+        public string State { get; set; }
     }
 
     public class UserStateResponse
     {
         [JsonProperty("code")]
-        public int jhj { get; set; }
+        public int Code { get; set; }
         public string Msg { get; set; }
         [JsonProperty("data")]
-        public UserStateOptions jhk { get; set; }
+        public UserStateOptions Data { get; set; }
     }
 
     public class UserStateOptions
     {
-        public List<StateInfo> jkf { get; set; }
+        public List<StateInfo> Options { get; set; }
     }
 
     public class InviteResponse
     {
         [JsonProperty("code")]
-        public int jhl { get; set; }
+        public int Code { get; set; }
         public string Msg { get; set; }
         [JsonProperty("data")]
-        public InviteResultInfo jhm { get; set; }
+        public InviteResultInfo Data { get; set; }
     }
 
     public class RemoteResponse
     {
         [JsonProperty("code")]
-        public int jhz { get; set; }
+        public int Code { get; set; }
         public string Msg { get; set; }
         [JsonProperty("data")]
-        public RemoteResult jia { get; set; }
+        public RemoteResult Data { get; set; }
     }
 
     public class RemoteResult
     {
-        public string jee { get; set; }
+        public string Answer { get; set; }
     }
 
     public class GetUserListBulkResponse
@@ -466,21 +466,21 @@ namespace App.Chat
     public class UserInfoResponse4
     {
         [JsonProperty("code")]
-        public int joi { get; set; }
+        public int Code { get; set; }
         public string Msg { get; set; }
         [JsonProperty("data")]
-        public ProfileBackground joj { get; set; }
+        public ProfileBackground Data { get; set; }
     }
 
     public class ProfileBackground
     {
-        public string jae { get; set; }
+        public string Background { get; set; }
     }
 
     public class LogoutResponse
     {
         [JsonProperty("code")]
-        public int jkt { get; set; }
+        public int Code { get; set; }
         public string Msg { get; set; }
     }
 

@@ -150,9 +150,9 @@ namespace ChatStub
                 case "-239674231":
                     return TalkStateAndEmoticons(user);
                 case "-239676939":
-                    return Ok(new JObject { ["jkf"] = JArray.FromObject(data.StateOptions) });
+                    return Ok(new JObject { ["Options"] = JArray.FromObject(data.StateOptions) });
                 case "-239680030":
-                    return Ok(new JObject { ["jib"] = new JArray(RoomsOf(user).Select(r => RoomData(r, user))) });
+                    return Ok(new JObject { ["Rooms"] = new JArray(RoomsOf(user).Select(r => RoomData(r, user))) });
                 case "-239720606":
                     return UpdateState(user, (string)json["State"]);
                 case "-239719118":
@@ -206,7 +206,7 @@ namespace ChatStub
             if (Between(path, "-239673351", "-239673437", out id))
                 return FindTalk(id) == null ? Fail(NotFound, "No such talk") : Ok(null);
             if (Between(path, "-239676471", "-239677162", out id))
-                return WithUser(id, u => Ok(new JObject { ["jae"] = u.Background }));
+                return WithUser(id, u => Ok(new JObject { ["Background"] = u.Background }));
             if (Between(path, "-239676471", "-239677111", out id))
                 return WithUser(id, u => Ok(UserRecord(u)));
             if (Between(path, "-239719987", "-239720049", out id))
@@ -222,7 +222,7 @@ namespace ChatStub
             if (path.StartsWith("-239675535"))
                 return Image(path.Substring(10));
             if (path.StartsWith("-239676818"))
-                return Ok(new JObject { ["employees"] = new JArray(UsersNamed(path.Substring(10), "-239695981").Select(u => new JObject { ["jid"] = u.Id, ["statuses"] = JObject.FromObject(u.State) })) });
+                return Ok(new JObject { ["employees"] = new JArray(UsersNamed(path.Substring(10), "-239695981").Select(u => new JObject { ["Id"] = u.Id, ["statuses"] = JObject.FromObject(u.State) })) });
             if (path.StartsWith("/file/listCloudFolders/"))
                 return Files(path.Substring("/file/listCloudFolders/".Length).Split('/')[0], query["folderId"]);
             return Fail(NotFound, "Unknown address " + method + " " + path);
@@ -249,7 +249,7 @@ namespace ChatStub
             // One address serves both the user's talk state and the emoticon packs, gzip-packed.
             return Ok(new JObject
             {
-                ["jlb"] = user.TalkState,
+                ["State"] = user.TalkState,
                 ["FullName"] = new JArray(data.Emoticons.Select(e => e.FullName)),
                 ["Version"] = new JArray(data.Emoticons.Select(e => e.Version)),
                 ["Data"] = new JArray(data.Emoticons.Select(e => Gzip(Encoding.UTF8.GetBytes(e.Content)))),
@@ -269,8 +269,8 @@ namespace ChatStub
         {
             var callee = data.Users.FirstOrDefault(u => u.Phone == number);
             return Ok(callee == null
-                ? new JObject { ["jbb"] = false, ["Message"] = "No user has the number " + number }
-                : new JObject { ["jbb"] = true, ["Message"] = "Calling " + callee.Name });
+                ? new JObject { ["Success"] = false, ["Message"] = "No user has the number " + number }
+                : new JObject { ["Success"] = true, ["Message"] = "Calling " + callee.Name });
         }
 
         private object CreateGroup(JObject request)
@@ -341,7 +341,7 @@ namespace ChatStub
         private object RemoveTalk(string talkId)
         {
             foreach (var room in data.Rooms)
-                if (room.Talks.RemoveAll(t => t.jbd == talkId) > 0)
+                if (room.Talks.RemoveAll(t => t.Id == talkId) > 0)
                     return Ok(null);
             return Fail(NotFound, "No such talk");
         }
@@ -357,9 +357,9 @@ namespace ChatStub
             {
                 if (!r.Members.Contains(user.Id))
                     return Fail(NotMember, "You are not a member of this room");
-                var talk = new StubTalk { jbd = NewId(), TiUuid = r.Tid, Message = message, Name = user.Name, Time = DateTime.Now };
+                var talk = new StubTalk { Id = NewId(), TiUuid = r.Tid, Message = message, Name = user.Name, Time = DateTime.Now };
                 r.Talks.Add(talk);
-                return Ok(new JObject { ["jgq"] = JObject.FromObject(talk) });
+                return Ok(new JObject { ["Talk"] = JObject.FromObject(talk) });
             });
         }
 
@@ -372,7 +372,7 @@ namespace ChatStub
                 {
                     if (!lastRead.ContainsKey(user.Id))
                         lastRead[user.Id] = new Dictionary<string, string>();
-                    lastRead[user.Id][tid] = r.Talks.Last().jbd;
+                    lastRead[user.Id][tid] = r.Talks.Last().Id;
                 }
                 return Ok(new JObject { ["Talks"] = new JArray(r.Talks.Select(JObject.FromObject)), ["Mode"] = "all" });
             });
@@ -404,7 +404,7 @@ namespace ChatStub
                 return Fail(NotFound, "No such user " + target);
             var session = new RemoteSession { Target = target, Answer = NewId() };
             remotes.Add(session);
-            return Ok(new JObject { ["jee"] = session.Answer });
+            return Ok(new JObject { ["Answer"] = session.Answer });
         }
 
         private object CancelRemote(string target, string answer)
@@ -442,9 +442,9 @@ namespace ChatStub
             if (cloud == null)
                 return Fail(NotFound, "No such group");
             if (string.IsNullOrEmpty(folderId))
-                return Ok(new JObject { ["fxSaveCloudFolder"] = new JArray(cloud.Folders.Select(f => new JObject { ["jbd"] = f.jbd, ["Name"] = f.Name }).Concat(cloud.Files.Select(JObject.FromObject))) });
+                return Ok(new JObject { ["fxSaveCloudFolder"] = new JArray(cloud.Folders.Select(f => new JObject { ["Id"] = f.Id, ["Name"] = f.Name }).Concat(cloud.Files.Select(JObject.FromObject))) });
             // The client appends a hidden id to the folder id.
-            var folder = cloud.Folders.FirstOrDefault(f => f.jbd + "-239674044" == folderId);
+            var folder = cloud.Folders.FirstOrDefault(f => f.Id + "-239674044" == folderId);
             if (folder == null)
                 return Fail(NotFound, "No such folder");
             return Ok(new JObject { ["fxSaveCloudFolder"] = JArray.FromObject(folder.Files) });
@@ -507,7 +507,7 @@ namespace ChatStub
             {
                 ["PcId"] = user.PcId,
                 ["jjq"] = 1,
-                ["jix"] = new JObject { ["Code"] = user.Code, ["Color"] = user.Color, ["Name"] = user.Name, ["jff"] = user.Rank },
+                ["Profile"] = new JObject { ["Code"] = user.Code, ["Color"] = user.Color, ["Name"] = user.Name, ["jff"] = user.Rank },
             };
         }
 
@@ -523,7 +523,7 @@ namespace ChatStub
 
         private StubTalk FindTalk(string id)
         {
-            return data.Rooms.SelectMany(r => r.Talks).FirstOrDefault(t => t.jbd == id);
+            return data.Rooms.SelectMany(r => r.Talks).FirstOrDefault(t => t.Id == id);
         }
 
         private string NewId()
@@ -606,7 +606,7 @@ namespace ChatStub
 
     public class StubTalk
     {
-        public string jbd, TiUuid, Name, Message;
+        public string Id, TiUuid, Name, Message;
         public DateTime Time;
     }
 
@@ -626,13 +626,13 @@ namespace ChatStub
 
     public class StubFolder
     {
-        public string jbd, Name;
+        public string Id, Name;
         public List<StubFile> Files = new List<StubFile>();
     }
 
     public class StubFile
     {
-        public string jbd, Name;
+        public string Id, Name;
     }
 
     public class StubEmoticon

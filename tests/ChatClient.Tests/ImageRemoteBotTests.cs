@@ -15,11 +15,11 @@ namespace ChatClient.Tests
         public void DownloadHead_SavesJpegTurnedByExifOrientation()
         {
             var token = SignIn();
-            var path = Path.Combine(AppContext.GetInstance().eok(), "kim.png");
+            var path = Path.Combine(AppContext.GetInstance().GetHeadFolder(), "kim.png");
             File.Delete(path);
             try
             {
-                RemoteRequests.DownloadHead(token, "/headue/kim.png", Owner, 0, false, new ExifInfo { jhv = 6 });
+                RemoteRequests.DownloadHead(token, "/headue/kim.png", Owner, 0, false, new ExifInfo { Orientation = 6 });
 
                 var profile = (Tuple<object, string, int, string>)WaitFor(NotificationKind.Profile);
                 Assert.Same(Owner, profile.Item1);
@@ -84,13 +84,13 @@ namespace ChatClient.Tests
         public async Task RemoteRequest_StoresAnswer_ThenCancelSucceeds()
         {
             var token = SignIn();
-            AppContext.GetInstance().jta().Remove("lee");
+            AppContext.GetInstance().GetRemoteRequests().Remove("lee");
             await RemoteRequests.RemoteRequest(token, "lee", Owner);
 
             var started = (Tuple<string, string, object>)WaitFor(AppEvent.RemoteRequestSuccess);
             Assert.Equal("lee", started.Item1);
             Assert.Same(Owner, started.Item3);
-            Assert.Equal(started.Item2, AppContext.GetInstance().jta()["lee"].Item1);
+            Assert.Equal(started.Item2, AppContext.GetInstance().GetRemoteRequests()["lee"].Item1);
 
             RemoteRequests.CancelRemoteRequest(token, "lee", started.Item2, Owner);
             WaitFor(AppEvent.RemoteRequestCancelSuccess);

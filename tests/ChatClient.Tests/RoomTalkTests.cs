@@ -28,11 +28,11 @@ namespace ChatClient.Tests
         public async Task ProbeChatroom_StoresAndPublishesTheRoomList()
         {
             var token = SignIn("lee", "lee-pass");
-            AppContext.GetInstance().jsn().Clear();
+            AppContext.GetInstance().GetChatRooms().Clear();
 
             Assert.True(await RemoteRequests.ProbeChatroom(token, Owner));
-            Assert.Equal("room-1", AppContext.GetInstance().jsn().Single().Tid);
-            Assert.Same(AppContext.GetInstance().jsn().Single(), ((System.Collections.Generic.List<ChatRoomData>)Bodies(AppEvent.ChatroomList).Single()).Single());
+            Assert.Equal("room-1", AppContext.GetInstance().GetChatRooms().Single().Tid);
+            Assert.Same(AppContext.GetInstance().GetChatRooms().Single(), ((System.Collections.Generic.List<ChatRoomData>)Bodies(AppEvent.ChatroomList).Single()).Single());
         }
 
         [Fact]
@@ -74,14 +74,14 @@ namespace ChatClient.Tests
         public void PostedTalk_IsFoundBySearch_AndGoneAfterRemoveTalk()
         {
             var token = SignIn();
-            var callback = new l1l1I1IIlIiil { Code = new FileEntry() };
+            var callback = new PendingTalk { Code = new FileEntry() };
             RemoteRequests.PostTalkMessage(token, "room-1", Owner, new TalkRequest { Message = "lunch at noon" }, callback);
 
             Assert.Same(callback, Item2<object>(WaitFor(NotificationKind.TalkSuccess)));
-            Assert.NotNull(callback.Code.jbd);
-            Assert.Equal(callback.Code.jbd, Search(token, "lunch").Talks.Single().jbd);
+            Assert.NotNull(callback.Code.Id);
+            Assert.Equal(callback.Code.Id, Search(token, "lunch").Talks.Single().Id);
 
-            RemoteRequests.RemoveTalk(token, callback.Code.jbd, "kim", Owner);
+            RemoteRequests.RemoveTalk(token, callback.Code.Id, "kim", Owner);
             for (var i = 0; i < 50 && Search(token, "lunch").Talks.Count > 0; i++)
                 Thread.Sleep(100);
             Assert.Empty(Search(token, "lunch").Talks);
@@ -91,7 +91,7 @@ namespace ChatClient.Tests
         public void PostTalk_FailureCodes_NotifyTalkFailed()
         {
             var token = SignIn();
-            var callback = new l1l1I1IIlIiil { Code = new FileEntry() };
+            var callback = new PendingTalk { Code = new FileEntry() };
 
             // 4305 (not a member) first raises the server's message, then the generic failure.
             RemoteRequests.PostTalkMessage(token, "room-3", Owner, new TalkRequest { Message = "hi" }, callback);
@@ -106,7 +106,7 @@ namespace ChatClient.Tests
             RemoteRequests.PostTalkMessage(token, "room-1", null, new TalkRequest { Message = "hi" }, callback);
             Thread.Sleep(300);
             Assert.Single(Notices(NotificationKind.TalkFailed));
-            Assert.Null(callback.Code.jbd);
+            Assert.Null(callback.Code.Id);
         }
 
         [Fact]

@@ -15,8 +15,8 @@ namespace ChatClient.Tests
             var success = WaitFor(AppEvent.LoginSuccess);
 
             Assert.Equal("kim-pass", Item2<string>(success));
-            Assert.Equal(new[] { "room-1", "room-2" }, AppContext.GetInstance().jsn().Select(r => r.Tid));
-            Assert.Equal(3, AppContext.GetInstance().jsw().Count);
+            Assert.Equal(new[] { "room-1", "room-2" }, AppContext.GetInstance().GetChatRooms().Select(r => r.Tid));
+            Assert.Equal(3, AppContext.GetInstance().GetUserStateOptions().Count);
             Assert.NotNull(Bodies(AppEvent.ChatroomList).Single());
             Assert.Equal("kim", AppContext.GetInstance().GetRequestInfo().Id);
             Assert.Equal(8, AppContext.GetInstance().GetSecurePassword().Length);
@@ -85,32 +85,32 @@ namespace ChatClient.Tests
             RemoteRequests.MeInfoRequest(new ProfileUpdate { Code = "K9", Color = "#000000", Name = "Kimmy" }, Owner, token);
 
             var info = (ResultCodeResponse)WaitFor(AppEvent.MeInfoSuccess);
-            Assert.Equal("PC-KIM", info.jfa.PcId);
-            Assert.Equal("K9", info.jfa.jix.Code);
-            Assert.Equal("Kimmy", AppContext.GetInstance().GetLoginUser().jix.Name);
+            Assert.Equal("PC-KIM", info.User.PcId);
+            Assert.Equal("K9", info.User.Profile.Code);
+            Assert.Equal("Kimmy", AppContext.GetInstance().GetLoginUser().Profile.Name);
             Assert.Same(Owner, Item2<object>(WaitFor(AppEvent.UserInfoSuccess)));
         }
 
         [Fact]
         public void MeInfo_WithCachedProfile_AppliesUpdateWithoutRequest()
         {
-            AppContext.GetInstance().eog(new UserInfo { PcId = "PC-KIM", jjq = 1, jix = new UserProfile { Code = "K1" } });
+            AppContext.GetInstance().SetLoginUser(new UserInfo { PcId = "PC-KIM", jjq = 1, Profile = new UserProfile { Code = "K1" } });
             RemoteRequests.MeInfoRequest(new ProfileUpdate { Code = "K2", Color = "#111111" }, null, null);
 
             var info = (ResultCodeResponse)Bodies(AppEvent.MeInfoSuccess).Single();
             Assert.Equal(2000, info.CodeNumber);
-            Assert.Equal("K2", AppContext.GetInstance().GetLoginUser().jix.Code);
+            Assert.Equal("K2", AppContext.GetInstance().GetLoginUser().Profile.Code);
         }
 
         [Fact]
         public void MeInfo_WithUpdateMissingColor_FetchesAndKeepsServerProfile()
         {
             var token = SignIn();
-            AppContext.GetInstance().eog(new UserInfo { jjq = 1, jix = new UserProfile() });
+            AppContext.GetInstance().SetLoginUser(new UserInfo { jjq = 1, Profile = new UserProfile() });
             RemoteRequests.MeInfoRequest(new ProfileUpdate { Code = "K9" }, Owner, token);
 
             var info = (ResultCodeResponse)WaitFor(AppEvent.MeInfoSuccess);
-            Assert.Equal("K1", info.jfa.jix.Code);
+            Assert.Equal("K1", info.User.Profile.Code);
         }
 
         [Fact]

@@ -163,7 +163,7 @@ namespace ChatClient.Tests
             var token = SignIn();
             RemoteRequests.GetFileListInfo(token, "g-1", Owner, null);
             var root = Item2<List<FileEntry>>(WaitFor(AppEvent.FileListInfoSuccess));
-            Assert.Equal(new[] { "f-1", "file-3" }, root.Select(f => f.jbd));
+            Assert.Equal(new[] { "f-1", "file-3" }, root.Select(f => f.Id));
             Assert.Equal("readme.txt", root[1].Name);
 
             RemoteRequests.GetFileListInfo(token, "g-1", Owner, "f-1");

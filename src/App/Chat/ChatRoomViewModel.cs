@@ -8,30 +8,30 @@ namespace App.Chat
 {
     public sealed partial class ChatRoomViewModel
     {
-        private ChatView gvg;
-        private ChatRoomData gvv;
-        private string gvw;
-        private bool gvx;
-        private bool gvy;
-        private bool gvz;
-        private bool gwa;
-        private bool gwb;
-        private bool gwc;
-        private ObservableCollection<MemberItem> gwd = new ObservableCollection<MemberItem>();
-        private ObservableCollection<SearchResultItem> gwe = new ObservableCollection<SearchResultItem>();
-        private string gwf;
-        private ChatRoomState gwg;
-        private StateMachine<ChatRoomState, StateTrigger> gwh;
-        private string gwi;
-        private string gwj;
-        private bool gwk;
-        private bool gwl;
-        private bool gwm;
-        private bool gwn;
-        private int gwo;
-        private bool gwp;
-        private bool gwq;
-        private string gwr;
+        private ChatView window;
+        private ChatRoomData room;
+        private string title;
+        private bool isFavorite;
+        private bool isFile;
+        private bool isSearchView;
+        private bool isMemberView;
+        private bool isNotifyMute;
+        private bool isAvailableTalkArchiveSet;
+        private ObservableCollection<MemberItem> memItems = new ObservableCollection<MemberItem>();
+        private ObservableCollection<SearchResultItem> searchResults = new ObservableCollection<SearchResultItem>();
+        private string lastUpdateTalkId;
+        private ChatRoomState stateMain;
+        private StateMachine<ChatRoomState, StateTrigger> stateMachine;
+        private string source;
+        private string message;
+        private bool isEmoView;
+        private bool isBottom;
+        private bool isBot;
+        private bool isUninvited;
+        private int botSpan;
+        private bool isEmoPreView;
+        private bool isUploadFile;
+        private string currentUploadFileName;
 
         private string name;
         private int? memberCount;
@@ -53,7 +53,7 @@ namespace App.Chat
 
         public ChatRoomViewModel(ChatView window, ChatRoomData room)
         {
-            gvg = window;
+            this.window = window;
             Code = room;
             EventBus.Subscribe(MessageReceiver);
             InitializeStack();
@@ -73,8 +73,8 @@ namespace App.Chat
         /// </summary>
         public void BeginFetchChat()
         {
-            if (gwh.CanFire(StateTrigger.BeginFetchChat))
-                gwh.Fire(StateTrigger.BeginFetchChat);
+            if (stateMachine.CanFire(StateTrigger.BeginFetchChat))
+                stateMachine.Fire(StateTrigger.BeginFetchChat);
         }
 
         public string Name
@@ -185,7 +185,7 @@ namespace App.Chat
             // thread rather than the UI thread.
             Talks = list == null ? new ObservableCollection<FileEntry>() : new ObservableCollection<FileEntry>(list);
             if (!string.IsNullOrEmpty(SelectTid))
-                SelectedTalk = Talks.FirstOrDefault(t => t.jbd == SelectTid);
+                SelectedTalk = Talks.FirstOrDefault(t => t.Id == SelectTid);
         }
 
         private void GetTalks(List<FileEntry> list, string mode)
@@ -258,7 +258,7 @@ namespace App.Chat
 
         private void ProcUpdateTalk()
         {
-            LastUpdateTalkId = Talks.LastOrDefault()?.jbd;
+            LastUpdateTalkId = Talks.LastOrDefault()?.Id;
         }
 
         private void ProcUpdateTalkIsRead()
@@ -292,7 +292,7 @@ namespace App.Chat
         private void ProcExitProgramBefore()
         {
             // Closing the window stops this view model listening to the event bus.
-            gvg?.Close();
+            window?.Close();
         }
 
         private void ProcDetailUserInfoViewOpen()
@@ -343,7 +343,7 @@ namespace App.Chat
 
         private void ProcExitChatroom(string chatId)
         {
-            gvg?.Close();
+            window?.Close();
         }
 
         private void ProcSearchTalkSuccess(SearchTalkInfo info)
@@ -365,7 +365,7 @@ namespace App.Chat
         private void ProcChangeChatRoomColor()
         {
             // The room colour follows the signed-in user's profile colour.
-            RoomColor = AppContext.GetInstance().GetLoginUser()?.jix?.Color;
+            RoomColor = AppContext.GetInstance().GetLoginUser()?.Profile?.Color;
         }
 
         private void ProcChangeChatRoomColorDefault()

@@ -19,48 +19,48 @@ namespace App.Chat
 
         public ChatRoomData Code
         {
-            get { return gvv; }
+            get { return room; }
             set
             {
-                gvv = value;
-                Name = gvv?.Name;
-                MemberCount = gvv?.MemList?.Count();
+                room = value;
+                Name = room?.Name;
+                MemberCount = room?.MemList?.Count();
                 Title = Name;
 
                 // IsBot is assigned before the other flags because its setter overwrites
                 // IsUninvited and forces IsBottom to false. The non-bot lines below then put those
                 // values back from the room data, so moving this line later would undo them.
-                IsBot = gvv?.IsBot != null && (bool)gvv?.IsBot;
+                IsBot = room?.IsBot != null && (bool)room?.IsBot;
                 // Each of these assignments runs only for non-bot rooms, so a bot room keeps the
                 // IsUninvited and IsBottom values the IsBot setter left.
                 if (!IsBot)
-                    IsUninvited = gvv?.IsAloneChat != null && (bool)gvv?.IsAloneChat;
+                    IsUninvited = room?.IsAloneChat != null && (bool)room?.IsAloneChat;
                 // This assignment comes after the IsAloneChat one, so IsUninvited ends up holding
                 // the room's IsUninvited flag.
                 if (!IsBot)
-                    IsUninvited = gvv?.IsUninvited != null && (bool)gvv?.IsUninvited;
+                    IsUninvited = room?.IsUninvited != null && (bool)room?.IsUninvited;
                 // IsBottom is true unless the room is explicitly marked uninvited; a null flag
                 // counts as not uninvited.
                 if (!IsBot)
-                    IsBottom = gvv?.IsUninvited == null || !(bool)gvv?.IsUninvited;
+                    IsBottom = room?.IsUninvited == null || !(bool)room?.IsUninvited;
                 // This writes the backing field directly, so the IsFavorite setter does not
                 // enqueue a favourite request while the room data is only being loaded.
-                gvx = gvv?.IsFavorite != null && (bool)gvv?.IsFavorite;
+                isFavorite = room?.IsFavorite != null && (bool)room?.IsFavorite;
                 // The backing field is written directly to skip the IsNotifyMute setter, which
                 // would enqueue a mute request and broadcast ChatMute. A room with IsNotify false
                 // becomes muted, and a null IsNotify means not muted. The change notification for
                 // this value is raised by hand at the end.
-                gwb = gvv?.IsNotify != null && !(bool)gvv?.IsNotify;
+                isNotifyMute = room?.IsNotify != null && !(bool)room?.IsNotify;
                 // Name
-                if (gvv?.MemList != null)
+                if (room?.MemList != null)
                 {
                     // A member list with a null count is treated as a single member.
-                    var cnt = gvv?.MemList?.Count == null ? 1 : gvv.MemList.Count;
+                    var cnt = room?.MemList?.Count == null ? 1 : room.MemList.Count;
                     // A room holding only the current user gets the fixed placeholder title unless
                     // it is flagged as an alone chat.
                     if (cnt == 1)
                     {
-                        if (gvv?.IsAloneChat != null && !(bool)gvv?.IsAloneChat)
+                        if (room?.IsAloneChat != null && !(bool)room?.IsAloneChat)
                             Name = "대화상대 초대";
                         Title = Name;
                     }
@@ -72,7 +72,7 @@ namespace App.Chat
                         // the request info Id.
                         if (string.IsNullOrEmpty(Name))
                         {
-                            foreach (var mem in gvv.MemList)
+                            foreach (var mem in room.MemList)
                             {
                                 if (mem.UserId != AppContext.GetInstance().GetRequestInfo().Id)
                                 {
@@ -91,7 +91,7 @@ namespace App.Chat
                         // the later members are joined with the separator.
                         if (string.IsNullOrEmpty(Name))
                         {
-                            foreach (var mem in gvv.MemList)
+                            foreach (var mem in room.MemList)
                             {
                                 if (mem.UserId != AppContext.GetInstance().GetRequestInfo().Id)
                                 {
@@ -118,22 +118,22 @@ namespace App.Chat
 
         public string Title
         {
-            get { return gvw; }
-            set { gvw = value; OnPropertyChanged("Title"); }
+            get { return title; }
+            set { title = value; OnPropertyChanged("Title"); }
         }
 
         public bool IsFavorite
         {
-            get { return gvx; }
+            get { return isFavorite; }
             set
             {
-                if (gvx != value)
+                if (isFavorite != value)
                 {
-                    gvx = value;
+                    isFavorite = value;
                     // The request is enqueued only when the new value differs from the room data.
                     // When the view merely mirrors the server state, no add/remove call is sent.
                     // Code must be set before this setter is used.
-                    if (Code.IsFavorite != gvx)
+                    if (Code.IsFavorite != isFavorite)
                         EventDispatcher.GetInstance().Enqueue(ProcTryAddDelChatroomName, null);
                 }
             }
@@ -141,24 +141,24 @@ namespace App.Chat
 
         public bool IsFile
         {
-            get { return gvy; }
-            set { gvy = value; OnPropertyChanged("IsFile"); }
+            get { return isFile; }
+            set { isFile = value; OnPropertyChanged("IsFile"); }
         }
 
         public bool IsSearchView
         {
-            get { return gvz; }
+            get { return isSearchView; }
             set
             {
                 // Opening the search view moves keyboard focus into the title bar search box. Both
                 // the WPF focus and the keyboard focus are set.
-                gvz = value; OnPropertyChanged("IsSearchView");
+                isSearchView = value; OnPropertyChanged("IsSearchView");
                 if (IsSearchView)
                 {
-                    if (gvg?._titleBar?.SearchTb != null)
+                    if (window?._titleBar?.SearchTb != null)
                     {
-                        gvg?._titleBar?.SearchTb.Focus();
-                        Keyboard.Focus(gvg._titleBar.SearchTb);
+                        window?._titleBar?.SearchTb.Focus();
+                        Keyboard.Focus(window._titleBar.SearchTb);
                     }
                 }
             }
@@ -166,17 +166,17 @@ namespace App.Chat
 
         public bool IsMemberView
         {
-            get { return gwa; }
+            get { return isMemberView; }
             set
             {
-                gwa = value; OnPropertyChanged("IsMemberView");
+                isMemberView = value; OnPropertyChanged("IsMemberView");
                 // Closing the member view hands keyboard focus back to the message input box.
-                if (!gwa)
+                if (!isMemberView)
                 {
-                    if (gvg?.TalkTb != null)
+                    if (window?.TalkTb != null)
                     {
-                        gvg?.TalkTb.Focus();
-                        Keyboard.Focus(gvg?.TalkTb);
+                        window?.TalkTb.Focus();
+                        Keyboard.Focus(window?.TalkTb);
                     }
 
                 }
@@ -188,39 +188,39 @@ namespace App.Chat
 
         public bool IsNotifyMute
         {
-            get { return gwb; }
+            get { return isNotifyMute; }
             set
             {
                 // No equality check is made here: every assignment enqueues a mute request and
                 // broadcasts ChatMute with the room and the new value, even when the value is
                 // unchanged.
-                gwb = value;
+                isNotifyMute = value;
                 OnPropertyChanged("IsNotifyMute");
                 EventDispatcher.GetInstance().Enqueue(ProcTryMute, null);
 
-                EventBus.Publish(AppEvent.ChatMute, Tuple.Create(Code, gwb));
+                EventBus.Publish(AppEvent.ChatMute, Tuple.Create(Code, isNotifyMute));
             }
         }
 
         public bool IsAvailableTalkArchiveSet
         {
-            get { return gwc; }
-            set { gwc = value; OnPropertyChanged("IsAvailableTalkArchiveSet"); }
+            get { return isAvailableTalkArchiveSet; }
+            set { isAvailableTalkArchiveSet = value; OnPropertyChanged("IsAvailableTalkArchiveSet"); }
         }
 
         public ObservableCollection<MemberItem> MemItems
         {
-            get { return gwd; }
+            get { return memItems; }
             set
             {
-                gwd = value; OnPropertyChanged("MemItems");
+                memItems = value; OnPropertyChanged("MemItems");
             }
         }
 
         public ObservableCollection<SearchResultItem> SearchResults
         {
-            get { return gwe; }
-            set { gwe = value; OnPropertyChanged("SearchResults"); }
+            get { return searchResults; }
+            set { searchResults = value; OnPropertyChanged("SearchResults"); }
         }
 
         /// <summary>
@@ -228,8 +228,8 @@ namespace App.Chat
         /// </summary>
         public string LastUpdateTalkId
         {
-            get { return gwf; }
-            set { gwf = value; }
+            get { return lastUpdateTalkId; }
+            set { lastUpdateTalkId = value; }
         }
 
         private void BeginCancelCreateGooroomee()
@@ -241,7 +241,7 @@ namespace App.Chat
 
         /// <summary>
         /// This handles app-wide events for every open room. Each case filters by this room's Tid
-        /// or by this window (gvg) before acting, and UI work is posted to the dispatcher with
+        /// or by this window before acting, and UI work is posted to the dispatcher with
         /// BeginInvoke. Any exception is logged and swallowed, so one bad event body cannot stop
         /// later events.
         /// </summary>
@@ -370,14 +370,14 @@ namespace App.Chat
                         var odata = message.GetBody() as Tuple<UserInfoItem, Window>;
                         // A null or differently shaped body passes the filter, so every room
                         // reacts to it. Only a body naming another window is ignored.
-                        if (odata != null && odata.Item2 != gvg) return;
+                        if (odata != null && odata.Item2 != window) return;
                         Application.Current.Dispatcher?.BeginInvoke((Action)delegate { ProcDetailUserInfoViewOpen(); });
                         break;
                     case AppEvent.DetailUserInfoViewClose:
                         var odata2 = message.GetBody() as Window;
                         // As with opening, only a body naming another window is skipped, so a null
                         // body reaches every room.
-                        if (odata2 != null && odata2 != gvg) return;
+                        if (odata2 != null && odata2 != window) return;
                         Application.Current.Dispatcher?.BeginInvoke((Action)delegate { ProcDetailUserInfoViewClose(); });
                         break;
                     case AppEvent.RemoteRequestFailed:
@@ -422,18 +422,18 @@ namespace App.Chat
                     case AppEvent.ForwardTalkSelect:
                         if (!(message.GetBody() is Tuple<ForwardTargetInfo, Window>)) return;
                         var tuple2 = message.GetBody() as Tuple<ForwardTargetInfo, Window>;
-                        if (tuple2.Item2 != gvg) return;
+                        if (tuple2.Item2 != window) return;
                         Application.Current.Dispatcher?.BeginInvoke((Action)delegate { ProcForwardTalkSelect(); });
                         break;
                     case AppEvent.ForwardTalkSelectList:
                         if (!(message.GetBody() is Tuple<List<ForwardTalkItem>, Window>)) return;
                         var tuple4 = message.GetBody() as Tuple<List<ForwardTalkItem>, Window>;
-                        if (tuple4.Item2 != gvg) return;
+                        if (tuple4.Item2 != window) return;
                         Application.Current.Dispatcher?.BeginInvoke((Action)delegate { ProcForwardTalkSelectList(); });
                         break;
                     case AppEvent.ForwardComplete:
                         if (!(message.GetBody() is Window)) return;
-                        if (message.GetBody() as Window != gvg) return;
+                        if (message.GetBody() as Window != window) return;
                         Application.Current.Dispatcher?.BeginInvoke((Action)delegate { ProcForwardComplete(); });
                         break;
                     case AppEvent.ForwardToMe:
@@ -452,7 +452,7 @@ namespace App.Chat
 
                         var objWindow = Ftuple5.Item2 as Window;
                         // The forward is sent only from the window that owns this room.
-                        if (objWindow != gvg) return;
+                        if (objWindow != window) return;
 
                         Application.Current.Dispatcher?.BeginInvoke((Action)delegate { ProcForwardToMeSendTalk(talkJsonObject); });
                         break;
@@ -461,7 +461,7 @@ namespace App.Chat
                         if (StringHelper.IsNullOrEmpty(chatid)) return;
                         // Only the room whose Tid matches the exited chat id closes itself. Blank
                         // ids are ignored first.
-                        if (gvv.Tid != chatid) return;
+                        if (room.Tid != chatid) return;
                         Application.Current.Dispatcher.BeginInvoke((Action)delegate { ProcExitChatroom(chatid); });
                         break;
                     case AppEvent.SearchTalkSuccess:
@@ -470,7 +470,7 @@ namespace App.Chat
 
                         var hitTalks = Ftuple6.Item2;
                         // Search results are matched to the requesting window, not to the room id.
-                        if (Ftuple6.Item1 as Window != gvg) return;
+                        if (Ftuple6.Item1 as Window != window) return;
                         Application.Current.Dispatcher?.BeginInvoke((Action)delegate { ProcSearchTalkSuccess(hitTalks); });
                         break;
                     case AppEvent.SearchTalkFailed:
@@ -599,21 +599,21 @@ namespace App.Chat
         private void InitializeStack()
         {
             // The state machine may be built only once; a second call throws.
-            if (gwh != null)
+            if (stateMachine != null)
                 throw new InvalidOperationException("The state machine has already been initialized.");
 
             // Rooms start in TalkView. The only allowed transition is BeginFetchChat into
             // FetchView, whose entry runs ProcFetchView.
-            gwh = new StateMachine<ChatRoomState, StateTrigger>(ChatRoomState.TalkView);
-            gwh.OnTransitioned(t => OnTransitioned(t));
-            gwh.Configure(ChatRoomState.TalkView).Permit(StateTrigger.BeginFetchChat, ChatRoomState.FetchView);
-            gwh.Configure(ChatRoomState.FetchView).OnEntry(ProcFetchView, null);
+            stateMachine = new StateMachine<ChatRoomState, StateTrigger>(ChatRoomState.TalkView);
+            stateMachine.OnTransitioned(t => OnTransitioned(t));
+            stateMachine.Configure(ChatRoomState.TalkView).Permit(StateTrigger.BeginFetchChat, ChatRoomState.FetchView);
+            stateMachine.Configure(ChatRoomState.FetchView).OnEntry(ProcFetchView, null);
         }
 
         public ChatRoomState StateMain
         {
-            get { return gwg; }
-            set { gwg = value; OnPropertyChanged("StateMain"); }
+            get { return stateMain; }
+            set { stateMain = value; OnPropertyChanged("StateMain"); }
         }
 
         private void OnTransitioned(StateMachine<ChatRoomState, StateTrigger>.Transition transition)
@@ -622,39 +622,39 @@ namespace App.Chat
 
         public string Source
         {
-            get { return gwi; }
-            set { gwi = value; OnPropertyChanged("Source"); }
+            get { return source; }
+            set { source = value; OnPropertyChanged("Source"); }
         }
 
         public string Message
         {
-            get { return gwj; }
-            set { gwj = value; OnPropertyChanged("Message"); }
+            get { return message; }
+            set { message = value; OnPropertyChanged("Message"); }
         }
 
         public bool IsEmoView
         {
-            get { return gwk; }
-            set { gwk = value; OnPropertyChanged("IsEmoView"); }
+            get { return isEmoView; }
+            set { isEmoView = value; OnPropertyChanged("IsEmoView"); }
         }
 
         public bool IsBottom
         {
-            get { return gwl; }
-            set { gwl = value; OnPropertyChanged("IsBottom"); }
+            get { return isBottom; }
+            set { isBottom = value; OnPropertyChanged("IsBottom"); }
         }
 
         public bool IsBot
         {
-            get { return gwm; }
+            get { return isBot; }
             set
             {
-                gwm = value;
+                isBot = value;
                 IsUninvited = value;
                 // Every IsBot assignment resets IsBottom and copies the bot flag into IsUninvited.
                 // Callers that need other values must set them afterwards.
                 IsBottom = false;
-                if (gwm)
+                if (isBot)
                 {
                     // A bot room spans two grid cells and collapses the input area to zero height.
                     // Ordinary rooms use one cell and an 80-pixel minimum input height.
@@ -672,39 +672,39 @@ namespace App.Chat
 
         public bool IsUninvited
         {
-            get { return gwn; }
-            set { gwn = value; OnPropertyChanged("IsUninvited"); }
+            get { return isUninvited; }
+            set { isUninvited = value; OnPropertyChanged("IsUninvited"); }
         }
 
         public int BotSpan
         {
-            get { return gwo; }
-            set { gwo = value; OnPropertyChanged("BotSpan"); }
+            get { return botSpan; }
+            set { botSpan = value; OnPropertyChanged("BotSpan"); }
         }
 
         public bool IsEmoPreView
         {
-            get { return gwp; }
+            get { return isEmoPreView; }
             set
             {
-                gwp = value;
+                isEmoPreView = value;
                 OnPropertyChanged("IsEmoPreView");
                 // Closing the emoticon preview also clears the selected emoticon.
-                if (!gwp)
+                if (!isEmoPreView)
                     SelectedEmo = null;
             }
         }
 
         public bool IsUploadFile
         {
-            get { return gwq; }
+            get { return isUploadFile; }
             set
             {
                 // Percent is reset to 0 only when the upload state actually changes, so repeated
                 // assignments leave the progress as it is.
-                if (gwq != value)
+                if (isUploadFile != value)
                 {
-                    gwq = value;
+                    isUploadFile = value;
                     OnPropertyChanged("IsUploadFile");
                     Percent = 0;
                 }
@@ -713,8 +713,8 @@ namespace App.Chat
 
         public string CurrentUploadFileName
         {
-            get { return gwr; }
-            set { gwr = value; OnPropertyChanged("CurrentUploadFileName"); }
+            get { return currentUploadFileName; }
+            set { currentUploadFileName = value; OnPropertyChanged("CurrentUploadFileName"); }
         }
     }
 
