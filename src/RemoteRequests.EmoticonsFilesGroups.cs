@@ -22,16 +22,16 @@ public static partial class RemoteRequests
         // disk. One missing file refetches all packs.
         if (AppContext.GetInstance().GetEmoticonPolicies().Count > 0)
         {
-            bool b = true;
+            bool allFilesExist = true;
             foreach (var v in AppContext.GetInstance().GetEmoticonPolicies())
             {
                 if (!File.Exists(v.ImagePath))
                 {
-                    b = false;
+                    allFilesExist = false;
                     break;
                 }
             }
-            if (b)
+            if (allFilesExist)
             {
                 // The success notice is sent on the cache path too, so callers get the same signal
                 // whether or not a download happened.
@@ -332,7 +332,7 @@ public static partial class RemoteRequests
                     return;
                 }
                 Logger.Debug(StringTable.Get(-239676887) + json);
-                UserInfoResponse dUserInfo = JsonConvert.DeserializeObject<UserInfoResponse>(json);
+                EmployeeListResponse dUserInfo = JsonConvert.DeserializeObject<EmployeeListResponse>(json);
                 if (dUserInfo.ret == 2000)
                 {
                     if (dUserInfo.data?.employees != null)
@@ -414,7 +414,7 @@ public static partial class RemoteRequests
                     return;
                 }
                 Logger.Debug("创建群聊返回信息：" + json);
-                CreateGroupResponse2 rv = JsonConvert.DeserializeObject<CreateGroupResponse2>(json);
+                CreateGroupResponse rv = JsonConvert.DeserializeObject<CreateGroupResponse>(json);
                 if (rv.ret == 2000)
                 {
                     // A success code still counts as failure unless data reports success.

@@ -124,7 +124,7 @@ public static partial class RemoteRequests {
                 string returnStr = await client.DownloadStringTaskAsync(StringTable.Get(-239676266)).ConfigureAwait(true);
                 if (StringHelper.IsNullOrEmpty(returnStr))
                     return false;
-                return JsonConvert.DeserializeObject<ResultCodeResponse>(returnStr).CodeNumber == 2000L;
+                return JsonConvert.DeserializeObject<ResultCodeResponse>(returnStr).CodeNumber == 2000;
             }
         }
         catch (Exception) {
@@ -151,8 +151,8 @@ public static partial class RemoteRequests {
                 if (StringHelper.IsNullOrEmpty(returnStr))
                     return;
                 Logger.Debug(StringTable.Get(-239677092) + returnStr);
-                UserInfoResponse2 response = JsonConvert.DeserializeObject<UserInfoResponse2>(returnStr);
-                if (response.ResultCode == 2000L) {
+                UserPhoneInfoResponse response = JsonConvert.DeserializeObject<UserPhoneInfoResponse>(returnStr);
+                if (response.ResultCode == 2000) {
                     EventBus.Publish(AppEvent.UserPhoneInfoSuccess, Tuple.Create<UserInfo, object>(response.User, loadingOwner));
                 }
                 else {
@@ -204,7 +204,7 @@ public static partial class RemoteRequests {
                 }
                 Logger.Debug(StringTable.Get(-239680396));
                 LoginResponse loginResult = JsonConvert.DeserializeObject<LoginResponse>(returnStr);
-                if (loginResult.ResultCode == 2000L) {
+                if (loginResult.ResultCode == 2000) {
                     AppContext.GetInstance().UserId = userId;
                     // The secure password is cleared before being refilled, so a previous user's
                     // characters never remain appended.

@@ -38,22 +38,22 @@ public static partial class RemoteRequests
                     return;
                 }
                 Logger.Debug("获取用户信息GetUserInfo Result: " + result);
-                UserInfoResponse4 ri = JsonConvert.DeserializeObject<UserInfoResponse4>(result);
-                // Code 2000 is success and publishes ri.Data.Background together with the caller's
-                // context; any other code goes to HandleErrorCode first.
-                if (ri.Code == 2000)
+                ProfileBackgroundResponse response = JsonConvert.DeserializeObject<ProfileBackgroundResponse>(result);
+                // Code 2000 is success and publishes response.Data.Background together with the
+                // caller's context; any other code goes to HandleErrorCode first.
+                if (response.Code == 2000)
                 {
-                    EventBus.Publish(AppEvent.UserProfileBgSuccess, Tuple.Create(userContext, ri.Data.Background));
+                    EventBus.Publish(AppEvent.UserProfileBgSuccess, Tuple.Create(userContext, response.Data.Background));
                 }
-                else if (!HandleErrorCode(ri.Code))
+                else if (!HandleErrorCode(response.Code))
                 {
-                    if (StringHelper.IsNullOrEmpty(ri.Msg))
+                    if (StringHelper.IsNullOrEmpty(response.Msg))
                     {
                         EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create("Tip", StringTable.Get(-239679897), userContext));
                     }
                     else
                     {
-                        EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create("Tip", ri.Msg, userContext));
+                        EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create("Tip", response.Msg, userContext));
                     }
                 }
             }
@@ -97,7 +97,6 @@ public static partial class RemoteRequests
         // is reset even if the logout request later fails.
         AppContext.GetInstance().UserId = string.Empty;
         AppContext.GetInstance().GetChatRooms().Clear();
-        string newToken = token;
         // The device id is read here, while the context still holds it, for use in the user agent
         // below.
         string deviceId = AppContext.GetInstance().GetLoginUser()?.PcId;
@@ -116,7 +115,7 @@ public static partial class RemoteRequests
             {
                 wc.Encoding = System.Text.Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.ContentType] = "okhttp/3.10.0.2";
-                wc.Headers.Add("Authorization", newToken);
+                wc.Headers.Add("Authorization", token);
                 wc.Headers[HttpRequestHeader.UserAgent] = "Mercury/" + AppContext.GetInstance().Version + "/Android/" + deviceId + "/MC0";
                 string result = await wc.UploadStringTaskAsync("/user/logout", StringTable.Get(-239680719), string.Empty).ConfigureAwait(true);
                 // For a logout the user did not start, the server reply is ignored; the success
@@ -130,23 +129,23 @@ public static partial class RemoteRequests
                     EventBus.Publish(AppEvent.LogoutFailed, Tuple.Create(StringTable.Get(-239674586), StringTable.Get(-239679783)));
                     return;
                 }
-                LogoutResponse li = JsonConvert.DeserializeObject<LogoutResponse>(result);
+                LogoutResponse response = JsonConvert.DeserializeObject<LogoutResponse>(result);
                 // Only code 2000 counts as success; Logout() and LogoutSuccess then run only after
                 // the server confirms.
-                if (li.Code == 2000)
+                if (response.Code == 2000)
                 {
                     AppContext.GetInstance().Logout();
                     EventBus.Publish(AppEvent.LogoutSuccess, context);
                 }
-                else if (!HandleErrorCode(li.Code))
+                else if (!HandleErrorCode(response.Code))
                 {
-                    if (StringHelper.IsNullOrEmpty(li.Msg))
+                    if (StringHelper.IsNullOrEmpty(response.Msg))
                     {
                         EventBus.Publish(AppEvent.LogoutFailed, Tuple.Create(StringTable.Get(-239718870), StringTable.Get(-239679897)));
                     }
                     else
                     {
-                        EventBus.Publish(AppEvent.LogoutFailed, Tuple.Create(StringTable.Get(-239718870), li.Msg));
+                        EventBus.Publish(AppEvent.LogoutFailed, Tuple.Create(StringTable.Get(-239718870), response.Msg));
                     }
                 }
             }
@@ -203,9 +202,7 @@ public static partial class RemoteRequests
                     return;
                 }
                 Logger.Debug("进入聊天室Result: " + result);
-                // The room id is boxed as object so the event carries the id rather than the
-                // response.
-                EventBus.Publish(AppEvent.RequestUpdateChatroom, chatroomId as object);
+                EventBus.Publish(AppEvent.RequestUpdateChatroom, chatroomId);
             }
         }
         catch (WebException e)
@@ -307,7 +304,7 @@ public static partial class RemoteRequests
                 ChatroomResponse response = JsonConvert.DeserializeObject<ChatroomResponse>(result);
                 if (response.Code == 2000)
                 {
-                    EventBus.Publish(AppEvent.UpdateChatroomMore, response.Data as object);
+                    EventBus.Publish(AppEvent.UpdateChatroomMore, response.Data);
                 }
                 else
                 {

@@ -364,7 +364,7 @@ public static partial class RemoteRequests
                 client.Headers[HttpRequestHeader.UserAgent] = "ValteTec" + " " + AppContext.GetInstance().Version + ";" + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
                 // The member list is posted as JSON to the room's "/State" endpoint.
                 var s = await client.UploadStringTaskAsync(StringTable.Get(-239681060) + RoomId + "/State", StringTable.Get(-239680719),
-                    Newtonsoft.Json.JsonConvert.SerializeObject(Request));
+                    JsonConvert.SerializeObject(Request));
                 if (StringHelper.IsNullOrEmpty(s))
                 {
                     EventBus.Publish(AppEvent.InviteChatroomFailed, Tuple.Create(StringTable.Get(-239718648), StringTable.Get(-239718631)));

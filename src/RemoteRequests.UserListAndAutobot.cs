@@ -11,8 +11,8 @@ using App.Chat;
 public static partial class RemoteRequests {
     #region GetUserListBulk
 
-    public static async void GetUserListBulkAsync(string lang, string name, object key) {
-        if (string.IsNullOrEmpty(lang) || string.IsNullOrEmpty(name) || key == null) {
+    public static async void GetUserListBulkAsync(string token, string name, object key) {
+        if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(name) || key == null) {
             return;
         }
         Logger.Debug("GetUserListBulkAsync开始调用");
@@ -20,8 +20,8 @@ public static partial class RemoteRequests {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
-                webClient.Headers.Add("AppToken", lang);
-                // The user agent is rebuilt for every request. When GetVersionInfo() returns null,
+                webClient.Headers.Add("AppToken", token);
+                // The user agent is rebuilt for every request. With no signed-in user,
                 // the revision segment is empty. For example, version "1.2" gives
                 // "ValteTec_Win_1.2_R_B87_IOS".
                 webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
@@ -38,11 +38,11 @@ public static partial class RemoteRequests {
                         // The caller's key travels back with the result so a subscriber can match
                         // this response to its own request.
                         EventBus.Publish(AppEvent.GetUserListBulkSuccess,
-                            System.Tuple.Create(responsePackage.Result, key));
+                            Tuple.Create(responsePackage.Result, key));
                     }
                     else {
                         EventBus.Publish(AppEvent.GetUserListBulkFailed,
-                            System.Tuple.Create(responsePackage.Msg, key));
+                            Tuple.Create(responsePackage.Msg, key));
                     }
                 }
             }
@@ -70,8 +70,8 @@ public static partial class RemoteRequests {
 
     #region GetUserInfo
 
-    public static async void GetUserInfoAsync(string lang, object key, IList<string> userNames) {
-        if (StringHelper.IsNullOrEmpty(lang) || key == null) {
+    public static async void GetUserInfoAsync(string token, object key, IList<string> userNames) {
+        if (StringHelper.IsNullOrEmpty(token) || key == null) {
             return;
         }
         if (userNames == null || userNames.Count <= 0) {
@@ -82,23 +82,23 @@ public static partial class RemoteRequests {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
-                webClient.Headers.Add("AppToken", lang);
+                webClient.Headers.Add("AppToken", token);
                 webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 // All names are joined with commas and encoded as one query value. For example,
                 // ["a","b"] is sent as userList=a%2cb.
                 string result = await webClient.DownloadStringTaskAsync(UrlConst.QUERY_USER_INFO + "?userList=" + HttpUtility.UrlEncode(string.Join(",", userNames.ToArray())));
                 if (StringHelper.IsNullOrEmpty(result)) {
-                    EventBus.Publish(AppEvent.UserInfoFailed, System.Tuple.Create(UrlConst.QUERY_USER_INFO, Constant.ERROR_NET_FAILED, key));
+                    EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create(UrlConst.QUERY_USER_INFO, Constant.ERROR_NET_FAILED, key));
                     return;
                 }
                 Logger.Debug("响应信息GetUserInfoAsync:" + result);
-                var info = JsonConvert.DeserializeObject<UserInfoResponse5>(result);
+                var info = JsonConvert.DeserializeObject<UserStateListResponse>(result);
                 if (info.Code == 2000) {
                     if (info.Result?.UserStates != null && info.Result?.UserStates.Count > 0) {
                         foreach (UserState userInfo in info.Result.UserStates) {
                             // One UpdateUserState event is published per returned user, not one
                             // for the whole list.
-                            EventBus.Publish(AppEvent.UpdateUserState, System.Tuple.Create(userInfo.UserName, userInfo?.State?.Name, userInfo?.State?.Color, userInfo?.WorkDate));
+                            EventBus.Publish(AppEvent.UpdateUserState, Tuple.Create(userInfo.UserName, userInfo?.State?.Name, userInfo?.State?.Color, userInfo?.WorkDate));
                         }
                     }
                 }
@@ -110,10 +110,10 @@ public static partial class RemoteRequests {
                     // Without a server message, the fixed ERROR_GET_USER_LIST_FAILED text is shown
                     // instead.
                     if (StringHelper.IsNullOrEmpty(info.Msg)) {
-                        EventBus.Publish(AppEvent.UserInfoFailed, System.Tuple.Create(UrlConst.QUERY_USER_INFO, Constant.ERROR_GET_USER_LIST_FAILED, key));
+                        EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create(UrlConst.QUERY_USER_INFO, Constant.ERROR_GET_USER_LIST_FAILED, key));
                     }
                     else {
-                        EventBus.Publish(AppEvent.UserInfoFailed, System.Tuple.Create(UrlConst.QUERY_USER_INFO, info.Msg, key));
+                        EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create(UrlConst.QUERY_USER_INFO, info.Msg, key));
                     }
                 }
             }
@@ -129,7 +129,7 @@ public static partial class RemoteRequests {
         }
         catch (Exception exception) {
             Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
-            EventBus.Publish(AppEvent.UserInfoFailed, System.Tuple.Create(UrlConst.QUERY_USER_INFO, Constant.ERROR_GET_USER_LIST_FAILED, key));
+            EventBus.Publish(AppEvent.UserInfoFailed, Tuple.Create(UrlConst.QUERY_USER_INFO, Constant.ERROR_GET_USER_LIST_FAILED, key));
         }
         finally {
             Logger.Debug("GetUserInfoAsync结束");
@@ -142,8 +142,8 @@ public static partial class RemoteRequests {
     /// Unlike the other calls, this returns a Task, so callers and the chained step above can wait
     /// for it.
     /// </summary>
-    public static async Task ModifyGroupAsync(string lang, Group groupSet, object key) {
-        if (StringHelper.IsNullOrEmpty(lang) || groupSet == null || key == null) {
+    public static async Task ModifyGroupAsync(string token, Group groupSet, object key) {
+        if (StringHelper.IsNullOrEmpty(token) || groupSet == null || key == null) {
             return;
         }
         Logger.Debug("ModifyGroupAsync开始调用");
@@ -151,11 +151,11 @@ public static partial class RemoteRequests {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
-                webClient.Headers.Add("AppToken", lang);
+                webClient.Headers.Add("AppToken", token);
                 webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 string result = await webClient.UploadStringTaskAsync(UrlConst.MODIFY_GROUP, "POST", JsonConvert.SerializeObject(groupSet));
                 if (StringHelper.IsNullOrEmpty(result)) {
-                    EventBus.Publish(AppEvent.ModifyGroupFailed, System.Tuple.Create(Constant.ERROR_NET_FAILED, Constant.ERROR_GET_USER_LIST_FAILED));
+                    EventBus.Publish(AppEvent.ModifyGroupFailed, Tuple.Create(Constant.ERROR_NET_FAILED, Constant.ERROR_GET_USER_LIST_FAILED));
                     return;
                 }
                 Logger.Debug("响应信息ModifyGroupAsync:" + result);
@@ -164,7 +164,7 @@ public static partial class RemoteRequests {
                     // Code 2000 alone is not enough here. The result must also report IsSuccess,
                     // or the change counts as failed.
                     if (groupResponse.Result == null || groupResponse.Result.IsSuccess == false) {
-                        EventBus.Publish(AppEvent.ModifyGroupFailed, System.Tuple.Create(Constant.ERROR_NET_FAILED, Constant.ERROR_GET_USER_LIST_FAILED));
+                        EventBus.Publish(AppEvent.ModifyGroupFailed, Tuple.Create(Constant.ERROR_NET_FAILED, Constant.ERROR_GET_USER_LIST_FAILED));
                         return;
                     }
                     // A pending ExtentionCmd is sent as a second request after the first one
@@ -176,7 +176,7 @@ public static partial class RemoteRequests {
                         groupSet.ExtentionCmd = string.Empty;
                         // Awaited, so the outer call finishes only after the chained request has
                         // been handled.
-                        await ModifyGroupAsync(lang, groupSet, key);
+                        await ModifyGroupAsync(token, groupSet, key);
                     }
                     else {
                         // For robot groups, AName is set from Name before subscribers receive the
@@ -184,7 +184,7 @@ public static partial class RemoteRequests {
                         if (groupSet.Type == Group.ROBOT) {
                             groupSet.AName = groupSet.Name;
                         }
-                        EventBus.Publish(AppEvent.ModifyGroupSuccess, System.Tuple.Create(groupSet, key));
+                        EventBus.Publish(AppEvent.ModifyGroupSuccess, Tuple.Create(groupSet, key));
                     }
                 }
                 else {
@@ -192,10 +192,10 @@ public static partial class RemoteRequests {
                         return;
                     }
                     if (StringHelper.IsNullOrEmpty(groupResponse.Msg)) {
-                        EventBus.Publish(AppEvent.ModifyGroupFailed, System.Tuple.Create(Constant.ERROR_NET_FAILED, Constant.ERROR_GET_USER_LIST_FAILED));
+                        EventBus.Publish(AppEvent.ModifyGroupFailed, Tuple.Create(Constant.ERROR_NET_FAILED, Constant.ERROR_GET_USER_LIST_FAILED));
                     }
                     else {
-                        EventBus.Publish(AppEvent.ModifyGroupFailed, System.Tuple.Create(Constant.ERROR_NET_FAILED, groupResponse.Msg));
+                        EventBus.Publish(AppEvent.ModifyGroupFailed, Tuple.Create(Constant.ERROR_NET_FAILED, groupResponse.Msg));
                     }
                 }
             }
@@ -220,8 +220,8 @@ public static partial class RemoteRequests {
 
     #region GetAutoResponse
 
-    public static async void GetAutoResponseAsync(string lang, object key, string msg) {
-        if (StringHelper.IsNullOrEmpty(lang) || key == null) {
+    public static async void GetAutoResponseAsync(string token, object key, string msg) {
+        if (StringHelper.IsNullOrEmpty(token) || key == null) {
             return;
         }
         Logger.Debug("GetAutoResponseAsync开始调用");
@@ -232,13 +232,13 @@ public static partial class RemoteRequests {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
-                webClient.Headers.Add("AppToken", lang);
+                webClient.Headers.Add("AppToken", token);
                 webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 // The encoded message is appended directly to GET_AUTO_RESPONSE, so that constant
                 // must already end where the query value begins.
                 string result = await webClient.DownloadStringTaskAsync(UrlConst.GET_AUTO_RESPONSE + HttpUtility.UrlEncode(msg));
                 if (StringHelper.IsNullOrEmpty(result)) {
-                    EventBus.Publish(AppEvent.SearchAutoBotFailed, System.Tuple.Create(Constant.SEARCH_AUTO_BOT_ERROR_RESULT_NULL, Constant.ERROR_NET_FAILED));
+                    EventBus.Publish(AppEvent.SearchAutoBotFailed, Tuple.Create(Constant.SEARCH_AUTO_BOT_ERROR_RESULT_NULL, Constant.ERROR_NET_FAILED));
                     return;
                 }
                 Logger.Debug(result);
@@ -246,17 +246,17 @@ public static partial class RemoteRequests {
 
                 if (responsPackage.Code == 2000) {
                     // The whole response package is passed on, not just its result.
-                    EventBus.Publish(AppEvent.SearchAutoBotSuccess, System.Tuple.Create(key, responsPackage));
+                    EventBus.Publish(AppEvent.SearchAutoBotSuccess, Tuple.Create(key, responsPackage));
                 }
                 else {
                     if (HandleErrorCode(responsPackage.Code)) {
                         return;
                     }
                     if (StringHelper.IsNullOrEmpty(responsPackage.Msg)) {
-                        EventBus.Publish(AppEvent.SearchAutoBotFailed, System.Tuple.Create(Constant.SEARCH_AUTO_BOT_ERROR_INFO_FAILED, Constant.ERROR_GET_USER_LIST_FAILED));
+                        EventBus.Publish(AppEvent.SearchAutoBotFailed, Tuple.Create(Constant.SEARCH_AUTO_BOT_ERROR_INFO_FAILED, Constant.ERROR_GET_USER_LIST_FAILED));
                     }
                     else {
-                        EventBus.Publish(AppEvent.SearchAutoBotFailed, System.Tuple.Create(Constant.SEARCH_AUTO_BOT_ERROR_INFO_FAILED, responsPackage.Msg));
+                        EventBus.Publish(AppEvent.SearchAutoBotFailed, Tuple.Create(Constant.SEARCH_AUTO_BOT_ERROR_INFO_FAILED, responsPackage.Msg));
                     }
                 }
             }
@@ -269,7 +269,7 @@ public static partial class RemoteRequests {
             else {
                 // Of all these calls, only this one also reports non-token web errors to the
                 // interface, because the loading view is waiting for an answer.
-                EventBus.Publish(AppEvent.SearchAutoBotFailed, System.Tuple.Create(Constant.ERROR_NET_FAILED, exception.Message));
+                EventBus.Publish(AppEvent.SearchAutoBotFailed, Tuple.Create(Constant.ERROR_NET_FAILED, exception.Message));
                 Logger.Debug(exception.Message + "堆栈" + exception.StackTrace);
             }
         }
@@ -286,12 +286,12 @@ public static partial class RemoteRequests {
     /// <summary>
     /// 上报klogId
     /// </summary>
-    /// <param name="lang"></param>
+    /// <param name="token"></param>
     /// <param name="key"></param>
     /// <param name="klogId"></param>
     /// <returns></returns>
-    public static async Task OnResponsKLogIdAsync(string lang, object key, long klogId) {
-        if (string.IsNullOrEmpty(lang) || key == null) {
+    public static async Task OnResponsKLogIdAsync(string token, object key, long klogId) {
+        if (string.IsNullOrEmpty(token) || key == null) {
             return;
         }
         Logger.Debug("OnResponsKLogIdAsync开始调用");
@@ -299,7 +299,7 @@ public static partial class RemoteRequests {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
-                webClient.Headers.Add("AppToken", lang);
+                webClient.Headers.Add("AppToken", token);
                 webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 var parameterString = JsonConvert.SerializeObject(new FetchDetailRequest() {
                     KlogId = klogId
@@ -340,12 +340,12 @@ public static partial class RemoteRequests {
     /// <summary>
     /// 根据会话ID查询最后阅读消息位置
     /// </summary>
-    /// <param name="lang"></param>
+    /// <param name="token"></param>
     /// <param name="talkId"></param>
     /// <param name="key"></param>
     /// <returns></returns>
-    public static async Task FetchLastReadTalkAsync(string lang, string talkId, object key) {
-        if (StringHelper.IsNullOrEmpty(lang) || StringHelper.IsNullOrEmpty(talkId) || key == null) {
+    public static async Task FetchLastReadTalkAsync(string token, string talkId, object key) {
+        if (StringHelper.IsNullOrEmpty(token) || StringHelper.IsNullOrEmpty(talkId) || key == null) {
             return;
         }
         Logger.Debug("FetchLastReadTalkAsync开始调用");
@@ -353,7 +353,7 @@ public static partial class RemoteRequests {
             using (ApiClient webClient = new ApiClient()) {
                 webClient.Encoding = System.Text.Encoding.UTF8;
                 webClient.Headers[HttpRequestHeader.ContentType] = "application/json";
-                webClient.Headers.Add("AppToken", lang);
+                webClient.Headers.Add("AppToken", token);
                 webClient.Headers[HttpRequestHeader.UserAgent] = "ValteTec_Win_" + AppContext.GetInstance().Version + "_R" + AppContext.GetInstance().GetLoginUser()?.PcId + "_B87_IOS";
                 // FETCH_LAST_READ_TALK_SUFFIX is appended after the talkId value, so it must begin
                 // a new query part.
@@ -366,7 +366,7 @@ public static partial class RemoteRequests {
                 var responsePackage = JsonConvert.DeserializeObject<UpdateLastReadResponse>(result);
                 if (responsePackage.Code == 2000) {
                     // The event carries the talkId, not the caller's key.
-                    EventBus.Publish(AppEvent.UpdateLastReadTalk, System.Tuple.Create(responsePackage.Result, talkId));
+                    EventBus.Publish(AppEvent.UpdateLastReadTalk, Tuple.Create(responsePackage.Result, talkId));
                 }
             }
         }

@@ -23,10 +23,8 @@ public static partial class RemoteRequests
         // local state is cleared, so the client stays logged in.
         if (StringHelper.IsNullOrEmpty(Token) || Context == null) return;
 
-        // The token and the PC id are copied out before the local logout below, because after
-        // AppContext.Logout the login user may no longer be available to build the request
-        // headers.
-        String auth = Token;
+        // The PC id is copied out before the local logout below, because after AppContext.Logout
+        // the login user may no longer be available to build the request headers.
         String pcId = AppContext.GetInstance().GetLoginUser()?.PcId;
         // Local state is cleared and LogoutSuccess is published before the server is contacted.
         // The application therefore shows the user as logged out even if the request below fails
@@ -41,7 +39,7 @@ public static partial class RemoteRequests
             {
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                client.Headers.Add(Consts.Auth, auth);
+                client.Headers.Add(Consts.Auth, Token);
                 client.Headers[HttpRequestHeader.UserAgent] = "wxditalk-client " + AppContext.GetInstance().Version + "(" + pcId + ")";
 
                 // This is an empty form POST; the server identifies the session only from the auth
@@ -333,28 +331,27 @@ public static partial class RemoteRequests
     /// 获取用户信息
     /// </summary>
     /// <returns></returns>
-    public static async void GetUserInfo(String Path, Object Context, IList<String> Files)
+    public static async void GetUserInfo(String Token, Object Context, IList<String> PcIds)
     {
-        // The Path argument is sent as the auth header value, not as a URL.
-        if (StringHelper.IsNullOrEmpty(Path) || Context == null) return;
+        if (StringHelper.IsNullOrEmpty(Token) || Context == null) return;
         // Without any PC ids there is nothing to query, so no request is made.
-        if (Files == null || Files.Count <= 0) return;
+        if (PcIds == null || PcIds.Count <= 0) return;
 
         Logger.Debug("获取用户信息...");
         try
         {
             // Several PC ids are joined with commas and encoded as a single value. For example,
             // ids A1 and B2 become pcIds=A1%2cB2.
-            String loginUrl = Cfg.olGetAllUserInfoApi + "?pcIds=" + HttpUtility.UrlEncode(string.Join(",", Files.ToArray()));
+            String url = Cfg.olGetAllUserInfoApi + "?pcIds=" + HttpUtility.UrlEncode(string.Join(",", PcIds.ToArray()));
 
             using (ApiClient client = new ApiClient())
             {
                 client.Encoding = Encoding.UTF8;
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                client.Headers.Add(Consts.Auth, Path);
+                client.Headers.Add(Consts.Auth, Token);
                 client.Headers[HttpRequestHeader.UserAgent] = "wxditalk-client " + AppContext.GetInstance().Version + "(" + AppContext.GetInstance().GetLoginUser()?.PcId + ")";
 
-                string result = await client.DownloadStringTaskAsync(loginUrl).ConfigureAwait(true);
+                string result = await client.DownloadStringTaskAsync(url).ConfigureAwait(true);
 
                 if (StringHelper.IsNullOrEmpty(result))
                 {
@@ -363,7 +360,7 @@ public static partial class RemoteRequests
                 }
 
                 Logger.Debug("服务器返回结果..." + result);
-                UserInfoResponse3 rlt = JsonConvert.DeserializeObject<UserInfoResponse3>(result);
+                WorkInfoListResponse rlt = JsonConvert.DeserializeObject<WorkInfoListResponse>(result);
 
                 switch (rlt.CodeNumber)
                 {
@@ -446,33 +443,31 @@ public static partial class RemoteRequests
                 client.Headers.Add(Consts.Auth, Token);
                 client.Headers[HttpRequestHeader.UserAgent] = "wxditalk-client " + AppContext.GetInstance().Version + "(" + AppContext.GetInstance().GetLoginUser()?.PcId + ")";
 
-                String lodinurl = Cfg.olGetAllUserTagApi;
-
-                string result = await client.DownloadStringTaskAsync(lodinurl).ConfigureAwait(true);
+                string result = await client.DownloadStringTaskAsync(Cfg.olGetAllUserTagApi).ConfigureAwait(true);
 
                 if (StringHelper.IsNullOrEmpty(result))
                 {
                     // Every failure path of the tag request publishes UserTagFailed with a null
                     // payload, so subscribers learn that it failed but receive no reason.
-                    EventBus.Publish(AppEvent.UserTagFailed, (Object)null);
+                    EventBus.Publish(AppEvent.UserTagFailed, null);
                     return;
                 }
 
                 Logger.Debug("用户标签列表: " + result);
-                ApiResponse login = JsonConvert.DeserializeObject<ApiResponse>(result);
+                ApiResponse response = JsonConvert.DeserializeObject<ApiResponse>(result);
 
-                switch (login.CodeNumber)
+                switch (response.CodeNumber)
                 {
                     case 2000:
-                        EventBus.Publish(AppEvent.UserTagSuccess, login?.Data);
+                        EventBus.Publish(AppEvent.UserTagSuccess, response?.Data);
                         break;
                     default:
                         // Both branches publish the same null payload; the server message is not
                         // passed on.
-                        if (StringHelper.IsNullOrEmpty(login.Msg))
-                            EventBus.Publish(AppEvent.UserTagFailed, (Object)null);
+                        if (StringHelper.IsNullOrEmpty(response.Msg))
+                            EventBus.Publish(AppEvent.UserTagFailed, null);
                         else
-                            EventBus.Publish(AppEvent.UserTagFailed, (Object)null);
+                            EventBus.Publish(AppEvent.UserTagFailed, null);
                         break;
                 }
             }
@@ -488,12 +483,12 @@ public static partial class RemoteRequests
                 return;
             }
 
-            EventBus.Publish(AppEvent.UserTagFailed, (Object)null);
+            EventBus.Publish(AppEvent.UserTagFailed, null);
             Logger.Debug(wex.Message + Environment.NewLine + wex.StackTrace);
         }
         catch (Exception ex)
         {
-            EventBus.Publish(AppEvent.UserTagFailed, (Object)null);
+            EventBus.Publish(AppEvent.UserTagFailed, null);
             Logger.Debug(ex.Message + Environment.NewLine + ex.StackTrace);
         }
         finally

@@ -284,11 +284,10 @@ public static partial class RemoteRequests
     }
 
     /// <summary>
-    /// Loads the chatroom list. The value passed as roomId is sent in the same header slot the
-    /// other requests use for the token. Returns true on success, and also when the WebException
-    /// marker is seen, so callers cannot tell those two cases apart.
+    /// Loads the chatroom list. Returns true on success, and also when the WebException marker is
+    /// seen, so callers cannot tell those two cases apart.
     /// </summary>
-    public static async Task<bool> ProbeChatroom(string roomId, object listener)
+    public static async Task<bool> ProbeChatroom(string token, object listener)
     {
         Logger.Debug(StringTable.Get(-239679973));
 
@@ -298,7 +297,7 @@ public static partial class RemoteRequests
             {
                 wc.Encoding = Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.ContentType] = StringTable.Get(-239679633);
-                wc.Headers.Add(StringTable.Get(-239679628), roomId);
+                wc.Headers.Add(StringTable.Get(-239679628), token);
                 wc.Headers[HttpRequestHeader.UserAgent] = StringTable.Get(-239679674) + AppContext.GetInstance().Version + StringTable.Get(-239679663) + AppContext.GetInstance().GetLoginUser()?.PcId + StringTable.Get(-239679704);
 
                 var res = await wc.DownloadStringTaskAsync(StringTable.Get(-239680030)).ConfigureAwait(true);
@@ -308,31 +307,31 @@ public static partial class RemoteRequests
                 }
 
                 Logger.Debug(res);
-                ChatroomListResponse hlModel = JsonConvert.DeserializeObject<ChatroomListResponse>(res);
-                if (hlModel.Code == 2000)
+                ChatroomListResponse model = JsonConvert.DeserializeObject<ChatroomListResponse>(res);
+                if (model.Code == 2000)
                 {
                     // The list is stored in the application context before ChatroomList is raised,
                     // so handlers of that event can read the stored copy.
-                    AppContext.GetInstance().SetChatRooms(hlModel.Data?.Rooms);
-                    EventBus.Publish(AppEvent.ChatroomList, hlModel.Data?.Rooms);
+                    AppContext.GetInstance().SetChatRooms(model.Data?.Rooms);
+                    EventBus.Publish(AppEvent.ChatroomList, model.Data?.Rooms);
                     return true;
                 }
 
                 // Codes taken by HandleErrorCode end the call with false and no message event.
-                if (HandleErrorCode(hlModel.Code))
+                if (HandleErrorCode(model.Code))
                 {
                     return false;
                 }
 
                 // When the server gives no message text, a fixed fallback message is shown in its
                 // place.
-                if (StringHelper.IsNullOrEmpty(hlModel.Msg))
+                if (StringHelper.IsNullOrEmpty(model.Msg))
                 {
                     EventBus.Publish(AppEvent.Message, Tuple.Create<string, string, object>(StringTable.Get(-239680045), StringTable.Get(-239679897), listener));
                 }
                 else
                 {
-                    EventBus.Publish(AppEvent.Message, Tuple.Create<string, string, object>(StringTable.Get(-239680045), hlModel.Msg, listener));
+                    EventBus.Publish(AppEvent.Message, Tuple.Create<string, string, object>(StringTable.Get(-239680045), model.Msg, listener));
                 }
             }
         }

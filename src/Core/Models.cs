@@ -415,7 +415,7 @@ namespace App.Chat
         public List<UserState> Result { get; set; }
     }
 
-    public class UserInfoResponse5
+    public class UserStateListResponse
     {
         public int Code { get; set; }
         public string Msg { get; set; }
@@ -463,7 +463,7 @@ namespace App.Chat
         public LastReadTalkInfo Result { get; set; }
     }
 
-    public class UserInfoResponse4
+    public class ProfileBackgroundResponse
     {
         [JsonProperty("code")]
         public int Code { get; set; }
@@ -493,7 +493,7 @@ namespace App.Chat
         public SearchTalkInfo FindTalkInfo { get; set; }
     }
 
-    public class UserInfoResponse3
+    public class WorkInfoListResponse
     {
         public string Code { get; set; }
         [JsonProperty("code")]
@@ -557,7 +557,7 @@ namespace App.Chat
         public string token { get; set; }
     }
 
-    public class UserInfoResponse
+    public class EmployeeListResponse
     {
         [JsonProperty("code")]
         public int ret { get; set; }
@@ -570,7 +570,7 @@ namespace App.Chat
         public List<Employee> employees { get; set; }
     }
 
-    public class CreateGroupResponse2
+    public class CreateGroupResponse
     {
         [JsonProperty("code")]
         public int ret { get; set; }
@@ -583,7 +583,7 @@ namespace App.Chat
         public bool success { get; set; }
     }
 
-    public class UserInfoResponse2
+    public class UserPhoneInfoResponse
     {
         [JsonProperty("code")]
         public int ResultCode { get; set; }
